@@ -1,0 +1,7 @@
+namespace EvleDor.Core.Ai.Cards
+{
+    /// <summary>
+    /// Виды артефактов: черновик письма, итоги встречи, отчёт проверки.
+    /// </summary>
+    public enum ArtifactKind { MailDraft, MeetingSummary, CheckReport }
+}

@@ -1,0 +1,13 @@
+namespace EvleDor.Core.Ai.Extract
+{
+    public enum AuthorityTier
+    {
+        Office,
+        Developer,
+        Contractor,
+        Fabricator,
+        Consultant,
+        Authority,
+        Standard
+    }
+}
