@@ -198,7 +198,7 @@ namespace EvleDor.Core.Ai.Agent
             {
                 // Empty and repeated names are skipped, so each tool gets at most one line.
                 if (string.IsNullOrEmpty(name) || !seen.Add(name)) continue;
-                var desc = Strings.SolrivelStrings.Find("solrivel.cards.agent.cap." + name, L.Lang == "en");
+                var desc = Infra.Strings.SolrivelStrings.Find("solrivel.cards.agent.cap." + name, L.Lang == "en");
                 if (!string.IsNullOrEmpty(desc)) sb.Append('\n').Append("- ").Append(name).Append(": ").Append(desc);
             }
             // With no described tools, the header is left out as well.
@@ -911,7 +911,7 @@ namespace EvleDor.Core.Ai.Agent
             // Markers from both languages are collected, so a reply in either language is
             // recognised as saying nothing was found.
             foreach (var fam in new[] { false, true })   // both languages' markers
-                foreach (var m in (Strings.SolrivelStrings.Find("solrivel.cards.agent.notFoundMarkers", fam) ?? "").Split('|'))
+                foreach (var m in (Infra.Strings.SolrivelStrings.Find("solrivel.cards.agent.notFoundMarkers", fam) ?? "").Split('|'))
                     if (m.Trim().Length > 0) markers.Add(m.Trim());
             var replaced = DropRecordsFromNotFound(turn.Text, _turnDecisions.ToString(), markers);
             if (string.Equals(replaced, turn.Text, StringComparison.Ordinal)) return;
@@ -1142,7 +1142,7 @@ namespace EvleDor.Core.Ai.Agent
         {
             var parts = new List<string>();
             foreach (var family in new[] { false, true }) // both languages
-                foreach (var m in (Strings.SolrivelStrings.Find(key, family) ?? "").Split('|'))
+                foreach (var m in (Infra.Strings.SolrivelStrings.Find(key, family) ?? "").Split('|'))
                     if (m.Trim().Length > 0) parts.Add(m.Trim());
             return parts;
         }
@@ -1398,7 +1398,7 @@ namespace EvleDor.Core.Ai.Agent
             foreach (var key in new[] { "solrivel.cards.agent.guidanceOpen", "solrivel.cards.agent.guidanceClose" })
                 foreach (var fam in new[] { false, true })
                 {
-                    var label = Strings.SolrivelStrings.Find(key, fam) ?? "";
+                    var label = Infra.Strings.SolrivelStrings.Find(key, fam) ?? "";
                     // Both the raw label and its trimmed form are stripped, so a copy without the
                     // label's padding is caught too.
                     if (label.Trim().Length > 0) { markers.Add(label); markers.Add(label.Trim()); }

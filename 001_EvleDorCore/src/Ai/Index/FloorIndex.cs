@@ -111,8 +111,8 @@ namespace EvleDor.Core.Ai.Index
 
         /// <summary>Lines describing the floors the listed files name, the discipline tags found with each floor,
         /// and the floors named only by other files of the project. Empty when the listed files name no floor.</summary>
-        internal static string Summary(System.Collections.Generic.IEnumerable<Core.ProjectCatalog.Entry> listed,
-            System.Collections.Generic.IEnumerable<Core.ProjectCatalog.Entry> everything)
+        internal static string Summary(System.Collections.Generic.IEnumerable<ProjectCatalog.Entry> listed,
+            System.Collections.Generic.IEnumerable<ProjectCatalog.Entry> everything)
         {
             var byFloor = new SortedDictionary<int, List<string>>();
             foreach (var e in listed)

@@ -1248,7 +1248,7 @@ namespace EvleDor.Core.Ai.MeetingsShell
                 {
                     try
                     {
-                        if (RecorderIngest.ApplyRetention(_store, id, "keep10d", _now()) == RetentionResult.Ok)
+                        if (RecorderIngest.ApplyRetention(_store, id, "keep10d", _now()) == WorkspaceState.Ok)
                         {
                             lock (_gate) _fail[id] = failure + " " + L.T("solrivel.shell.meeting.keptForRetry");
                         }
@@ -1269,7 +1269,7 @@ namespace EvleDor.Core.Ai.MeetingsShell
                 RecorderIngest.ApplyRetention(_store, id, "keep10d", now);
                 return;
             }
-            if (RecorderIngest.ApplyRetention(_store, id, "keepForever", now) != RetentionResult.Ok)
+            if (RecorderIngest.ApplyRetention(_store, id, "keepForever", now) != WorkspaceState.Ok)
                 return;
             var meta = _store.Load(id);
             if (meta.Ok)

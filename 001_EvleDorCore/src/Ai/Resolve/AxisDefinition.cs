@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using EvleDor.Core.Ai.Intent;
 using EvleDor.Core.Json;
 
 namespace EvleDor.Core.Ai.Resolve

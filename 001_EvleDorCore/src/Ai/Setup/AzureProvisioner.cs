@@ -239,7 +239,7 @@ namespace EvleDor.Core.Ai.Setup
 
             // The existing office config is loaded so settings not touched here are kept.
             AiConfig cfg = OfficeAiConfig.Load() ?? new AiConfig();
-            cfg.Provider = AiProviderKind.Azure;
+            cfg.Provider = AiProviderKind.AzureOpenAi;
             cfg.AzureEndpoint = state.Endpoint;
             cfg.AzureDeployment = state.DeploymentName;
             cfg.AzCliDemoEnabled = false;

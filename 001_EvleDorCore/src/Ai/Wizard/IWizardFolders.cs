@@ -100,16 +100,16 @@ namespace EvleDor.Core.Ai.Wizard
             var normalized = ProjectRegistry.Normalize(folder);
             if (normalized.Length == 0) return ProjectSaveStatus.NoFolder;
 
-            // Advanced before SaveInto, so even a save that returns a non-Saved status consumes a
+            // Advanced before SaveInto, so even a save that returns a non-Ok status consumes a
             // minute; with two saves the stamps are 00:01 and 00:02.
             _clock = _clock.AddMinutes(1);
             var status = ProjectRegistry.SaveInto(List,
                 (id ?? "").Trim(), (name ?? "").Trim(), normalized,
                 ProjectRegistry.CleanTeam(team), _clock, out savedId);
 
-            // Only a Saved status counts, so tests can assert that a failed or rejected save wrote
+            // Only an Ok status counts, so tests can assert that a failed or rejected save wrote
             // nothing.
-            if (status == ProjectSaveStatus.Saved) Saves++;
+            if (status == ProjectSaveStatus.Ok) Saves++;
             return status;
         }
 

@@ -2348,7 +2348,7 @@ namespace EvleDor.Core.Ai.Wizard
             {
                 _foldersChecking = false;
                 if (run != _folderRun || _stage != WizardStage.Folders || _disposed) return BuildView();
-                if (status == ProjectSaveStatus.Created)
+                if (status == ProjectSaveStatus.Ok)
                 {
                     // The shared new draft is replaced once it has been saved, so the next Add
                     // starts empty instead of editing the saved project.

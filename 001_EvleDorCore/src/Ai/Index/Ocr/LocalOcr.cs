@@ -534,10 +534,10 @@ namespace EvleDor.Core.Ai.Index.Ocr
                 // added as blanks.
                 if ((cancelled != null && cancelled()) || budget.Elapsed > PerDocumentBudget) { partial = true; break; }
                 StringBuilder b = new StringBuilder();
-                foreach (var image in page.Images)
+                foreach (var pageImage in page.Images)
                 {
-                    string read = LocalOcr.Recognize(image.Encoded, image.Dpi, image.QuarterTurns);
-                    if (string.IsNullOrWhiteSpace(read)) read = Vision(image.Encoded);
+                    string read = LocalOcr.Recognize(pageImage.Encoded, pageImage.Dpi, pageImage.QuarterTurns);
+                    if (string.IsNullOrWhiteSpace(read)) read = Vision(pageImage.Encoded);
                     if (string.IsNullOrWhiteSpace(read)) continue;
                     if (b.Length > 0) b.Append('\n');
                     b.Append(Gate(read));

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using EvleDor.Core.Ai.Ingest.MiniPdf;
+using static EvleDor.Core.Ai.Ingest.MiniPdf;
 
 namespace EvleDor.Core.Ai.Index.Ocr
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using EvleDor.Core.Ai.Search;
 
 namespace EvleDor.Core.Ai.Ingest.Readers
 {

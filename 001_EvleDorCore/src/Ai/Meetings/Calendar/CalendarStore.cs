@@ -52,7 +52,7 @@ namespace EvleDor.Core.Ai.Meetings.Calendar
         {
             string text;
             // A missing or unreadable file reads as an empty cache rather than an error.
-            if (AtomicFile.TryRead(P(EventsFile), out text) != FileReadResult.Ok) return new List<CalendarEvent>();
+            if (AtomicFile.TryRead(P(EventsFile), out text) != WorkspaceState.Ok) return new List<CalendarEvent>();
             try
             {
                 var doc = MiniJson.Deserialize<EventsDoc>(text);
@@ -137,7 +137,7 @@ namespace EvleDor.Core.Ai.Meetings.Calendar
             lock (_gate)
             {
                 string text;
-                if (AtomicFile.TryRead(P(SettingsFile), out text) != FileReadResult.Ok) return new CalendarSettings();
+                if (AtomicFile.TryRead(P(SettingsFile), out text) != WorkspaceState.Ok) return new CalendarSettings();
                 // A corrupt or null document falls back to defaults: offers on, quiet hours off,
                 // nothing disabled.
                 try { return MiniJson.Deserialize<CalendarSettings>(text) ?? new CalendarSettings(); }
@@ -165,7 +165,7 @@ namespace EvleDor.Core.Ai.Meetings.Calendar
         private OffersDoc ReadOffers()
         {
             string text;
-            if (AtomicFile.TryRead(P(OffersFile), out text) != FileReadResult.Ok) return new OffersDoc();
+            if (AtomicFile.TryRead(P(OffersFile), out text) != WorkspaceState.Ok) return new OffersDoc();
             try
             {
                 // A stored document with a null map is repaired so callers can index Offered

@@ -33,7 +33,7 @@ namespace EvleDor.Core.Ai.Meetings.Workspace
         {
             // Only a summary in the Ok state contributes lines; anything else counts as having
             // none.
-            return sum == null || sum.State != ProcessingState.Ok
+            return sum == null || sum.State != SummaryState.Ok
                 ? new List<SummaryLine>()
                 : (sum.Lines ?? new List<SummaryLine>())
                     .Where(l => l != null && l.Kind == kind && !string.IsNullOrWhiteSpace(l.Text))

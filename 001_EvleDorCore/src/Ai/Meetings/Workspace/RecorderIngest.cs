@@ -275,7 +275,7 @@ namespace EvleDor.Core.Ai.Meetings.Workspace
 
         private static RecorderMeta? ReadRecorderMeta(string path)
         {
-            if (AtomicFile.TryRead(path, out var json) != IoResult.Ok) return null;
+            if (AtomicFile.TryRead(path, out var json) != WorkspaceState.Ok) return null;
             try { return MiniJson.Deserialize<RecorderMeta>(json); }
             catch { return null; }
         }
