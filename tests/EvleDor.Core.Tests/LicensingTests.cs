@@ -5,6 +5,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests
 {
+    [Collection(ProcessStateCollection.Name)]
     public class LicensingTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-lic-" + Guid.NewGuid().ToString("N"));
