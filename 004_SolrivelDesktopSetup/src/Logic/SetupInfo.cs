@@ -56,7 +56,7 @@ namespace Solrivel.DesktopSetup.Logic
                 "The display component (WebView2) installer is missing beside the setup. Download the setup again." },
             ["error.RuntimeFailed"] = new[] { "התקנת רכיב התצוגה של Windows (WebView2) נכשלה. בדוק את החיבור לאינטרנט והפעל את ההתקנה שוב.",
                 "Installing the Windows display component (WebView2) failed. Check the internet connection, then run setup again." },
-            ["error.log"] = new[] { "פרטים ביומן ההתקנה: {log}", "Details are in the setup log: {log}" },
+            ["error.log"] = new[] { "פרטים ביומן ההתקנה:", "Details are in the setup log:" },
         };
     }
 }

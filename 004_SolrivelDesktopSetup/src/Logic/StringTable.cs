@@ -4,7 +4,7 @@ namespace Solrivel.DesktopSetup.Logic
 {
     /// <summary>
     /// The setup's texts in one language. Each entry holds the Hebrew, then the English, as in the
-    /// core's string tables; a text names its values as {brand}, {version} or {log}.
+    /// core's string tables; a text names its values as {brand} or {version}.
     /// </summary>
     public sealed class StringTable
     {

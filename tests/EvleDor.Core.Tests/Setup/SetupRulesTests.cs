@@ -32,7 +32,7 @@ namespace EvleDor.Core.Tests.Setup
         [Fact]
         public void EveryTextFillsItsPlaceholdersInBothLanguagesAndEveryFailureHasOne()
         {
-            var vars = new Dictionary<string, string> { ["brand"] = SetupInfo.Brand, ["version"] = SetupInfo.Version, ["log"] = "x.log" };
+            var vars = new Dictionary<string, string> { ["brand"] = SetupInfo.Brand, ["version"] = SetupInfo.Version };
             var english = new StringTable(SetupInfo.Entries, true);
             StringTable hebrew = SetupInfo.Strings();
             foreach (string key in SetupInfo.Entries.Keys)
