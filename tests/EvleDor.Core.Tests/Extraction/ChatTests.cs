@@ -11,25 +11,13 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Extraction
 {
-    public class ChatTests : IDisposable
+    public class ChatTests : TempProject
     {
-        private readonly string _project = Path.Combine(Path.GetTempPath(), "evledor-chat-" + Guid.NewGuid().ToString("N"));
-
-        public ChatTests()
-        {
-            Directory.CreateDirectory(_project);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_project, true);
-        }
-
         [Fact]
         public void AQuestionIsGroundedInTheStoredRequirementsAndOldTurnsFoldIntoASummary()
         {
             const string chunkText = "דלתות הכניסה לדירות יהיו בעמידות אש של 60 דקות לפחות";
-            AiStore store = AiStore.Open(_project).Value;
+            AiStore store = AiStore.Open(Project).Value;
             Assert.True(store.SaveChunks(new AiChunkFile
             {
                 DocHash = "d1",

@@ -10,34 +10,22 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Extraction
 {
-    public class CoverageAndCapTests : IDisposable
+    public class CoverageAndCapTests : TempProject
     {
-        private readonly string _project = Path.Combine(Path.GetTempPath(), "evledor-cov-" + Guid.NewGuid().ToString("N"));
-
-        public CoverageAndCapTests()
-        {
-            Directory.CreateDirectory(_project);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_project, true);
-        }
-
         [Fact]
         public void TheBannerCountsWhatTheStoredRegistrySaysWasRead()
         {
             var registry = new AiRegistry();
-            registry.Documents.Add(new AiDocEntry { ContentHash = "a", Paths = { Path.Combine(_project, "spec.pdf") } });
-            registry.Documents.Add(new AiDocEntry { ContentHash = "b", Paths = { Path.Combine(_project, "scan.pdf") } });
+            registry.Documents.Add(new AiDocEntry { ContentHash = "a", Paths = { Path.Combine(Project, "spec.pdf") } });
+            registry.Documents.Add(new AiDocEntry { ContentHash = "b", Paths = { Path.Combine(Project, "scan.pdf") } });
             registry.Documents.Add(new AiDocEntry { ContentHash = "c", Superseded = true });
             registry.Pages.Add(new AiPageRecord { DocHash = "a", PageIndex = 0, State = AiPageState.ExtractedText });
             registry.Pages.Add(new AiPageRecord { DocHash = "a", PageIndex = 1, State = AiPageState.Skipped, Reason = "image-only" });
             registry.Pages.Add(new AiPageRecord { DocHash = "b", PageIndex = 0, State = AiPageState.NeedsOcr });
             registry.Pages.Add(new AiPageRecord { DocHash = "c", PageIndex = 0, State = AiPageState.ExtractedText });
-            AiStore.Open(_project).Value.SaveRegistry(registry);
+            AiStore.Open(Project).Value.SaveRegistry(registry);
 
-            CoverageReport report = SourceCoverage.Build(AiStore.Open(_project).Value.LoadRegistry());
+            CoverageReport report = SourceCoverage.Build(AiStore.Open(Project).Value.LoadRegistry());
 
             Assert.Equal("נקראו 1 מתוך 2 מסמכים · 1 עמודים דולגו", report.BannerHe);
             Assert.Equal("לא נמצאה דרישה ב-1 מתוך 2 מסמכים שנקראו.", report.NoRequirementPhraseHe);
@@ -47,7 +35,7 @@ namespace EvleDor.Core.Tests.Extraction
         [Fact]
         public void ARunPastTheMonthlyCapIsRefusedUntilTheNextMonth()
         {
-            AiRequirementStore store = AiRequirementStore.OpenForProject(_project).Value;
+            AiRequirementStore store = AiRequirementStore.OpenForProject(Project).Value;
             UsageLedgerFile file = store.LoadLedger();
             file.MonthlyCapIls = 10;
             file.Prices.Add(new ModelPrice { ProviderLabel = "model-a", InPer1K = 1.0, OutPer1K = 2.0 });
