@@ -5,7 +5,8 @@ using System.Linq;
 namespace EvleDor.Core.Ai.Metering
 {
     /// <summary>
-    /// The usage ledger envelope: known per-provider prices and the monthly cap shown to the user.
+    /// The usage ledger envelope: known per-provider prices, the monthly cap shown to the user and
+    /// what was spent each month.
     /// </summary>
     public sealed class UsageLedgerFile
     {

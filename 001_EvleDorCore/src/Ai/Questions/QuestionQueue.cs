@@ -10,14 +10,12 @@ namespace EvleDor.Core.Ai.Questions
     public sealed class QuestionQueue : IQuestionEmitter
     {
         private readonly List<QuestionItem> _items;
-        private readonly Func<DateTimeOffset> _now;
 
         public QuestionQueue() : this(null) { }
 
-        public QuestionQueue(QuestionFile file, Func<DateTimeOffset> now = null)
+        public QuestionQueue(QuestionFile file)
         {
             _items = new List<QuestionItem>(file?.Questions ?? new List<QuestionItem>());
-            _now = now ?? (() => DateTimeOffset.UtcNow);
         }
 
         public IReadOnlyList<QuestionItem> Items { get { return _items; } }
@@ -42,7 +40,7 @@ namespace EvleDor.Core.Ai.Questions
                 Kind = kind,
                 SubjectHash = subject,
                 PromptHe = promptHe ?? "",
-                FirstSeenUtc = _now(),
+                FirstSeenUtc = DateTimeOffset.UtcNow,
             });
         }
 
@@ -54,7 +52,7 @@ namespace EvleDor.Core.Ai.Questions
 
         public QuestionFile ToFile()
         {
-            return new QuestionFile { UpdatedAt = _now(), Questions = new List<QuestionItem>(_items) };
+            return new QuestionFile { UpdatedAt = DateTimeOffset.UtcNow, Questions = new List<QuestionItem>(_items) };
         }
     }
 }
