@@ -148,12 +148,14 @@ namespace EvleDor.Core.Ai.Cards
             }
         }
 
-        public void Update(CardRecord record, CardDto dto, bool claimed)
+        /// <summary>Replaces the card; it stays claimed only while busy, so its buttons are
+        /// free again once the work is done.</summary>
+        public void Update(CardRecord record, CardDto dto, bool busy = false)
         {
             lock (_gate)
             {
                 record.Dto = dto;
-                record.Claimed = claimed;
+                record.Claimed = busy;
             }
         }
 

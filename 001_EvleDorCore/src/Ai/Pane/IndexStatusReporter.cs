@@ -51,16 +51,16 @@ namespace EvleDor.Core.Ai.Pane
         }
 
         /// <summary>
-        /// Ensures one background poll loop is running. repost:true additionally clears the
-        /// dedupe key so the next lines are posted again.
+        /// Ensures one background poll loop is running. advance:true (a fresh getState)
+        /// additionally clears the dedupe key so the next lines are posted again.
         /// </summary>
-        internal void Kick(bool repost = false)
+        internal void Kick(bool advance = false)
         {
             lock (_gate)
             {
                 // After Dispose no loop is started, and a repost is not applied either.
                 if (_cts.IsCancellationRequested) return;
-                if (repost) _lastKey = null;
+                if (advance) _lastKey = null;
                 if (_running)
                 {
                     _again = true;

@@ -1139,7 +1139,7 @@ namespace EvleDor.Core.Ai.Pane
                 case LicenseStateKind.NotInstalled when desktop:
                     {
                         _gate.Supersede(rec);
-                        CardDto sales = _gate.TrySales(tool, rec.Dto.ActionId, lic, rec.Trigger, reminder: true);
+                        CardDto sales = _gate.TrySales(tool, rec.Dto.ActionId, lic, rec.Trigger, userAsked: true);
                         if (sales != null) PostEvent("card", sales);
                         return;
                     }
@@ -1184,7 +1184,7 @@ namespace EvleDor.Core.Ai.Pane
             else if (now.Kind == LicenseStateKind.TrialExhausted
                      || (now.Kind == LicenseStateKind.NotInstalled && _host.Surface == "desktop"))
             {
-                CardDto sales = _gate.TrySales(tool, rec.Dto.ActionId, now, rec.Trigger, reminder: true);
+                CardDto sales = _gate.TrySales(tool, rec.Dto.ActionId, now, rec.Trigger, userAsked: true);
                 if (sales != null) PostEvent("card", sales);
             }
             else PostMessage("system", L.T("solrivel.cards.license.unreadable"));

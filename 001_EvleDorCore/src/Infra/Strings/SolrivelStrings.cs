@@ -56,6 +56,12 @@ namespace EvleDor.Core.Infra.Strings
             return english ? text[1] : text[0];
         }
 
+        /// <summary>One key in the current UI language (<see cref="L.Lang"/>).</summary>
+        public static string Find(string key)
+        {
+            return Find(key, L.Lang == "en");
+        }
+
         /// <summary>Every key, for the frontend copy's drift test.</summary>
         public static IReadOnlyCollection<string> Keys { get { return All.Keys; } }
     }
