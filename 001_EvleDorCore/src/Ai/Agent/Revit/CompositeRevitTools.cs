@@ -135,12 +135,16 @@ namespace EvleDor.Core.Ai.Agent.Revit
         /// </summary>
         private RevitConnectionState Compose(RevitConnectionState live)
         {
-            bool away = live.Kind == RevitConnectionKind.PluginMissing || live.Kind == RevitConnectionKind.RevitNotReachable;
-            if (!away || _offline == null) return live;
+            if (_offline == null) return live;
             try
             {
+                // Asked on every state, Revit there or not: a source keyed on the connection
+                // (SnapshotOfflineSource.ForConnection) learns the open model's key this way and
+                // keeps it once Revit is gone.
+                bool available = _offline.Available;
+                bool away = live.Kind == RevitConnectionKind.PluginMissing || live.Kind == RevitConnectionKind.RevitNotReachable;
                 DateTime? asOf = _offline.AsOfUtc;
-                return _offline.Available && asOf.HasValue
+                return away && available && asOf.HasValue
                     ? RevitConnectionState.Offline(asOf.Value, _offline.ModelTitle)
                     : live;
             }
