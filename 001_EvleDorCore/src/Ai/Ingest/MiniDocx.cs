@@ -68,7 +68,7 @@ namespace EvleDor.Core.Ai.Ingest
         // streaming WordprocessingML parse
         // ------------------------------------------------------------------
 
-        private static void ParseDocument(Stream xml, List<string> lines)
+        internal static void ParseDocument(Stream xml, List<string> lines)
         {
             var settings = new XmlReaderSettings
             {
