@@ -4,6 +4,7 @@ using System.IO;
 using System.Security;
 using System.Text;
 using EvleDor.Core.Ai.Ingest;
+using EvleDor.Core.Ai.Index.Ocr;
 using EvleDor.Core.Ai.Ingest.Readers;
 using EvleDor.Core.Ai.Memory;
 

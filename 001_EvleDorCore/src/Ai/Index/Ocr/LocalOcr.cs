@@ -520,12 +520,29 @@ namespace EvleDor.Core.Ai.Index.Ocr
             // are read.
             if (document.Reason == "encrypted") { o.State = "unreadable"; return o; }
             if (!LocalOcr.Available) { o.State = "ocr_unavailable"; return o; }
+            List<string> ordered = RecognizePages(bytes, cancelled, out bool partial).ConvertAll(Gate);
+            o.Pages = ordered.Count;
+            o.Text = string.Join("\f", ordered);
+            bool any = false;
+            foreach (string p in ordered) if (p.Trim().Length > 0) { any = true; break; }
+            // Failed when no page has any text, partial when pages were cut by the page limit,
+            // cancellation or time, and full otherwise.
+            o.State = !any ? "ocr_failed" : partial ? "ocr_partial" : "ocr";
+            return o;
+        }
+
+        /// <summary>
+        /// The recognised text of each page image of a PDF, one entry per page read, before the
+        /// gate; partial when pages were left unread.
+        /// </summary>
+        private static List<string> RecognizePages(byte[] bytes, Func<bool> cancelled, out bool partial)
+        {
             Stopwatch budget = Stopwatch.StartNew();
             // The page count is taken separately so that pages beyond MaxPages mark the result as
             // partial.
             int count = PdfPageImages.PageCount(bytes);
             var pages = PdfPageImages.Extract(bytes, MaxPages);
-            bool partial = count > pages.Count;
+            partial = count > pages.Count;
             List<string> ordered = new List<string>();
             foreach (var page in pages)
             {
@@ -540,20 +557,50 @@ namespace EvleDor.Core.Ai.Index.Ocr
                     if (string.IsNullOrWhiteSpace(read)) read = Vision(pageImage.Encoded);
                     if (string.IsNullOrWhiteSpace(read)) continue;
                     if (b.Length > 0) b.Append('\n');
-                    b.Append(Gate(read));
+                    b.Append(read);
                 }
                 // A page that yields no text still adds an empty entry, so the form-feed-separated
                 // text keeps its page positions.
                 ordered.Add(b.ToString());
             }
-            o.Pages = ordered.Count;
-            o.Text = string.Join("\f", ordered);
-            bool any = false;
-            foreach (string p in ordered) if (p.Trim().Length > 0) { any = true; break; }
-            // Failed when no page has any text, partial when pages were cut by the page limit,
-            // cancellation or time, and full otherwise.
-            o.State = !any ? "ocr_failed" : partial ? "ocr_partial" : "ocr";
-            return o;
+            return ordered;
+        }
+
+        /// <summary>"" when local OCR can run here, otherwise why not ("missing", "load", "x86", ...).</summary>
+        internal static string Availability()
+        {
+            if (LocalOcr.Available) return "";
+            string why = LocalOcr.UnavailableReason;
+            return why.Length > 0 ? why : "load";
+        }
+
+        /// <summary>Each page of a scanned PDF as recognised, ungated; empty when OCR cannot run or the file cannot be read.</summary>
+        internal static List<string> RecognizePdf(string path)
+        {
+            try
+            {
+                if (Availability().Length > 0) return new List<string>();
+                FileInfo info = new FileInfo(path);
+                if (!info.Exists || info.Length > MaxBytes) return new List<string>();
+                return RecognizePages(SourceTextReader.ReadAllShared(path), null, out bool _);
+            }
+            catch (Exception) { return new List<string>(); }
+        }
+
+        /// <summary>The recognised text of one image file, ungated; null when there is none.</summary>
+        internal static string RecognizeImage(string path)
+        {
+            try
+            {
+                if (Availability().Length > 0) return null;
+                FileInfo info = new FileInfo(path);
+                if (!info.Exists || info.Length > MaxBytes) return null;
+                byte[] bytes = SourceTextReader.ReadAllShared(path);
+                string text = LocalOcr.Recognize(bytes, 0, 0);
+                if (string.IsNullOrWhiteSpace(text)) text = Vision(bytes);
+                return string.IsNullOrWhiteSpace(text) ? null : text;
+            }
+            catch (Exception) { return null; }
         }
 
         private static string Vision(byte[] image)
