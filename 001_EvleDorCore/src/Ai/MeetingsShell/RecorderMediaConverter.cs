@@ -4,6 +4,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using EvleDor.Core.Ai.Meetings;
 using EvleDor.Core.Json;
 
 namespace EvleDor.Core.Ai.MeetingsShell
@@ -23,12 +24,7 @@ namespace EvleDor.Core.Ai.MeetingsShell
             // Checked before starting anything, so a missing helper costs no process and reports
             // the same plain failure.
             if (!File.Exists(_exe) || !File.Exists(source)) return new MediaConvertResult { Ok = false };
-            var psi = new ProcessStartInfo(_exe, $"convert {Quote(source)} {Quote(meetingDir)}")
-            {
-                UseShellExecute = false, CreateNoWindow = true,
-                RedirectStandardOutput = true, RedirectStandardError = true,
-                StandardOutputEncoding = new UTF8Encoding(false),
-            };
+            var psi = HelperProcess.StartInfo(_exe, $"convert {HelperProcess.Quote(source)} {HelperProcess.Quote(meetingDir)}");
             try
             {
                 using var p = new Process { StartInfo = psi, EnableRaisingEvents = true };
@@ -62,27 +58,6 @@ namespace EvleDor.Core.Ai.MeetingsShell
                 return new MediaConvertResult { Ok = o != null && o.Parts > 0, DurationMs = o?.DurationMs ?? 0 };
             }
             catch (Exception) { return new MediaConvertResult { Ok = false }; }
-        }
-
-        /// <summary>Quotes one command-line argument so that it arrives as exactly that argument.</summary>
-        private static string Quote(string arg)
-        {
-            var value = arg ?? "";
-            var sb = new StringBuilder("\"");
-            var backslashes = 0;
-            foreach (var ch in value)
-            {
-                // Backslashes are held back because their meaning depends on what follows.
-                // Example: a\"b becomes "a\\\"b"; C:\dir\ becomes "C:\dir\\" so the closing quote
-                // stays a quote.
-                if (ch == '\\') { backslashes++; continue; }
-                if (ch == '"') { sb.Append('\\', backslashes * 2 + 1); sb.Append('"'); }
-                else { sb.Append('\\', backslashes); sb.Append(ch); }
-                backslashes = 0;
-            }
-            sb.Append('\\', backslashes * 2);
-            sb.Append('"');
-            return sb.ToString();
         }
 
         private sealed class Out { public long DurationMs { get; set; } public int Parts { get; set; } }

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Compression;
+using EvleDor.Core.Infra.Strings;
 
 namespace EvleDor.Core.Ai.Meetings.Workspace
 {
@@ -43,5 +44,17 @@ namespace EvleDor.Core.Ai.Meetings.Workspace
         /// </summary>
         public byte[]? FontWoff2 { get; set; }
         public byte[]? FontWoff2Latin { get; set; }
+    }
+
+    public static partial class SummaryDocument
+    {
+        /// <summary>
+        /// One text from the string table in the document's language; a key the table lacks shows
+        /// as the key itself, so a missing text stays visible.
+        /// </summary>
+        internal static string S(string key, bool hebrew)
+        {
+            return SolrivelStrings.Find(key, !hebrew) ?? key;
+        }
     }
 }
