@@ -24,7 +24,7 @@ namespace EvleDor.Core.Tests.Engines
             {
                 ["anthropic"] = new[] { "claude-haiku-4-5" },
                 ["openai"] = new[] { "gpt-5-mini", "text-embedding-3-small" },
-                ["gemini"] = new[] { "gemini-2.5-flash" },
+                ["gemini"] = new[] { "gemini-2.5-flash", "text-embedding-004" },
                 ["azure"] = new[] { "solrivel-main" },
             };
             var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -53,8 +53,7 @@ namespace EvleDor.Core.Tests.Wizard
         {
             WizardEngines engines = WizardEngines.CreateReal(null, signIn);
             var door = new ProvisionerDoor(new AzureProvisioner(_azure, signIn, (ms, ct) => Task.CompletedTask), signIn);
-            return new WizardPage(new WizardMachine(engines.Setup, engines.Store, new WizardStateFile(), new SystemClock(),
-                new NullWizardLog(), null, door, null, engines.Advice, engines.Keyless, new RegistryWizardFolders()));
+            return WizardPage.Over(engines, door);
         }
 
         [Fact]

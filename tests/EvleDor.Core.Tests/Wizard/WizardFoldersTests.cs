@@ -36,8 +36,7 @@ namespace EvleDor.Core.Tests.Wizard
                 Engine = EngineKind.Azure, Endpoint = EngineStandIn.AzureEndpoint, Deployment = "solrivel-main", Mode = EngineMode.Full,
             }).Ok);
             string tower = _root.Folder("Tower"), annex = _root.Folder("Annex"), office = _root.Folder("Office");
-            using (var page = new WizardPage(new WizardMachine(engines.Setup, engines.Store, new WizardStateFile(), new SystemClock(),
-                new NullWizardLog(), null, null, null, engines.Advice, engines.Keyless, new RegistryWizardFolders())))
+            using (WizardPage page = WizardPage.Over(engines))
             {
                 Assert.Equal("folders", page.Send("wizard.getView").Stage());
 

@@ -28,17 +28,11 @@ namespace EvleDor.Core.Tests.Wizard
             _root.Dispose();
         }
 
-        private static WizardPage Open(WizardEngines engines)
-        {
-            return new WizardPage(new WizardMachine(engines.Setup, engines.Store, new WizardStateFile(), new SystemClock(),
-                new NullWizardLog(), null, null, null, engines.Advice, engines.Keyless, new RegistryWizardFolders()));
-        }
-
         [Fact]
         public void PastedKeyIsCheckedFittedAndNeverStoredUnprotected()
         {
             WizardEngines engines = WizardEngines.CreateReal();
-            using (WizardPage page = Open(engines))
+            using (WizardPage page = WizardPage.Over(engines))
             {
                 Assert.Equal("intro", page.Send("wizard.getView").Stage());
                 Assert.Equal("paste_key", page.Send("wizard.start").Stage());
@@ -78,7 +72,7 @@ namespace EvleDor.Core.Tests.Wizard
         [Fact]
         public void KeyPageOpensOnlyCataloguedAddresses()
         {
-            using (WizardPage page = Open(WizardEngines.CreateReal()))
+            using (WizardPage page = WizardPage.Over(WizardEngines.CreateReal()))
             {
                 page.Send("wizard.openKeyPage", new { engine = "gemini" });
                 Assert.Single(page.HostActionsOnce(1));

@@ -28,6 +28,13 @@ namespace EvleDor.Core.Tests.Wizard
             Channel = new WizardChannel(machine, Posted, null, (verb, value) => { lock (HostActions) { HostActions.Add(verb + " " + value); } });
         }
 
+        /// <summary>The wizard as the desktop builds it: the engines' services and the registry folders.</summary>
+        public static WizardPage Over(WizardEngines engines, IAzureDoor door = null, WizardOpenOptions open = null)
+        {
+            return new WizardPage(new WizardMachine(engines.Setup, engines.Store, new WizardStateFile(), new SystemClock(),
+                new NullWizardLog(), null, door, open, engines.Advice, engines.Keyless, new RegistryWizardFolders()));
+        }
+
         public WizardMachine Machine { get; }
         public WizardChannel Channel { get; }
         private List<string> HostActions { get; } = new List<string>();
