@@ -124,17 +124,11 @@ namespace EvleDor.Core.Ai.Providers.Engines
             }
 
             var usage = JsonSlice.Member(body, "usage");
-            reply.TokensIn = Clamp(JsonSlice.Num(usage, "prompt_tokens"));
-            reply.TokensOut = Clamp(JsonSlice.Num(usage, "completion_tokens"));
-            reply.CachedTokensIn = Clamp(JsonSlice.Num(JsonSlice.Member(usage, "prompt_tokens_details"), "cached_tokens"));
-            reply.ReasoningTokens = Clamp(JsonSlice.Num(JsonSlice.Member(usage, "completion_tokens_details"), "reasoning_tokens"));
+            reply.TokensIn = EngineProviderBase.Int(JsonSlice.Num(usage, "prompt_tokens"));
+            reply.TokensOut = EngineProviderBase.Int(JsonSlice.Num(usage, "completion_tokens"));
+            reply.CachedTokensIn = EngineProviderBase.Int(JsonSlice.Num(JsonSlice.Member(usage, "prompt_tokens_details"), "cached_tokens"));
+            reply.ReasoningTokens = EngineProviderBase.Int(JsonSlice.Num(JsonSlice.Member(usage, "completion_tokens_details"), "reasoning_tokens"));
             return Result<ToolChatReply>.Success(reply);
-        }
-
-        private static int Clamp(long? v)
-        {
-            if (!v.HasValue) { return 0; }
-            return (int)System.Math.Max(0, System.Math.Min(int.MaxValue, v.Value));
         }
     }
 }

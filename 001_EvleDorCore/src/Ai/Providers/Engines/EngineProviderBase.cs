@@ -156,7 +156,7 @@ namespace EvleDor.Core.Ai.Providers.Engines
         /// Clamps to 0..int.MaxValue; null becomes 0. For example -5 gives 0 and 3000000000 gives
         /// int.MaxValue.
         /// </summary>
-        protected static int Int(long? v)
+        internal static int Int(long? v)
         {
             if (!v.HasValue) { return 0; }
             return (int)System.Math.Max(0, System.Math.Min(int.MaxValue, v.Value));
