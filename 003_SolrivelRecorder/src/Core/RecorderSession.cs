@@ -413,7 +413,7 @@ namespace Solrivel.Recorder.Core
             if (OwnerCheckDue())
             {
                 WindowState owner = _env.WindowStateOf(_screenHwnd, _o.TargetPid);
-                if (owner != WindowState.Owned)
+                if (owner != WindowState.Ok)
                 {
                     DisposeQuiet(_encoder); _encoder = null;
                     DisposeQuiet(_grabber); _grabber = null;
