@@ -1,7 +1,8 @@
 // Stand-in for the microphone and the per-process loopback device (WASAPI capture), which do not
 // exist on this machine. It plays a 16 kHz mono 16-bit PCM WAV file in real time: 20 ms of
-// samples whenever 20 ms have passed on the recorder's clock, stamped with the moment they end. Stop holds the place and Start goes on from it; at the end of the file the
-// source falls quiet. The recorder's start uses it when SOLRIVEL_RECORDER_WAV names a file.
+// samples whenever 20 ms have passed on the recorder's clock, stamped with the moment they end.
+// Stop holds the place and Start goes on from it; at the end of the file the source falls quiet.
+// The recorder's start uses it when SOLRIVEL_RECORDER_WAV names a file.
 using System;
 using System.IO;
 using System.Text;
@@ -15,6 +16,8 @@ namespace Solrivel.Recorder.Devices
         public const int Rate = 16000;
         public const int ChunkMs = 20;
         private const int Chunk = Rate / 1000 * ChunkMs;
+        /// <summary>The lag past which the recorder pads a track with silence.</summary>
+        public const int MaxLateMs = 100;
 
         private readonly string _path;
         private readonly IClock _clock;
@@ -42,18 +45,22 @@ namespace Solrivel.Recorder.Devices
             try
             {
                 var buf = new short[Chunk];
-                long next = _clock.MonotonicMs + ChunkMs;
-                while (!_stop && _pos < _samples.Length)
+                long start = _clock.MonotonicMs;
+                for (long k = 1; !_stop && _pos < _samples.Length; )
                 {
-                    long wait = next - _clock.MonotonicMs;
-                    if (wait > 0) { Thread.Sleep((int)wait); continue; }
+                    long end = start + k * ChunkMs;     // when the chunk's last sample has played
+                    long now = _clock.MonotonicMs;
+                    if (now < end) { Thread.Sleep((int)(end - now)); continue; }
                     int n = Math.Min(Chunk, _samples.Length - _pos);
-                    Array.Copy(_samples, _pos, buf, 0, n);
+                    // Sound that played more than MaxLateMs ago while this thread was held up is
+                    // lost, as a device loses what nobody read: the file keeps to real time.
+                    if (now - end <= MaxLateMs)
+                    {
+                        Array.Copy(_samples, _pos, buf, 0, n);
+                        var d = Data; if (d != null) d(buf, n, end);
+                    }
                     _pos += n;
-                    // Stamped with the moment its last sample plays, as a device's clock would be.
-                    long at = next;
-                    next += ChunkMs;
-                    var d = Data; if (d != null) d(buf, n, at);
+                    k++;
                 }
             }
             catch (Exception ex) { if (!_stop) { var f = Failed; if (f != null) f(Diag.Of(ex)); } }
