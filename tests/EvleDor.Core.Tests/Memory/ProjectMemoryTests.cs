@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using EvleDor.Core.Ai.Agent;
+using EvleDor.Core.Ai.Agent.Revit;
+using EvleDor.Core.Ai.Catalog;
 using EvleDor.Core.Ai.Frozen;
 using EvleDor.Core.Ai.Index;
 using EvleDor.Core.Ai.Memory;
+using EvleDor.Core.Ai.Providers;
 using EvleDor.Core.Contracts;
 using EvleDor.Core.Infra;
 using Xunit;
@@ -13,8 +19,8 @@ using Xunit;
 namespace EvleDor.Core.Tests.Memory
 {
     /// <summary>
-    /// The project memory as the pane opens it (ProjectMemory.Open), with the catalog the
-    /// navigator builds from its index and the decision tool the agent is given.
+    /// The project memory as the pane opens it (ProjectMemory.Open), with the project tools the
+    /// pane gives its agent over it (SolrivelTools and the navigator) and the decision tool.
     /// </summary>
     [Collection(ProcessStateCollection.Name)]
     public class ProjectMemoryTests : IDisposable
@@ -40,10 +46,26 @@ namespace EvleDor.Core.Tests.Memory
 
         private IProjectMemory Open() => ProjectMemory.Open(_project, _clock, "dana");
 
-        private static ProjectCatalog CatalogOf(IProjectMemory memory, string project)
+        /// <summary>The project tools the pane's agent is given over this memory, joined as
+        /// PaneController joins them when it builds the agent (no Revit running).</summary>
+        private List<AgentTool> PaneTools(IProjectMemory memory) => PaneTools(memory, out _);
+
+        private List<AgentTool> PaneTools(IProjectMemory memory, out Navigator nav)
         {
-            var impl = (ProjectMemoryImpl)memory;
-            return ProjectCatalog.Build(project, impl.Index.Snapshot(), ProjectIndex.ScopeFolders(project));
+            var revit = new McpRevitTools(_ => Task.FromResult(Result<McpClient>.Failure("test.noRevit")), () => { });
+            List<AgentTool> tools = SolrivelTools.PaneTools(revit, _project, new ScanMemory(), () => null, ToolCatalog.Default, null, () => _project);
+            tools.Add(SolrivelTools.FindDecisionsTool(memory));
+            nav = Navigator.For(memory, _project);
+            Navigator.Prefer(tools);
+            tools.AddRange(nav.Tools());
+            return tools;
+        }
+
+        private static string Call(List<AgentTool> tools, string name, string args)
+        {
+            Result<string> result = tools.Single(t => t.Definition.Name == name).Run(args, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.True(result.Ok, result.ErrorCode);
+            return result.Value;
         }
 
         [Fact]
@@ -56,39 +78,43 @@ namespace EvleDor.Core.Tests.Memory
 
             IProjectMemory memory = Open();
             Assert.True(memory.Reachable);
+            List<AgentTool> tools = PaneTools(memory);
 
-            SearchHit he = memory.Search("חלון אלומיניום", 5).First();
-            Assert.Equal("ישיבת תכנון.txt", he.FileName);
-            Assert.Equal("line 1", he.Anchor);
-            Assert.Contains("בגוון אפור", he.Snippet);
-            SearchHit en = memory.Search("laminated glazing", 5).First();
-            Assert.Equal("spec.docx", en.FileName);
+            string he = Call(tools, Navigator.Grep, "{\"query\":\"חלון אלומיניום\"}");
+            Assert.Contains("ישיבת תכנון.txt | line 1", he);
+            Assert.Contains("בגוון אפור", he);
+            Assert.Contains("spec.docx | ", Call(tools, Navigator.Grep, "{\"query\":\"laminated glazing\"}"));
 
-            ProjectCatalog catalog = CatalogOf(memory, _project);
-            Assert.Equal(new[] { "Electrical/lighting plan rev 1.pdf", "Electrical/lighting plan rev 2.pdf" },
-                catalog.Find("pdf").Files.Select(e => e.Rel));
-            var (folders, files, found) = catalog.ListFolder("");
-            Assert.True(found);
-            Assert.Equal(new[] { "Electrical", "minutes" }, folders.Select(f => f.Name).OrderBy(n => n, StringComparer.Ordinal));
-            Assert.Equal(new[] { "spec.docx" }, files.Select(e => e.Name));
-            var versions = catalog.Versions("lighting plan").Single();
-            Assert.Equal("lighting plan rev 2.pdf", versions.Single(e => e.Current).Name);
-            Assert.Equal(2, versions.Count);
+            string pdfs = Call(tools, Navigator.FindFiles, "{\"query\":\"pdf\"}");
+            Assert.Contains("Files found: 2", pdfs);
+            Assert.Contains("Electrical/lighting plan rev 1.pdf", pdfs);
+            string root = Call(tools, Navigator.ListFolder, "{\"path\":\"\"}");
+            Assert.Contains("Sub-folders (2):", root);
+            Assert.Contains("Files (1):", root);
+            Assert.Contains("spec.docx", root);
+            // The document list names the readable documents, relative to the project folder.
+            string documents = Call(tools, SolrivelTools.ListDocuments, "{}");
+            Assert.Equal(new[] { "Electrical/lighting plan rev 1.pdf", "Electrical/lighting plan rev 2.pdf", "spec.docx" },
+                documents.Split('\n').Select(n => n.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
+            string versions = Call(tools, Navigator.VersionReport, "{\"document\":\"lighting plan\"}");
+            Assert.Contains("CURRENT  Electrical/lighting plan rev 2.pdf", versions);
+            Assert.Contains("superseded Electrical/lighting plan rev 1.pdf", versions);
         }
 
         [Fact]
-        public void ReadsThePagesOfADocumentWithTheirAnchors()
+        public void ReadsThePagesOfADocumentWithTheirCitations()
         {
             TestDocs.Pdf(At("report.pdf"), new[] { "Site survey summary", "Soil is clay" }, new[] { "Foundation piles 18 m deep", "Concrete B40" });
-            var memory = (ProjectMemoryImpl)Open();
+            IProjectMemory memory = Open();
+            List<AgentTool> tools = PaneTools(memory, out Navigator nav);
+            var agent = new SolrivelAgent(new PageReadingEngine(), tools);
+            nav.Attach(agent);
 
-            SearchHit hit = memory.Search("piles", 3).Single();
-            Assert.Equal("page 2, line 1", hit.Anchor);
+            AgentTurn turn = agent.Send("What does page 2 of the report say about the piles?").GetAwaiter().GetResult();
 
-            string text = memory.Index.PageText("report.pdf", "2", 6000, out string anchor);
-            Assert.Equal("page 2", anchor);
-            Assert.Equal("Foundation piles 18 m deep\nConcrete B40", text);
-            Assert.Null(memory.Index.PageText("nothing.pdf", "1", 6000, out _));
+            Assert.Equal(Navigator.ReadPages, turn.ToolsRun.Last());
+            Assert.Equal("Foundation piles 18 m deep " + string.Format(L.T("solrivel.nav.cite"), "report.pdf", "page 2"), turn.Text);
+            Assert.StartsWith("No such file", Call(tools, Navigator.ReadPages, "{\"file\":\"nothing.pdf\",\"page\":\"1\"}"));
         }
 
         [Fact]
@@ -156,5 +182,27 @@ namespace EvleDor.Core.Tests.Memory
         }
 
         private static string Json(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+
+        /// <summary>An engine in the test: it reads the page the question names, then answers with
+        /// the page's first line and the id the tool gave it.</summary>
+        private sealed class PageReadingEngine : IToolChatProvider
+        {
+            public EngineKind Engine => EngineKind.Anthropic;
+
+            public Task<Result<ToolChatReply>> ChatWithTools(IReadOnlyList<ToolChatMessage> messages,
+                IReadOnlyList<ToolDefinition> tools, CancellationToken ct = default)
+            {
+                var reply = new ToolChatReply();
+                ToolChatMessage read = messages.LastOrDefault(m => m.ToolCallId == "read-1");
+                if (read == null)
+                    reply.ToolCalls.Add(new ToolCallRequest { Id = "read-1", Name = Navigator.ReadPages, ArgumentsJson = "{\"file\":\"report\",\"page\":\"2\"}" });
+                else
+                {
+                    Match page = Regex.Match(read.Content, @"(\[#\d+\])[^\n]*\n([^\n]*)");
+                    reply.Text = page.Groups[2].Value + " " + page.Groups[1].Value;
+                }
+                return Task.FromResult(Result<ToolChatReply>.Success(reply));
+            }
+        }
     }
 }
