@@ -12,6 +12,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using EvleDor.Core.Ai.MeetingsShell;
 using Solrivel.DesktopSetup.Logic;
 
 namespace Solrivel.DesktopSetup
@@ -258,7 +259,7 @@ namespace Solrivel.DesktopSetup
                 double scale = GetDpiForMonitor(monitor, 0, out dpiX, out dpiY) == 0 ? dpiX / 96d : 1d;
                 Rect32 work = info.Work;
                 // Work area is in physical pixels.
-                WindowPlace place = WindowFit.Place(work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top, scale);
+                ShellWindowPlace place = ShellWindowFit.Place(work.Left, work.Top, work.Right - work.Left, work.Bottom - work.Top, scale);
                 window.MinWidth = place.MinWidth;
                 window.MinHeight = place.MinHeight;
                 // Applied twice: the first move can change the window's DPI, which resizes it.

@@ -1,6 +1,9 @@
+extern alias SetupLogic;
+
 using System;
 using System.Collections.Generic;
-using Solrivel.DesktopSetup.Logic;
+using EvleDor.Core.Ai.MeetingsShell;
+using SetupLogic::Solrivel.DesktopSetup.Logic;
 using Xunit;
 
 namespace EvleDor.Core.Tests.Setup
@@ -61,7 +64,7 @@ namespace EvleDor.Core.Tests.Setup
         public void WindowFitsTheWorkArea(int left, int top, int width, int height, double scale,
             int x, int y, int w, int h, double minW, double minH)
         {
-            WindowPlace place = WindowFit.Place(left, top, width, height, scale);
+            ShellWindowPlace place = ShellWindowFit.Place(left, top, width, height, scale);
             Assert.Equal(new[] { x, y, w, h }, new[] { place.X, place.Y, place.Width, place.Height });
             Assert.Equal(minW, place.MinWidth);
             Assert.Equal(minH, place.MinHeight);
