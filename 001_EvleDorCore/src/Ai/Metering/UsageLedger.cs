@@ -1,18 +1,17 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using EvleDor.Core.Ai.Providers.Engines;
 
 namespace EvleDor.Core.Ai.Metering
 {
     /// <summary>
     /// The monthly spend against the cap. A run is never stopped halfway, so a new one is refused
-    /// once <see cref="StartShare"/> of the cap is spent, leaving the rest for the run in flight.
+    /// once the cap's warning share is spent (<see cref="MonthlyCap"/>), leaving the rest for the
+    /// run in flight.
     /// </summary>
     public sealed class UsageLedger
     {
-        /// <summary>Share of the monthly cap past which no new run starts.</summary>
-        public const double StartShare = 0.8;
-
         private readonly UsageLedgerFile _file;
         private readonly Func<DateTimeOffset> _now;
 
@@ -28,11 +27,9 @@ namespace EvleDor.Core.Ai.Metering
         /// </summary>
         public bool CanStartNew()
         {
-            double cap = _file.MonthlyCapIls;
-            if (!(cap > 0)) return true;
             string month = Month();
             double spent = _file.Entries.Where(e => e.Month == month).Sum(e => e.CostIls);
-            return spent < cap * StartShare;
+            return MonthlyCap.Evaluate(spent, _file.MonthlyCapIls) == CapState.Ok;
         }
 
         /// <summary>Adds one provider's calls to this month's entry, priced from the ledger's table.</summary>
