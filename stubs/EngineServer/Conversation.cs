@@ -3,6 +3,7 @@
 //  - tools on offer and the last user text names one or more of them: each named tool is
 //    called, with the JSON object written right after its name as arguments ({} when none);
 //  - tool results since the last user text: a text reply listing them;
+//  - a last user text that opens with a JSON schema: the object StructuredReply.cs builds;
 //  - otherwise a text reply quoting the last user text.
 using System;
 using System.Collections.Generic;
@@ -69,6 +70,12 @@ namespace Stubs.Engines
                 return answer;
             }
             string text = LastUserText();
+            string structured = StructuredReply.For(text);
+            if (structured != null)
+            {
+                answer.Text = structured;
+                return answer;
+            }
             foreach (var call in NamedTools(text)) { answer.Calls.Add(call); }
             if (answer.Calls.Count == 0) { answer.Text = text.Length == 0 ? "Hello." : "You wrote: " + text; }
             return answer;
@@ -119,9 +126,20 @@ namespace Stubs.Engines
         /// <summary>The JSON object starting right after the name (spaces allowed), or {}.</summary>
         private static JsonObject ArgsAfter(string text, int from)
         {
+            int end;
+            return ObjectAt(text, from, out end) ?? new JsonObject();
+        }
+
+        /// <summary>
+        /// The JSON object starting at <paramref name="from"/> (spaces allowed before it), or null;
+        /// <paramref name="end"/> is the index just past it.
+        /// </summary>
+        public static JsonObject ObjectAt(string text, int from, out int end)
+        {
+            end = from;
             int i = from;
             while (i < text.Length && text[i] == ' ') { i++; }
-            if (i >= text.Length || text[i] != '{') { return new JsonObject(); }
+            if (i >= text.Length || text[i] != '{') { return null; }
             int depth = 0;
             bool inString = false;
             for (int j = i; j < text.Length; j++)
@@ -137,11 +155,12 @@ namespace Stubs.Engines
                 else if (c == '{') { depth++; }
                 else if (c == '}' && --depth == 0)
                 {
-                    try { return JsonNode.Parse(text.Substring(i, j - i + 1)) as JsonObject ?? new JsonObject(); }
-                    catch (System.Text.Json.JsonException) { return new JsonObject(); }
+                    end = j + 1;
+                    try { return JsonNode.Parse(text.Substring(i, j - i + 1)) as JsonObject; }
+                    catch (System.Text.Json.JsonException) { return null; }
                 }
             }
-            return new JsonObject();
+            return null;
         }
 
         /// <summary>A rough token count: four characters a token, at least one.</summary>
