@@ -72,7 +72,7 @@ namespace EvleDor.Core.Tests.Extraction
             Assert.Equal((2, 1, true), (estimate.Documents, estimate.CandidateChunks, estimate.HasPrice));
             Assert.Equal(7.42, estimate.EstimatedCostIls);
 
-            var chat = new EngineChatAdapter(Engine(), Model);
+            var chat = ExtractionOverChat.Adapter(_standIn, Model);
             var config = new AiConfig { MonthlyCapIls = 100 };
             // The chat adapter does no structured extraction: its chunk fails and stays pending, nothing is
             // admitted and no unit is spent, but the note goes to the operator as a question.
@@ -98,36 +98,5 @@ namespace EvleDor.Core.Tests.Extraction
             Assert.Equal(("trial.exhausted", L.T("solrivel.cards.tools.extract.trialOver")), (refused.ErrorCode, refused.UserMessageHe));
         }
 
-        private IToolChatProvider Engine()
-        {
-            var config = new EngineConfig { Engine = EngineKind.Anthropic, Auth = EngineAuth.Key, Mode = EngineMode.Full, ModelId = Model };
-            return EngineProviders.Create(config, EngineStandIn.AnthropicKey, new HttpClientTransport(), _standIn.Hooks()).Value;
-        }
-
-        /// <summary>
-        /// Asks for structured extraction over the chat adapter, which offers none itself: the schema and then
-        /// the chunk in one user message, the reply's text taken as the JSON.
-        /// </summary>
-        private sealed class ExtractionOverChat : IInferenceProvider
-        {
-            private readonly EngineChatAdapter _chat;
-
-            public ExtractionOverChat(EngineChatAdapter chat) { _chat = chat; }
-
-            public string Label => _chat.Label;
-            public PrivacyBadge Privacy => _chat.Privacy;
-            public ProviderCapabilities Capabilities => _chat.Capabilities;
-
-            public Task<Result<ChatResult>> Chat(IReadOnlyList<ChatMessage> messages, Action<string> onDelta, CancellationToken ct = default)
-                => _chat.Chat(messages, onDelta, ct);
-
-            public async Task<Result<InferenceResult>> ExtractStructured(string chunkText, string schemaJson, CancellationToken ct = default)
-            {
-                var ask = new[] { new ChatMessage { Role = "user", Content = schemaJson + "\n" + chunkText } };
-                Result<ChatResult> reply = await _chat.Chat(ask, null, ct);
-                if (!reply.Ok) return Result<InferenceResult>.Failure(reply.ErrorCode, reply.UserMessageHe, reply.Detail);
-                return Result<InferenceResult>.Success(new InferenceResult { Json = reply.Value.Text, TokensIn = reply.Value.TokensIn, TokensOut = reply.Value.TokensOut });
-            }
-        }
     }
 }
