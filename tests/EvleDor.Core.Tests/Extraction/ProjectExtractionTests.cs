@@ -90,8 +90,10 @@ namespace EvleDor.Core.Tests.Extraction
             Assert.Equal((Model, 4), (spent.ProviderLabel, spent.Calls));
             Assert.Equal(2 * 7.42, spent.CostIls, 6);
 
-            // A second run finds every chunk done and spends nothing more.
+            // A second run finds every chunk done and spends nothing more; the office cap reaches the ledger,
+            // and 14.84 ₪ of 15 is past the share a run may start under.
             Assert.Null((await extraction.Run(new ExtractionOverChat(chat), config)).Value.TrialRemaining);
+            Assert.Equal("ai.capReached", (await extraction.Run(new ExtractionOverChat(chat), new AiConfig { MonthlyCapIls = 15 })).ErrorCode);
 
             while (!VsTrialStore.Load().Exhausted) VsTrialStore.Load().ConsumeUnit();
             Result<ExtractionOutcome> refused = await extraction.Run(new ExtractionOverChat(chat), config);
