@@ -33,9 +33,11 @@ namespace EvleDor.Core.Ai.Frozen
     public enum ToolAvailability
     {
         Live,
+        /// <summary>Same member as <see cref="Live"/>: a tool sold now, with a licence and a trial.</summary>
+        Paid = Live,
+        /// <summary>Same member as <see cref="Live"/> under its other name.</summary>
+        Buyable = Live,
         Plugin,
-        Paid,
-        Buyable,
         External,
         Coming
     }
