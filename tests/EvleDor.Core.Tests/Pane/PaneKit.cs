@@ -136,6 +136,10 @@ namespace EvleDor.Core.Tests.Pane
             return order.Select(id => cards[id]).ToList();
         }
 
+        /// <summary>A card's text, line by line.</summary>
+        public static string TextOf(JsonElement card) => string.Join("\n", card.GetProperty("lines").EnumerateArray()
+            .Select(l => string.Concat(l.GetProperty("segments").EnumerateArray().Select(s => s.GetProperty("text").GetString()))));
+
         public string State() => Events("state").Last().GetProperty("state").GetString();
 
         public void Dispose()
