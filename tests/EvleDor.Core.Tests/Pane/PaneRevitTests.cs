@@ -49,6 +49,23 @@ namespace EvleDor.Core.Tests.Pane
             Assert.False(File.Exists(kit.Revit.Link("new.dwg") + ".bak"));
         }
 
+        [Fact]
+        public async Task ARunTheTrialCannotCoverIsHeldAtTheCard()
+        {
+            using var kit = new PaneKit();
+            kit.Revit.OpenModel("tower", Enumerable.Range(1, 11).Select(i => ("s" + i + ".dwg", Reversed)).ToArray());
+            await kit.Revit.Scheduler.TickAsync();
+
+            await kit.Chat("vitruvius_scan_links");
+            var action = kit.Cards().Last();
+            // Eleven uses asked, ten left, one missing: the run is not offered in part.
+            Assert.Equal(new[] { "11", "10", "1" }, Values(action, "arithmetic"));
+            Assert.True(action.GetProperty("buttons")[0].GetProperty("disabled").GetBoolean());
+            var click = await kit.Click(action.GetProperty("cardId").GetString(), "try");
+            Assert.Equal("card_inactive", click.GetProperty("code").GetString());
+            Assert.Empty(Directory.GetFiles(kit.Revit.RevitFolder, "*.bak"));
+        }
+
         private static string[] Values(JsonElement card, string role) => card.GetProperty("lines").EnumerateArray()
             .Single(l => l.GetProperty("role").GetString() == role).GetProperty("segments").EnumerateArray()
             .Where(s => s.GetProperty("kind").GetString() == "value").Select(s => s.GetProperty("text").GetString()).ToArray();
