@@ -25,7 +25,7 @@ namespace EvleDor.Core.Tests.Meetings
         private readonly List<string> _posted = new List<string>();
         private int _next;
 
-        public Shell(string root, string wizardEndpoint, Action<ShellOptions> options = null, Func<DateTime> now = null)
+        public Shell(string root, string wizardEndpoint, Action<ShellOptions> options = null, Func<DateTime> now = null, string recorder = null)
         {
             Root = root;
             Store = new MeetingStore(Path.Combine(root, "meetings"));
@@ -33,8 +33,8 @@ namespace EvleDor.Core.Tests.Meetings
             var engines = new ShellEngines(Settings, new WizardStore(wizardEndpoint), wizardKey: () => wizardEndpoint == null ? null : "wizard-key");
             var opt = new ShellOptions();
             options?.Invoke(opt);
-            // The recorder beside the desktop: not built in this phase, so the link cannot start it.
-            Link = new RecorderLink(Path.Combine(root, "app", "Solrivel.Recorder.exe"), Store.Root);
+            // The recorder beside the desktop: the one built, or by default none, so the link cannot start it.
+            Link = new RecorderLink(recorder ?? Path.Combine(root, "app", "Solrivel.Recorder.exe"), Store.Root);
             Controller = new MeetingsShellController(Store, Link, engines, Settings, json => { lock (_posted) _posted.Add(json); }, now, opt);
         }
 
@@ -102,7 +102,7 @@ namespace EvleDor.Core.Tests.Meetings
         private Shell WizardShell(Action<ShellOptions> options = null) => new Shell(_dir.Path, _speech.Server.BaseUrl, options);
 
         /// <summary>The wizard's engine chosen for speech, with an office term, as the settings page saves it.</summary>
-        private static void ChooseWizardSpeech(Shell shell)
+        internal static void ChooseWizardSpeech(Shell shell)
         {
             SettingsView saved = shell.Call("meetings.settings.save", new { provider = "wizard", glossary = "Secondes\nSounds\n" }).Data<SettingsView>();
             Assert.Equal("gpt-4o-transcribe", saved.Model);
@@ -202,11 +202,11 @@ namespace EvleDor.Core.Tests.Meetings
         {
             string media = Path.Combine(_dir.Path, "Site walk.mp3");
             File.WriteAllBytes(media, new byte[] { 0xFF, 0xFB, 0x90, 0x00 });
-            string recorder = Path.Combine(_dir.Path, "app", "Solrivel.Recorder.exe");
             using var shell = WizardShell(o =>
             {
                 o.PickMedia = () => media;
-                o.Converter = new RecorderMediaConverter(recorder);
+                // The real recorder's convert: it decodes with Windows Media Foundation, so here it fails.
+                o.Converter = new RecorderMediaConverter(Recorder.RecorderExe.ExePath);
                 o.NewId = () => Id;
             });
             ChooseWizardSpeech(shell);
