@@ -3,6 +3,7 @@
 //  - tools on offer and the last user text names one or more of them: each named tool is
 //    called, with the JSON object written right after its name as arguments ({} when none);
 //  - tool results since the last user text: a text reply listing them;
+//  - a meeting prompt: the reply the rules in MeetingRules.cs give;
 //  - otherwise a text reply quoting the last user text.
 using System;
 using System.Collections.Generic;
@@ -70,7 +71,7 @@ namespace Stubs.Engines
             }
             string text = LastUserText();
             foreach (var call in NamedTools(text)) { answer.Calls.Add(call); }
-            if (answer.Calls.Count == 0) { answer.Text = text.Length == 0 ? "Hello." : "You wrote: " + text; }
+            if (answer.Calls.Count == 0) { answer.Text = MeetingRules.Answer(this) ?? (text.Length == 0 ? "Hello." : "You wrote: " + text); }
             return answer;
         }
 

@@ -12,6 +12,7 @@ using EvleDor.Core.Ai.Meetings;
 using EvleDor.Core.Ai.Meetings.Calendar;
 using EvleDor.Core.Ai.Meetings.Import;
 using EvleDor.Core.Ai.Meetings.Workspace;
+using EvleDor.Core.Tests.Engines;
 using Xunit;
 
 namespace EvleDor.Core.Tests.Meetings
@@ -19,9 +20,14 @@ namespace EvleDor.Core.Tests.Meetings
     /// <summary>The meeting library's calls: a question about a meeting, deliverables, transcript import, calendar offers.</summary>
     public class LibraryJobsTests : IDisposable
     {
+        private readonly EngineStandIn _engine = new EngineStandIn();
         private readonly TempDir _dir = new TempDir();
 
-        public void Dispose() { _dir.Dispose(); }
+        public void Dispose()
+        {
+            _engine.Dispose();
+            _dir.Dispose();
+        }
 
         private static Transcript Timed(params (double Start, string Text)[] lines) => new Transcript
         {
@@ -35,12 +41,12 @@ namespace EvleDor.Core.Tests.Meetings
             Transcript t = Timed((3, "we open the meeting"), (65, "the sprinkler pipe moves to the north wall"), (130, "next meeting on Monday"));
 
             ChatAnswer a = await MeetingChat.AskAsync(t, "m1", null, "Where does the sprinkler pipe go?",
-                new EngineChatAdapter(new RuleEngine(), "rules"));
+                new EngineChatAdapter(new WizardStore(null, _engine).CreateProvider().Value, "chat-model"));
 
             Assert.Equal(ChatState.Answered, a.State);
             ChatAnswerLine line = Assert.Single(a.Lines);
             Assert.Contains("north wall", line.Text);
-            // The model cited [1:05-1:07]; the range is read as its start and checked against the line.
+            // The model cited [01:05-02:10]; the range is read as its start and checked against the line.
             ChatCitation c = Assert.Single(line.Citations);
             Assert.Equal(65, c.Seconds);
             Assert.Equal(1, c.SegmentIndex);

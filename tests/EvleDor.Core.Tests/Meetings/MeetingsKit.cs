@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using EvleDor.Core.Ai.Frozen;
 using EvleDor.Core.Ai.Providers;
+using EvleDor.Core.Ai.Providers.Engines;
 using EvleDor.Core.Contracts;
+using EvleDor.Core.Tests.Engines;
 using Solrivel.Stubs.Speech;
 using Xunit;
 
@@ -81,91 +79,30 @@ namespace EvleDor.Core.Tests.Meetings
     }
 
     /// <summary>
-    /// An engine in the test that answers the meeting prompts by plain rules: term correction
-    /// puts a glossary term in place of a word one letter away from it; a question is answered
-    /// with the transcript line that shares a word with it, cited as a time range; a summary
-    /// gives each transcript line as a key point.
-    /// </summary>
-    public sealed class RuleEngine : IToolChatProvider
-    {
-        private static readonly Regex TaggedLine = new Regex(@"^\[(\d+):(\d\d)\]\s*(.*)$");
-
-        public EvleDor.Core.Ai.Frozen.EngineKind Engine => EvleDor.Core.Ai.Frozen.EngineKind.Azure;
-
-        public Task<Result<ToolChatReply>> ChatWithTools(IReadOnlyList<ToolChatMessage> messages,
-            IReadOnlyList<ToolDefinition> tools, CancellationToken ct = default)
-        {
-            string first = messages.Where(m => m.Role == "user").Select(m => m.Content).FirstOrDefault() ?? "";
-            string last = messages.Last().Content ?? "";
-            string text = first.StartsWith("GLOSSARY:") ? Correct(first)
-                : last.StartsWith("QUESTION:") ? Answer(first, last.Substring(9))
-                : Summary(first);
-            return Task.FromResult(Result<ToolChatReply>.Success(new ToolChatReply { Text = text }));
-        }
-
-        private static string Correct(string prompt)
-        {
-            string[] lines = prompt.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
-            var terms = lines.SkipWhile(l => l != "GLOSSARY:").Skip(1).TakeWhile(l => l.StartsWith("- ")).Select(l => l.Substring(2)).ToList();
-            var outLines = lines.Where(l => l.StartsWith("[")).Select(l =>
-                Regex.Replace(l, @"\p{L}+", w => terms.FirstOrDefault(t => OneApart(w.Value.ToLowerInvariant(), t.ToLowerInvariant())) ?? w.Value));
-            return string.Join("\n", outLines);
-        }
-
-        private static string Answer(string transcript, string question)
-        {
-            var words = Regex.Matches(question.ToLowerInvariant(), @"\p{L}{4,}").Select(m => m.Value).ToList();
-            foreach (string line in transcript.Split('\n'))
-            {
-                Match m = TaggedLine.Match(line.TrimEnd('\r'));
-                if (!m.Success || !words.Any(w => m.Groups[3].Value.ToLowerInvariant().Contains(w))) continue;
-                int sec = int.Parse(m.Groups[1].Value) * 60 + int.Parse(m.Groups[2].Value);
-                return string.Format(CultureInfo.InvariantCulture, "{0} [{1}:{2:00}-{3}:{4:00}]",
-                    m.Groups[3].Value, sec / 60, sec % 60, (sec + 2) / 60, (sec + 2) % 60);
-            }
-            return "NOT_FOUND";
-        }
-
-        private static string Summary(string transcript)
-        {
-            var b = new StringBuilder("TOP: the meeting\n");
-            foreach (string line in transcript.Split('\n'))
-            {
-                Match m = TaggedLine.Match(line.TrimEnd('\r'));
-                if (m.Success) b.Append("- P: ").Append(m.Groups[3].Value).Append(" [").Append(m.Groups[1].Value).Append(':').Append(m.Groups[2].Value).Append("]\n");
-            }
-            return b.ToString();
-        }
-
-        /// <summary>Same length with one letter changed, or one letter more or less.</summary>
-        private static bool OneApart(string a, string b)
-        {
-            if (a == b || Math.Abs(a.Length - b.Length) > 1) return false;
-            int i = 0;
-            while (i < a.Length && i < b.Length && a[i] == b[i]) i++;
-            return a.Length == b.Length ? a.Substring(i + 1) == b.Substring(i + 1)
-                : a.Length > b.Length ? a.Substring(i + 1) == b.Substring(i) : a.Substring(i) == b.Substring(i + 1);
-        }
-    }
-
-    /// <summary>
     /// The engine setup's store as the wizard leaves it: an Azure OpenAI resource reached with a
-    /// key, whose engine is <see cref="RuleEngine"/>.
+    /// key, whose chat deployment is served by the engine stand-in (none without one).
     /// </summary>
-    public sealed class WizardStore : IEngineStore
+    internal sealed class WizardStore : IEngineStore
     {
         private readonly string _endpoint;
+        private readonly EngineStandIn _engine;
 
-        public WizardStore(string endpoint) { _endpoint = endpoint; }
+        public WizardStore(string endpoint, EngineStandIn engine = null)
+        {
+            _endpoint = endpoint;
+            _engine = engine;
+        }
 
         public EngineConfig Load() => new EngineConfig
         {
             Engine = EvleDor.Core.Ai.Frozen.EngineKind.Azure, Auth = EngineAuth.ApiKey, Mode = EngineMode.Full,
-            Endpoint = _endpoint, Deployment = "chat", ModelId = "chat-model", ApiVersion = "2024-06-01",
+            Endpoint = _endpoint, Deployment = "solrivel-main", ModelId = "chat-model", ApiVersion = "2024-06-01",
         };
 
         public Result<Unit> Save(EngineConfig config, string apiKey) => Result<Unit>.Failure("engine.read_only");
 
-        public Result<IToolChatProvider> CreateProvider() => Result<IToolChatProvider>.Success(new RuleEngine());
+        public Result<IToolChatProvider> CreateProvider() => _engine == null
+            ? Result<IToolChatProvider>.Failure("engine.not_connected")
+            : EngineProviders.Create(Load(), EngineStandIn.AzureKey, new HttpClientTransport(), _engine.Hooks());
     }
 }

@@ -10,6 +10,7 @@ using EvleDor.Core.Ai.Meetings.Workspace;
 using EvleDor.Core.Ai.MeetingsShell;
 using EvleDor.Core.Infra;
 using EvleDor.Core.Json;
+using EvleDor.Core.Tests.Engines;
 using Xunit;
 
 namespace EvleDor.Core.Tests.Meetings
@@ -18,19 +19,20 @@ namespace EvleDor.Core.Tests.Meetings
     /// The meeting room as the desktop joins it: a MeetingStore, the recorder link, ShellEngines
     /// over the speech settings and the engine setup's store, and the page's messages through
     /// MeetingsShellController.Handle. The wizard's engine is an Azure OpenAI resource at the
-    /// speech stand-in, so speech reaches the cloud without a stored (DPAPI) key.
+    /// speech stand-in, so speech reaches the cloud without a stored (DPAPI) key; its chat
+    /// deployment, when given, is at the engine stand-in.
     /// </summary>
-    public sealed class Shell : IDisposable
+    internal sealed class Shell : IDisposable
     {
         private readonly List<string> _posted = new List<string>();
         private int _next;
 
-        public Shell(string root, string wizardEndpoint, Action<ShellOptions> options = null, Func<DateTime> now = null, string recorder = null)
+        public Shell(string root, string wizardEndpoint, Action<ShellOptions> options = null, Func<DateTime> now = null, string recorder = null, EngineStandIn engine = null)
         {
             Root = root;
             Store = new MeetingStore(Path.Combine(root, "meetings"));
             Settings = new SpeechSettingsStore(Path.Combine(root, "settings"));
-            var engines = new ShellEngines(Settings, new WizardStore(wizardEndpoint), wizardKey: () => wizardEndpoint == null ? null : "wizard-key");
+            var engines = new ShellEngines(Settings, new WizardStore(wizardEndpoint, engine), wizardKey: () => wizardEndpoint == null ? null : "wizard-key");
             var opt = new ShellOptions();
             options?.Invoke(opt);
             // The recorder beside the desktop: the one built, or by default none, so the link cannot start it.
@@ -93,13 +95,18 @@ namespace EvleDor.Core.Tests.Meetings
     {
         private const string Id = "m20260301-090000-abcd";
         private readonly SpeechStandIn _speech;
+        private readonly EngineStandIn _engine = new EngineStandIn();
         private readonly TempDir _dir = new TempDir();
 
         public ShellJobsTests(SpeechStandIn speech) { _speech = speech; }
 
-        public void Dispose() { _dir.Dispose(); }
+        public void Dispose()
+        {
+            _engine.Dispose();
+            _dir.Dispose();
+        }
 
-        private Shell WizardShell(Action<ShellOptions> options = null) => new Shell(_dir.Path, _speech.Server.BaseUrl, options);
+        private Shell WizardShell(Action<ShellOptions> options = null) => new Shell(_dir.Path, _speech.Server.BaseUrl, options, engine: _engine);
 
         /// <summary>The wizard's engine chosen for speech, with an office term, as the settings page saves it.</summary>
         internal static void ChooseWizardSpeech(Shell shell)
@@ -120,7 +127,7 @@ namespace EvleDor.Core.Tests.Meetings
         }
 
         [Fact]
-        public void ARecordedMeetingIsTranscribedInTheCloudWithTermSuggestions()
+        public void ARecordedMeetingIsTranscribedInTheCloudWithTermSuggestionsAndSummarised()
         {
             using var shell = WizardShell();
 
@@ -139,6 +146,11 @@ namespace EvleDor.Core.Tests.Meetings
                 SuggestionView s = Suggestion(l, "Sounds");
                 Assert.Equal(("sound", "pending", true), (s.Original, s.State, s.Caution));
             });
+            // The engine's summary: a key point per line, each anchored at its line, the anchors checked.
+            Assert.True(v.Summary.Has);
+            Assert.Equal(v.Lines.Select(l => l.Time), v.Summary.Points.Select(p => Assert.Single(p.Times)));
+            Assert.All(v.Summary.Points, p => Assert.StartsWith("sound from", p.Text));
+            Assert.Equal(("", ""), (v.Summary.Unchecked, v.Summary.Dropped));
         }
 
         private static SuggestionView Suggestion(TranscriptLineView line, string proposed) => line.Suggestions.Single(x => x.Proposed == proposed);
