@@ -4,6 +4,7 @@
 //    called, with the JSON object written right after its name as arguments ({} when none);
 //  - tool results since the last user text: a text reply listing them;
 //  - a last user text that opens with a JSON schema: the object StructuredReply.cs builds;
+//  - a meeting prompt: the reply the rules in MeetingRules.cs give;
 //  - otherwise a text reply quoting the last user text.
 using System;
 using System.Collections.Generic;
@@ -77,7 +78,7 @@ namespace Stubs.Engines
                 return answer;
             }
             foreach (var call in NamedTools(text)) { answer.Calls.Add(call); }
-            if (answer.Calls.Count == 0) { answer.Text = text.Length == 0 ? "Hello." : "You wrote: " + text; }
+            if (answer.Calls.Count == 0) { answer.Text = MeetingRules.Answer(this) ?? (text.Length == 0 ? "Hello." : "You wrote: " + text); }
             return answer;
         }
 
