@@ -159,7 +159,7 @@ namespace Solrivel.Desktop
                 // Only cancel and blocked get their own codes; every other MSAL failure is
                 // reported as "auth.signIn".
                 string code =
-                    status == AzureSignInStatus.UserCancelled ? CancelledCode :
+                    status == AzureSignInStatus.Cancelled ? CancelledCode :
                     status == AzureSignInStatus.Blocked ? BlockedCode : "auth.signIn";
                 return Result<string>.Failure(code,
                     ArmDiagnosis.ExplainSignIn(ex.ErrorCode + " " + ex.Message));

@@ -423,7 +423,7 @@ namespace Solrivel.Desktop
             if (req == null) return;
             // Same as above: the window moves past a request only after it has read one.
             _projectSeenUtc = DateTimeOffset.UtcNow;
-            if (Projects.Open(req.Folder))
+            if (Projects.Open(req.Folder, null, true))
                 ShowProject();
         }
 
@@ -450,11 +450,21 @@ namespace Solrivel.Desktop
         // ---------------------------------------------------------------
 
         /// <summary>
-        /// The pane's "engine setup" request: go to the wizard.
+        /// The pane's "engine setup" request: go to the wizard. A reason (a rejected key, a
+        /// quota, a model gone) rebuilds the wizard to open on it, as a start with --reason does.
         /// </summary>
-        void OpenEngineSetup()
+        void OpenEngineSetup(string reason)
         {
-            Dispatcher.BeginInvoke(new Action(() => Go(WizardPage)));
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (reason.Length > 0)
+                {
+                    _opt.Reason = reason;
+                    try { _wizard?.Dispose(); } catch (Exception) { }
+                    _wizard = null;
+                }
+                Go(WizardPage);
+            }));
         }
 
         void OnWizardHostAction(string verb, string value)
@@ -592,7 +602,7 @@ namespace Solrivel.Desktop
                 options.OpenProject = folder => Dispatcher.Invoke(() =>
                 {
                     var target = EvleDor.Core.Ai.Wizard.DesktopProjects.ProjectFolderFor(folder);
-                    if (projects.Open(folder)) ShowProject();
+                    if (projects.Open(folder, null, true)) ShowProject();
                     // Success means the current project is now that folder's project, even if Open
                     // made no change because it was already open.
                     return projects.Current != null && ProjectRegistry.Same(projects.Current.Folder, target);
