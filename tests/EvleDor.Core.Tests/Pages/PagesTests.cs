@@ -3,14 +3,18 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
 using EvleDor.Core.Ai.Frozen;
 using EvleDor.Core.Ai.MeetingsShell;
 using EvleDor.Core.Ai.Providers;
 using EvleDor.Core.Ai.Wizard;
 using EvleDor.Core.Contracts;
 using EvleDor.Core.Infra;
-using EvleDor.Core.Infra.Strings;
 using EvleDor.Core.Json;
+using EvleDor.Core.Tests.Meetings;
+using EvleDor.Core.Tests.Pane;
+using EvleDor.Core.Tests.Wizard;
 using Xunit;
 
 namespace EvleDor.Core.Tests.Pages
@@ -80,21 +84,21 @@ namespace EvleDor.Core.Tests.Pages
         [Fact]
         public void ShellPageDrawsHomeAndChipAndPostsRecordAndChipVerbs()
         {
-            // What meetings.boot sends: the shell's texts, the home view and the record view.
-            var strings = SolrivelStrings.Keys.Where(k => k.StartsWith(ShellKeys.Prefix, StringComparison.Ordinal))
-                .Concat(ShellKeys.PageKeysFromRecorder).ToDictionary(k => k, L.T);
-            var home = new HomeView
+            using var data = new TempDataRoot();
+            using var shell = new Shell(data.Root, null, o =>
             {
-                SpeechReady = true, Project = "p1", CanAddProject = true,
-                Projects = { new ProjectChoice { Id = "p1", Name = "Tower A", Folder = "/projects/tower" } },
-                Recent = { new MeetingRow { Id = "m20250101-100000-abcd", Title = "Site meeting", Date = "01.01.2025", Time = "10:00", StatusText = L.T(ShellKeys.StatusReady) } },
-            };
+                o.Projects = () => new[] { new ProjectChoice { Id = "p1", Name = "Tower A", Folder = data.Root } };
+                o.SelectedProject = () => "p1";
+            });
+            Recording.LayOut(shell.Store.Root, "m20250101-100000-abcd", "local", DateTime.UtcNow.AddHours(-1), null);
+            shell.Controller.Start();
+            var boot = shell.Call("meetings.boot").Raw;
             RevitChip chip = RevitChip.From(null);
             var run = new PageRun
             {
                 Replies =
                 {
-                    ["meetings.boot"] = MiniJson.Serialize(new { strings, home, record = new RecordView() }),
+                    ["meetings.boot"] = MiniJson.Serialize(boot),
                     ["revit.chip"] = MiniJson.Serialize(chip),
                     ["wizard.labels"] = MiniJson.Serialize(new { dir = L.T("solrivel.wizard.open") }),
                 },
@@ -103,54 +107,43 @@ namespace EvleDor.Core.Tests.Pages
 
             Assert.Contains("Site meeting", run.Dom);
             Assert.Contains("Tower A", run.Dom);
-            Assert.Contains(strings["solrivel.shell.home.record"], run.Dom);
+            Assert.Contains(L.T("solrivel.shell.home.record"), run.Dom);
             Assert.Contains(chip.Text, run.Dom);
             Assert.Contains(L.T("solrivel.wizard.open"), run.Dom);
             Assert.Contains("<iframe id=\"panel\" src=\"panel/index.html\"", run.Dom);
-            Assert.Equal("", run.Payload("meetings.record.begin")["title"]);
             Assert.Equal(chip.ActionId, run.Payload("revit.act")["id"]);
             Assert.NotNull(run.Post("meetings.project.scan"));
+            // The page's own envelope starts a recording: with no speech service set, the room asks for one.
+            shell.Controller.Handle(run.Post("meetings.record.begin"));
+            Assert.Equal("needsSpeech", shell.Controller.Record.Phase);
         }
 
         [Fact]
-        public void PanelPageDrawsStateAndCardsAndPostsStringsWithTheirVerbs()
+        public async Task PanelPageDrawsStateAndCardsAndPostsStringsWithTheirVerbs()
         {
-            // The pane's state as it is sent: its labels are the panel's own texts.
-            var labels = SolrivelStrings.Keys.Where(k => k.StartsWith("solrivel.panel.", StringComparison.Ordinal)).ToDictionary(k => k, L.T);
-            labels["solrivel.panel.settings"] = L.T("solrivel.cards.pane.act.settings");
-            var state = new PaneStateDto
-            {
-                State = PaneStates.NoEngine, Surface = "desktop", LabelsHe = labels,
-                SentenceHe = L.T("solrivel.cards.pane.noEngine"),
-                ActionLabelHe = L.T("solrivel.cards.pane.act.connectAi"), ActionVerb = "connectEngine",
-            };
-            var card = new CardDto
-            {
-                CardId = "card-1", Kind = "action",
-                Lines = { new CardLine { Role = "title", Segments = { CardSegment.T("Fix the links"), CardSegment.V("3") } } },
-                Buttons = { new CardButton { Id = CardButtonIds.Run, LabelHe = L.T("solrivel.cards.pane.act.retry"), Style = "primary" } },
-            };
+            using var kit = new PaneKit();
+            JsonElement state = kit.Post("getState").GetProperty("data");
+            await kit.Chat("suggest_tool {\"need\":\"reversed_hebrew_dwg\"}");
+            JsonElement card = kit.Cards().Single();
             var run = new PageRun
             {
                 Strings = true,
-                Replies = { ["getState"] = MiniJson.Serialize(state) },
-                Events =
-                {
-                    MiniJson.Serialize(new { @event = "card", data = card }),
-                    MiniJson.Serialize(new { @event = "message", data = new { role = "assistant", text = "Two links are broken", notice = "" } }),
-                },
-                Fill = { ["#text"] = "מה המצב?" },
-                Click = { "button[data-verb=\"connectEngine\"]", "button[data-button=\"run\"]", "#send" },
-            }.Open("panel/index.html");
+                Replies = { ["getState"] = state.GetRawText() },
+                Click = { "#state button[data-verb=\"chat\"]", "button[data-button=\"not_now\"]" },
+            };
+            // What the pane posted for the chat, without its later states (the example questions stay drawn).
+            run.Events.AddRange(kit.Posted().Where(p => p.TryGetProperty("event", out var e) && e.GetString() != "state").Select(p => p.GetRawText()));
+            run.Open("panel/index.html");
 
-            Assert.Contains(state.SentenceHe, run.Dom);
-            Assert.Contains("Fix the links", run.Dom);
-            Assert.Contains("Two links are broken", run.Dom);
-            Assert.Contains(labels["solrivel.panel.send"], run.Dom);
-            Assert.NotNull(run.Post("connectEngine"));
-            Assert.Equal("card-1", run.Payload("cardAction")["cardId"]);
-            Assert.Equal("run", run.Payload("cardAction")["buttonId"]);
-            Assert.Equal("מה המצב?", run.Payload("chat")["text"]);
+            string example = state.GetProperty("exampleQuestionsHe")[0].GetString();
+            Assert.Contains(example, run.Dom);
+            Assert.Contains(card.GetProperty("lines")[0].GetProperty("segments")[0].GetProperty("text").GetString(), run.Dom);
+            Assert.Contains(state.GetProperty("labelsHe").GetProperty("solrivel.panel.send").GetString(), run.Dom);
+            Assert.Equal(example, run.Payload("chat")["text"]);
+            // The page's own string answers the card: not now folds it away.
+            kit.Pane.Handle(run.Post("cardAction"));
+            await kit.Pane.WhenIdle();
+            Assert.Equal("collapsed", kit.Cards().Single().GetProperty("state").GetString());
         }
     }
 }
