@@ -1,9 +1,9 @@
 // Stand-in for the Azure services AzureProvisioner calls through its IRestTransport: Azure
-// Resource Manager (subscriptions, tenants, permissions, the Cognitive Services provider
-// registration, accounts, model catalog and usages, resource groups, deployments, role
-// assignments, budgets), Microsoft Graph /users, and the data plane of the accounts it created.
+// Resource Manager (subscriptions, permissions, the Cognitive Services provider registration,
+// accounts, model catalog and usages, resource groups, deployments, role assignments, budgets)
+// and the data plane of the accounts it created.
 // It answers by plain rules and remembers what was created:
-//  - every call needs a bearer token issued for that service (ARM, Graph, Cognitive Services);
+//  - every call needs a bearer token issued for that service (ARM, Cognitive Services);
 //  - a subscription the signed-in user does not own reads, but any write is AuthorizationFailed;
 //  - the provider must be registered (POST register) before accounts and models are listed;
 //  - created accounts and deployments report Succeeded from their first read after the PUT;
@@ -25,7 +25,6 @@ namespace Stubs.Azure
     public sealed class AzureManagementStandIn : IRestTransport
     {
         private const string Arm = "management.azure.com";
-        private const string Graph = "graph.microsoft.com";
         private const string Cognitive = "https://cognitiveservices.azure.com";
 
         private readonly object _lock = new object();
@@ -35,7 +34,6 @@ namespace Stubs.Azure
         private readonly List<JsonObject> _subscriptions = new List<JsonObject>();
         private readonly Dictionary<string, string> _registration = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly List<JsonObject> _catalog = new List<JsonObject>();
-        private readonly JsonArray _users = new JsonArray();
         private readonly Dictionary<string, JsonObject> _resources = new Dictionary<string, JsonObject>(StringComparer.OrdinalIgnoreCase);
 
         /// <param name="dataPlane">Where data-plane calls of created accounts are sent on.</param>
@@ -71,11 +69,6 @@ namespace Stubs.Azure
             }
         }
 
-        public void AddUser(string id, string displayName, string userPrincipalName)
-        {
-            lock (_lock) { _users.Add(new JsonObject { ["id"] = id, ["displayName"] = displayName, ["userPrincipalName"] = userPrincipalName }); }
-        }
-
         /// <summary>The ids of everything created so far, in no particular order.</summary>
         public IReadOnlyList<string> Created
         {
@@ -91,20 +84,18 @@ namespace Stubs.Azure
         {
             Uri uri;
             if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) { return Done(0, null); }
-            JsonObject claims = TokenClaims.Read(Bearer(headers));
-            string audience = (string)claims?["aud"] ?? "";
-            bool live = (long?)claims?["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            string auth;
+            JsonObject claims = TokenClaims.Read(headers != null && headers.TryGetValue("Authorization", out auth) ? TokenClaims.BearerOf(auth) : "");
             lock (_lock)
             {
-                if (uri.Host == Arm || uri.Host == Graph)
+                if (uri.Host == Arm)
                 {
-                    if (!live || audience != "https://" + uri.Host) { return Error(401, "InvalidAuthenticationToken"); }
-                    if (uri.Host == Graph) { return uri.AbsolutePath == "/v1.0/users" ? Done(200, new JsonObject { ["value"] = _users.DeepClone() }) : Error(404, "NotFound"); }
+                    if (!TokenClaims.LiveFor(claims, "https://" + Arm)) { return Error(401, "InvalidAuthenticationToken"); }
                     return Management(method, uri.AbsolutePath.TrimEnd('/'), body);
                 }
                 JsonObject account = _resources.Values.FirstOrDefault(r => Host((string)r["properties"]?["endpoint"]) == uri.Host);
                 if (account == null) { return Done(0, null); }
-                if (!live || audience != Cognitive) { return Error(401, "401"); }
+                if (!TokenClaims.LiveFor(claims, Cognitive)) { return Error(401, "401"); }
                 string oid = (string)claims["oid"] ?? "";
                 bool holdsRole = _resources.Values.Any(r => (string)r["type"] == "roleassignments"
                     && (string)r["properties"]?["scope"] == (string)account["id"] && (string)r["properties"]?["principalId"] == oid);
@@ -118,10 +109,6 @@ namespace Stubs.Azure
             string[] seg = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             string[] low = seg.Select(s => s.ToLowerInvariant()).ToArray();
             if (low.Length == 1 && low[0] == "subscriptions") { return Done(200, List(_subscriptions)); }
-            if (low.Length == 1 && low[0] == "tenants")
-            {
-                return Done(200, List(_subscriptions.Select(s => new JsonObject { ["tenantId"] = (string)s["tenantId"] })));
-            }
             if (low.Length < 2 || low[0] != "subscriptions") { return Error(404, "NotFound"); }
             string sub = seg[1];
             bool owner;
@@ -132,14 +119,14 @@ namespace Stubs.Azure
             if (rest == "providers/microsoft.authorization/permissions")
             {
                 var actions = owner ? new JsonArray { "*" } : new JsonArray { "*/read" };
-                return Done(200, List(new[] { new JsonObject { ["actions"] = actions, ["notActions"] = new JsonArray() } }));
+                return Done(200, List(new[] { new JsonObject { ["actions"] = actions } }));
             }
             if (rest == "providers/microsoft.cognitiveservices")
             {
                 // Registration completes between one read and the next.
                 string state = _registration[sub];
                 if (state == "Registering") { _registration[sub] = "Registered"; }
-                return Done(200, new JsonObject { ["namespace"] = "Microsoft.CognitiveServices", ["registrationState"] = state });
+                return Done(200, new JsonObject { ["registrationState"] = state });
             }
             if (method != "GET" && !owner) { return Error(403, "AuthorizationFailed"); }
             if (rest == "providers/microsoft.cognitiveservices/register" && method == "POST")
@@ -239,7 +226,7 @@ namespace Stubs.Azure
                     ["kind"] = "OpenAI",
                     ["model"] = new JsonObject
                     {
-                        ["format"] = "OpenAI", ["name"] = (string)m["name"], ["version"] = (string)m["version"], ["isDefaultVersion"] = true,
+                        ["format"] = "OpenAI", ["name"] = (string)m["name"], ["version"] = (string)m["version"],
                         ["skus"] = new JsonArray { new JsonObject { ["name"] = (string)m["sku"], ["usageName"] = (string)m["usageName"] } },
                     },
                 });
@@ -281,13 +268,6 @@ namespace Stubs.Azure
         {
             Uri uri;
             return Uri.TryCreate(endpoint ?? "", UriKind.Absolute, out uri) ? uri.Host : "";
-        }
-
-        private static string Bearer(IReadOnlyDictionary<string, string> headers)
-        {
-            string auth;
-            if (headers == null || !headers.TryGetValue("Authorization", out auth) || !auth.StartsWith("Bearer ", StringComparison.Ordinal)) { return ""; }
-            return auth.Substring(7);
         }
 
         private static Task<HttpReply> Error(int status, string code)

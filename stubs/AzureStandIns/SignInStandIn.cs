@@ -16,25 +16,23 @@ namespace Stubs.Azure
 {
     public sealed class SignInStandIn : ITokenSource
     {
-        public const string ConsentError = "AADSTS65001: The user or administrator has not consented to use the application. consent_required";
+        private const string ConsentError = "AADSTS65001: The user or administrator has not consented to use the application. consent_required";
 
         private readonly string _objectId;
         private readonly string _userName;
+        private readonly bool _adminConsentRequired;
         private int _issued;
 
         public SignInStandIn(string objectId, string userName, bool adminConsentRequired = false)
         {
             _objectId = objectId;
             _userName = userName;
-            AdminConsentRequired = adminConsentRequired;
+            _adminConsentRequired = adminConsentRequired;
         }
-
-        /// <summary>Set once an administrator has consented for the tenant.</summary>
-        public bool AdminConsentRequired { get; set; }
 
         public Task<Result<string>> GetToken(string scope, bool forceRefresh = false, CancellationToken ct = default)
         {
-            if (AdminConsentRequired)
+            if (_adminConsentRequired)
             {
                 return Task.FromResult(Result<string>.Failure("auth.signIn", ArmDiagnosis.ExplainSignIn(ConsentError), ConsentError));
             }

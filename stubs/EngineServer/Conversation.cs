@@ -78,7 +78,7 @@ namespace Stubs.Engines
                 return answer;
             }
             foreach (var call in NamedTools(text)) { answer.Calls.Add(call); }
-            if (answer.Calls.Count == 0) { answer.Text = MeetingRules.Answer(this) ?? (text.Length == 0 ? "Hello." : "You wrote: " + text); }
+            if (answer.Calls.Count == 0) { answer.Text = MeetingRules.Answer(this) ?? "You wrote: " + text; }
             return answer;
         }
 

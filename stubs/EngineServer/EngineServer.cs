@@ -21,18 +21,19 @@ namespace Stubs.Engines
 {
     public sealed class EngineServer : IDisposable
     {
-        public const string BusyMarker = "[busy]";
+        private const string BusyMarker = "[busy]";
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, Service> _services = new Dictionary<string, Service>(StringComparer.Ordinal);
         private readonly IReadOnlyDictionary<string, IReadOnlyList<string>> _models;
         private readonly ConcurrentDictionary<string, bool> _busySeen = new ConcurrentDictionary<string, bool>(StringComparer.Ordinal);
+        private readonly int _port;
 
         /// <param name="models">Per service name (anthropic, openai, gemini, azure): the model
         /// ids it serves; for azure, the deployment names.</param>
         public EngineServer(int port, IReadOnlyDictionary<string, IReadOnlyList<string>> models)
         {
-            Port = port;
+            _port = port;
             _models = models;
             foreach (Service s in new Service[] { new AnthropicService(), new OpenAiService(), new GeminiService(), new AzureService() })
             {
@@ -41,12 +42,10 @@ namespace Stubs.Engines
             _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         }
 
-        public int Port { get; }
-
         /// <summary>Where one service is reached: "http://127.0.0.1:PORT/openai".</summary>
         public string BaseFor(string service)
         {
-            return "http://127.0.0.1:" + Port + "/" + service;
+            return "http://127.0.0.1:" + _port + "/" + service;
         }
 
         public void Start()
@@ -121,7 +120,7 @@ namespace Stubs.Engines
             if (chat == null) { return NotFound(); }
             if (!Contains(served, chat.Model)) { return service.Gone(chat.Model); }
             if (chat.LastUserText().Contains(BusyMarker) && _busySeen.TryAdd(service.Name + "\n" + r.Body, true)) { return service.Busy(); }
-            return service.Write(chat, chat.Reply(), Conversation.Tokens(r.Body));
+            return service.Write(chat.Reply(), Conversation.Tokens(r.Body));
         }
 
         private static bool Contains(IReadOnlyList<string> served, string model)

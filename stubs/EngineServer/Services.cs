@@ -29,15 +29,7 @@ namespace Stubs.Engines
 
         public string Bearer()
         {
-            string auth = Header("Authorization");
-            return auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7).Trim() : "";
-        }
-
-        public int QueryInt(string name, int fallback)
-        {
-            string v;
-            int n;
-            return Query.TryGetValue(name, out v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) && n > 0 ? n : fallback;
+            return TokenClaims.BearerOf(Header("Authorization"));
         }
     }
 
@@ -62,27 +54,50 @@ namespace Stubs.Engines
         public abstract string Name { get; }
         public abstract bool KeyOk(Request r);
         public abstract Reply KeyRefused();
-        public abstract bool IsModels(Request r);
+        /// <summary>The path below the service prefix that lists its models.</summary>
+        protected abstract string ModelsPath { get; }
         public abstract Reply Models(Request r, IReadOnlyList<string> served);
         /// <summary>The chat request read into the shared shape, or null when the path is not a chat call.</summary>
         public abstract Conversation ReadChat(Request r, JsonNode body);
-        public abstract Reply Write(Conversation c, Answer a, int tokensIn);
+        public abstract Reply Write(Answer a, int tokensIn);
         public abstract Reply Busy();
         public abstract Reply Gone(string model);
+
+        public bool IsModels(Request r) => r.Method == "GET" && r.Path == ModelsPath;
+
+        /// <summary>
+        /// The conversation of a POST to <paramref name="path"/> whose body names the model and
+        /// lists tools by "name" (Anthropic, OpenAI), or null for any other call.
+        /// </summary>
+        protected static Conversation BodyChat(Request r, string path, JsonNode body)
+        {
+            if (r.Method != "POST" || r.Path != path) { return null; }
+            var c = new Conversation { Model = (string)body["model"] ?? "" };
+            foreach (var tool in body["tools"]?.AsArray() ?? new JsonArray()) { c.Tools.Add((string)tool["name"] ?? ""); }
+            return c;
+        }
 
         protected static string NextId(string prefix)
         {
             return prefix + Interlocked.Increment(ref _ids).ToString(CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The models after the one named, at most limit of them.</summary>
-        protected static List<string> Page(IReadOnlyList<string> served, string after, int limit, out bool more)
+        /// <summary>
+        /// The served models after the one the query's <paramref name="cursor"/> names, as many as
+        /// its <paramref name="size"/> asks for (all when it does not say).
+        /// </summary>
+        protected static List<string> Page(Request r, IReadOnlyList<string> served, string cursor, string size, out bool more)
         {
-            int start = 0;
-            if (!string.IsNullOrEmpty(after))
+            string after, asked;
+            int start = 0, limit;
+            if (r.Query.TryGetValue(cursor, out after) && !string.IsNullOrEmpty(after))
             {
                 int at = served.ToList().IndexOf(after);
                 start = at < 0 ? served.Count : at + 1;
+            }
+            if (!r.Query.TryGetValue(size, out asked) || !int.TryParse(asked, NumberStyles.Integer, CultureInfo.InvariantCulture, out limit) || limit <= 0)
+            {
+                limit = served.Count;
             }
             var page = served.Skip(start).Take(limit).ToList();
             more = start + page.Count < served.Count;
@@ -100,31 +115,21 @@ namespace Stubs.Engines
         public override Reply KeyRefused() => Error(401, "authentication_error", "invalid x-api-key");
         public override Reply Busy() => Error(429, "rate_limit_error", "Number of requests has exceeded your rate limit.");
         public override Reply Gone(string model) => Error(404, "not_found_error", "model: " + model);
-        public override bool IsModels(Request r) => r.Method == "GET" && r.Path == "/v1/models";
+        protected override string ModelsPath => "/v1/models";
 
         public override Reply Models(Request r, IReadOnlyList<string> served)
         {
             bool more;
-            string after;
-            r.Query.TryGetValue("after_id", out after);
-            var page = Page(served, after, r.QueryInt("limit", 20), out more);
+            var page = Page(r, served, "after_id", "limit", out more);
             var data = new JsonArray();
-            foreach (var id in page)
-            {
-                data.Add(new JsonObject { ["type"] = "model", ["id"] = id, ["display_name"] = id, ["created_at"] = "2026-01-01T00:00:00Z" });
-            }
-            return Reply.Of(200, new JsonObject
-            {
-                ["data"] = data, ["has_more"] = more,
-                ["first_id"] = page.FirstOrDefault(), ["last_id"] = page.LastOrDefault(),
-            });
+            foreach (var id in page) { data.Add(new JsonObject { ["id"] = id, ["display_name"] = id }); }
+            return Reply.Of(200, new JsonObject { ["data"] = data, ["has_more"] = more, ["last_id"] = page.LastOrDefault() });
         }
 
         public override Conversation ReadChat(Request r, JsonNode body)
         {
-            if (r.Method != "POST" || r.Path != "/v1/messages") { return null; }
-            var c = new Conversation { Model = (string)body["model"] ?? "" };
-            foreach (var tool in body["tools"]?.AsArray() ?? new JsonArray()) { c.Tools.Add((string)tool["name"] ?? ""); }
+            var c = BodyChat(r, "/v1/messages", body);
+            if (c == null) { return null; }
             foreach (var m in body["messages"]?.AsArray() ?? new JsonArray())
             {
                 string role = (string)m["role"] ?? "";
@@ -147,7 +152,7 @@ namespace Stubs.Engines
             return c;
         }
 
-        public override Reply Write(Conversation c, Answer a, int tokensIn)
+        public override Reply Write(Answer a, int tokensIn)
         {
             var content = new JsonArray();
             if (a.Text.Length > 0) { content.Add(new JsonObject { ["type"] = "text", ["text"] = a.Text }); }
@@ -157,14 +162,9 @@ namespace Stubs.Engines
             }
             return Reply.Of(200, new JsonObject
             {
-                ["id"] = NextId("msg_stand_in_"), ["type"] = "message", ["role"] = "assistant", ["model"] = c.Model,
                 ["content"] = content,
-                ["stop_reason"] = a.Calls.Count > 0 ? "tool_use" : "end_turn", ["stop_sequence"] = null,
-                ["usage"] = new JsonObject
-                {
-                    ["input_tokens"] = tokensIn, ["output_tokens"] = Conversation.Tokens(content.ToJsonString()),
-                    ["cache_creation_input_tokens"] = 0, ["cache_read_input_tokens"] = 0,
-                },
+                ["stop_reason"] = a.Calls.Count > 0 ? "tool_use" : "end_turn",
+                ["usage"] = new JsonObject { ["input_tokens"] = tokensIn, ["output_tokens"] = Conversation.Tokens(content.ToJsonString()) },
             });
         }
 
@@ -187,20 +187,25 @@ namespace Stubs.Engines
         public override Reply KeyRefused() => Error(401, "invalid_api_key", "invalid_request_error", "Incorrect API key provided.");
         public override Reply Busy() => Error(429, "rate_limit_exceeded", "requests", "Rate limit reached for requests.");
         public override Reply Gone(string model) => Error(404, "model_not_found", "invalid_request_error", "The model `" + model + "` does not exist or you do not have access to it.");
-        public override bool IsModels(Request r) => r.Method == "GET" && r.Path == "/v1/models";
+        protected override string ModelsPath => "/v1/models";
 
         public override Reply Models(Request r, IReadOnlyList<string> served)
         {
+            return Reply.Of(200, new JsonObject { ["data"] = Ids(served) });
+        }
+
+        /// <summary>One {"id"} object a served model: the list OpenAI and Azure answer.</summary>
+        internal static JsonArray Ids(IReadOnlyList<string> served)
+        {
             var data = new JsonArray();
-            foreach (var id in served) { data.Add(new JsonObject { ["id"] = id, ["object"] = "model", ["created"] = 1767225600, ["owned_by"] = "system" }); }
-            return Reply.Of(200, new JsonObject { ["object"] = "list", ["data"] = data });
+            foreach (var id in served) { data.Add(new JsonObject { ["id"] = id }); }
+            return data;
         }
 
         public override Conversation ReadChat(Request r, JsonNode body)
         {
-            if (r.Method != "POST" || r.Path != "/v1/responses") { return null; }
-            var c = new Conversation { Model = (string)body["model"] ?? "" };
-            foreach (var tool in body["tools"]?.AsArray() ?? new JsonArray()) { c.Tools.Add((string)tool["name"] ?? ""); }
+            var c = BodyChat(r, "/v1/responses", body);
+            if (c == null) { return null; }
             foreach (var item in body["input"]?.AsArray() ?? new JsonArray())
             {
                 string type = (string)item["type"] ?? "message";
@@ -233,36 +238,30 @@ namespace Stubs.Engines
             return turn;
         }
 
-        public override Reply Write(Conversation c, Answer a, int tokensIn)
+        public override Reply Write(Answer a, int tokensIn)
         {
             var output = new JsonArray();
             if (a.Text.Length > 0)
             {
                 output.Add(new JsonObject
                 {
-                    ["type"] = "message", ["id"] = NextId("msg_stand_in_"), ["status"] = "completed", ["role"] = "assistant",
-                    ["content"] = new JsonArray { new JsonObject { ["type"] = "output_text", ["text"] = a.Text, ["annotations"] = new JsonArray() } },
+                    ["type"] = "message", ["role"] = "assistant",
+                    ["content"] = new JsonArray { new JsonObject { ["type"] = "output_text", ["text"] = a.Text } },
                 });
             }
             foreach (var call in a.Calls)
             {
                 output.Add(new JsonObject
                 {
-                    ["type"] = "function_call", ["id"] = NextId("fc_stand_in_"), ["call_id"] = NextId("call_stand_in_"),
-                    ["name"] = call.Name, ["arguments"] = call.Args.ToJsonString(), ["status"] = "completed",
+                    ["type"] = "function_call", ["call_id"] = NextId("call_stand_in_"),
+                    ["name"] = call.Name, ["arguments"] = call.Args.ToJsonString(),
                 });
             }
-            int tokensOut = Conversation.Tokens(output.ToJsonString());
             return Reply.Of(200, new JsonObject
             {
-                ["id"] = NextId("resp_stand_in_"), ["object"] = "response", ["status"] = "completed", ["model"] = c.Model,
+                ["status"] = "completed",
                 ["output"] = output,
-                ["usage"] = new JsonObject
-                {
-                    ["input_tokens"] = tokensIn, ["input_tokens_details"] = new JsonObject { ["cached_tokens"] = 0 },
-                    ["output_tokens"] = tokensOut, ["output_tokens_details"] = new JsonObject { ["reasoning_tokens"] = 0 },
-                    ["total_tokens"] = tokensIn + tokensOut,
-                },
+                ["usage"] = new JsonObject { ["input_tokens"] = tokensIn, ["output_tokens"] = Conversation.Tokens(output.ToJsonString()) },
             });
         }
 
@@ -297,21 +296,19 @@ namespace Stubs.Engines
 
         public override Reply Busy() => Error(429, "RESOURCE_EXHAUSTED", "Resource has been exhausted (e.g. check quota).");
         public override Reply Gone(string model) => Error(404, "NOT_FOUND", "models/" + model + " is not found for API version v1beta.");
-        public override bool IsModels(Request r) => r.Method == "GET" && r.Path == "/v1beta/models";
+        protected override string ModelsPath => "/v1beta/models";
 
         public override Reply Models(Request r, IReadOnlyList<string> served)
         {
             bool more;
-            string token;
-            r.Query.TryGetValue("pageToken", out token);
-            var page = Page(served, token, r.QueryInt("pageSize", 50), out more);
+            var page = Page(r, served, "pageToken", "pageSize", out more);
             var models = new JsonArray();
             foreach (var id in page)
             {
                 // Embedding models embed and nothing else; every other model generates.
                 var methods = id.Contains("embedding")
                     ? new JsonArray { "embedContent" }
-                    : new JsonArray { "generateContent", "countTokens" };
+                    : new JsonArray { "generateContent" };
                 models.Add(new JsonObject { ["name"] = "models/" + id, ["displayName"] = id, ["supportedGenerationMethods"] = methods });
             }
             var body = new JsonObject { ["models"] = models };
@@ -337,7 +334,7 @@ namespace Stubs.Engines
                     if (part["functionResponse"] is JsonObject fr)
                     {
                         var response = fr["response"];
-                        string result = (string)(response?["result"] ?? response?["error"]) ?? response?.ToJsonString() ?? "";
+                        string result = (string)(response?["result"] ?? response?["error"]) ?? "";
                         c.Turns.Add(new Turn { Role = "tool", Name = (string)fr["name"] ?? "", Text = result });
                     }
                     else if (part["functionCall"] is JsonObject fc)
@@ -354,23 +351,18 @@ namespace Stubs.Engines
             return c;
         }
 
-        public override Reply Write(Conversation c, Answer a, int tokensIn)
+        public override Reply Write(Answer a, int tokensIn)
         {
             var parts = new JsonArray();
             if (a.Text.Length > 0) { parts.Add(new JsonObject { ["text"] = a.Text }); }
             foreach (var call in a.Calls) { parts.Add(new JsonObject { ["functionCall"] = new JsonObject { ["name"] = call.Name, ["args"] = call.Args } }); }
-            int tokensOut = Conversation.Tokens(parts.ToJsonString());
             return Reply.Of(200, new JsonObject
             {
                 ["candidates"] = new JsonArray
                 {
-                    new JsonObject { ["content"] = new JsonObject { ["role"] = "model", ["parts"] = parts }, ["finishReason"] = "STOP", ["index"] = 0 },
+                    new JsonObject { ["content"] = new JsonObject { ["parts"] = parts }, ["finishReason"] = "STOP" },
                 },
-                ["usageMetadata"] = new JsonObject
-                {
-                    ["promptTokenCount"] = tokensIn, ["candidatesTokenCount"] = tokensOut, ["totalTokenCount"] = tokensIn + tokensOut,
-                },
-                ["modelVersion"] = c.Model,
+                ["usageMetadata"] = new JsonObject { ["promptTokenCount"] = tokensIn, ["candidatesTokenCount"] = Conversation.Tokens(parts.ToJsonString()) },
             });
         }
 
@@ -398,29 +390,17 @@ namespace Stubs.Engines
 
         public override bool KeyOk(Request r)
         {
-            if (KeyShape.IsMatch(r.Header("api-key"))) { return true; }
-            var claims = TokenClaims.Read(r.Bearer());
-            return claims != null && (string)claims["aud"] == Audience
-                && (long?)claims["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            return KeyShape.IsMatch(r.Header("api-key")) || TokenClaims.LiveFor(TokenClaims.Read(r.Bearer()), Audience);
         }
 
         public override Reply KeyRefused() => Error(401, "401", "Access denied due to invalid subscription key or wrong API endpoint.");
         public override Reply Busy() => Error(429, "429", "Requests to the ChatCompletions_Create Operation have exceeded call rate limit.");
         public override Reply Gone(string model) => Error(404, "DeploymentNotFound", "The API deployment " + model + " for this resource does not exist.");
-        public override bool IsModels(Request r) => r.Method == "GET" && r.Path == "/openai/models";
+        protected override string ModelsPath => "/openai/models";
 
         public override Reply Models(Request r, IReadOnlyList<string> served)
         {
-            var data = new JsonArray();
-            foreach (var id in served)
-            {
-                data.Add(new JsonObject
-                {
-                    ["id"] = id, ["object"] = "model",
-                    ["capabilities"] = new JsonObject { ["chat_completion"] = true, ["completion"] = false, ["embeddings"] = false },
-                });
-            }
-            return Reply.Of(200, new JsonObject { ["data"] = data, ["object"] = "list" });
+            return Reply.Of(200, new JsonObject { ["data"] = OpenAiService.Ids(served) });
         }
 
         public override Conversation ReadChat(Request r, JsonNode body)
@@ -442,9 +422,9 @@ namespace Stubs.Engines
             return c;
         }
 
-        public override Reply Write(Conversation c, Answer a, int tokensIn)
+        public override Reply Write(Answer a, int tokensIn)
         {
-            var message = new JsonObject { ["role"] = "assistant", ["content"] = a.Text.Length > 0 ? a.Text : null };
+            var message = new JsonObject { ["content"] = a.Text.Length > 0 ? a.Text : null };
             if (a.Calls.Count > 0)
             {
                 var calls = new JsonArray();
@@ -452,21 +432,19 @@ namespace Stubs.Engines
                 {
                     calls.Add(new JsonObject
                     {
-                        ["id"] = NextId("call_stand_in_"), ["type"] = "function",
+                        ["id"] = NextId("call_stand_in_"),
                         ["function"] = new JsonObject { ["name"] = call.Name, ["arguments"] = call.Args.ToJsonString() },
                     });
                 }
                 message["tool_calls"] = calls;
             }
-            int tokensOut = Conversation.Tokens(message.ToJsonString());
             return Reply.Of(200, new JsonObject
             {
-                ["id"] = NextId("chatcmpl-stand-in-"), ["object"] = "chat.completion", ["model"] = c.Model,
                 ["choices"] = new JsonArray
                 {
-                    new JsonObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = a.Calls.Count > 0 ? "tool_calls" : "stop" },
+                    new JsonObject { ["message"] = message, ["finish_reason"] = a.Calls.Count > 0 ? "tool_calls" : "stop" },
                 },
-                ["usage"] = new JsonObject { ["prompt_tokens"] = tokensIn, ["completion_tokens"] = tokensOut, ["total_tokens"] = tokensIn + tokensOut },
+                ["usage"] = new JsonObject { ["prompt_tokens"] = tokensIn, ["completion_tokens"] = Conversation.Tokens(message.ToJsonString()) },
             });
         }
 
@@ -479,6 +457,20 @@ namespace Stubs.Engines
     /// <summary>The claims of a JWT-shaped bearer token (the payload is read, not verified).</summary>
     public static class TokenClaims
     {
+        /// <summary>The token of an "Authorization: Bearer ..." header value, or "".</summary>
+        public static string BearerOf(string authorization)
+        {
+            string auth = authorization ?? "";
+            return auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7).Trim() : "";
+        }
+
+        /// <summary>Whether the claims are for <paramref name="audience"/> and have not expired.</summary>
+        public static bool LiveFor(JsonObject claims, string audience)
+        {
+            return claims != null && (string)claims["aud"] == audience
+                && (long?)claims["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        }
+
         public static JsonObject Read(string token)
         {
             var parts = (token ?? "").Split('.');

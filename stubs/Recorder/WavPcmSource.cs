@@ -13,11 +13,11 @@ namespace Solrivel.Recorder.Devices
 {
     internal sealed class WavPcmSource : IPcmSource
     {
-        public const int Rate = 16000;
-        public const int ChunkMs = 20;
+        private const int Rate = 16000;
+        private const int ChunkMs = 20;
         private const int Chunk = Rate / 1000 * ChunkMs;
         /// <summary>The lag past which the recorder pads a track with silence.</summary>
-        public const int MaxLateMs = 100;
+        private const int MaxLateMs = 100;
 
         private readonly string _path;
         private readonly IClock _clock;
@@ -76,7 +76,7 @@ namespace Solrivel.Recorder.Devices
         public void Dispose() { Stop(); }
 
         /// <summary>The samples of a RIFF WAV file holding 16 kHz mono PCM16; any other is refused.</summary>
-        internal static short[] Read(string path)
+        private static short[] Read(string path)
         {
             using (var r = new BinaryReader(File.OpenRead(path), Encoding.ASCII))
             {

@@ -61,15 +61,15 @@ namespace RevitBridge
 
         private static JsonObject Answer(string method, JsonObject parameters)
         {
+            // The handshake agrees to the protocol version the client asks for and offers tools.
             if (method == "initialize")
             {
                 return new JsonObject
                 {
                     ["result"] = new JsonObject
                     {
-                        ["protocolVersion"] = "2024-11-05",
+                        ["protocolVersion"] = parameters?["protocolVersion"]?.DeepClone(),
                         ["capabilities"] = new JsonObject { ["tools"] = new JsonObject() },
-                        ["serverInfo"] = new JsonObject { ["name"] = "revit-bridge-stand-in", ["version"] = "1.0" },
                     }
                 };
             }
@@ -116,10 +116,9 @@ namespace RevitBridge
             return new JsonObject
             {
                 ["live"] = true,
-                ["heartbeat"] = new JsonObject { ["pid"] = Environment.ProcessId, ["version"] = "1.0" },
+                ["heartbeat"] = new JsonObject { ["pid"] = Environment.ProcessId },
                 ["status"] = new JsonObject
                 {
-                    ["version"] = "1.0",
                     ["hasActiveDocument"] = model != null,
                     ["documentTitle"] = key,
                     ["caps"] = new JsonArray("scan_status", "fix_outcome_v2", "pricing"),
@@ -167,14 +166,12 @@ namespace RevitBridge
                     ["name"] = Path.GetFileName(path),
                     ["sourcePath"] = path,
                     ["format"] = IsDwg(path) ? "Dwg" : "Dxf",
-                    ["isLoaded"] = true,
-                    ["sourceExists"] = true,
                     ["readable"] = status != "unreadable",
                     ["fixed"] = status == "fixed",
                     ["status"] = status,
                 });
             }
-            return new JsonObject { ["count"] = links.Count, ["links"] = links };
+            return new JsonObject { ["links"] = links };
         }
 
         private static JsonObject Fix(JsonObject arguments)
@@ -229,7 +226,6 @@ namespace RevitBridge
             int left = Running() ? TrialLeft() : 0;
             return new JsonObject
             {
-                ["tool"] = "dwg_editor",
                 ["licensed"] = false,
                 ["state"] = left > 0 ? "trial" : "trial_exhausted",
                 ["trialUsesLeft"] = left,

@@ -1,3 +1,5 @@
+// Stand-in for the cloud speech-to-text services (see SpeechServer.cs): the hand start, for
+// pointing the speech settings' endpoint at it. Prints its https://127.0.0.1:PORT base.
 using System;
 using System.Globalization;
 using System.Threading.Tasks;

@@ -1,3 +1,5 @@
+// Stand-in for the cloud speech-to-text services (see SpeechServer.cs): what the stand-in
+// "hears" in the audio it is sent, one stretch of sound at a time.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

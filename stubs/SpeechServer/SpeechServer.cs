@@ -25,8 +25,9 @@ namespace Solrivel.Stubs.Speech
     public sealed class SpeechServer : IAsyncDisposable
     {
         /// <summary>Where trust-cert.sh puts the certificate the machine trusts, and its key.</summary>
-        public const string CertFile = "/usr/local/share/ca-certificates/solrivel-stubs.crt";
-        public const string KeyFile = "/etc/ssl/private/solrivel-stubs.key";
+        private const string CertFile = "/usr/local/share/ca-certificates/solrivel-stubs.crt";
+        private const string KeyFile = "/etc/ssl/private/solrivel-stubs.key";
+        private const string AccessDenied = "Access denied due to invalid subscription key or wrong API endpoint.";
 
         private readonly WebApplication _app;
 
@@ -47,9 +48,9 @@ namespace Solrivel.Stubs.Speech
         public string GoogleEndpoint => BaseUrl + "/v1/speech:recognize";
 
         /// <summary>Starts on 127.0.0.1; port 0 takes a free one.</summary>
-        public static async Task<SpeechServer> StartAsync(int port = 0, string certFile = CertFile, string keyFile = KeyFile)
+        public static async Task<SpeechServer> StartAsync(int port = 0)
         {
-            var cert = X509Certificate2.CreateFromPemFile(certFile, keyFile);
+            var cert = X509Certificate2.CreateFromPemFile(CertFile, KeyFile);
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
@@ -58,7 +59,7 @@ namespace Solrivel.Stubs.Speech
             await app.StartAsync();
             var address = app.Services.GetService(typeof(IServer)) is IServer server
                 ? server.Features.Get<IServerAddressesFeature>()?.Addresses.First() : null;
-            return new SpeechServer(app, new Uri(address).GetLeftPart(UriPartial.Authority).Replace("localhost", "127.0.0.1"));
+            return new SpeechServer(app, new Uri(address).GetLeftPart(UriPartial.Authority));
         }
 
         /// <summary>Completes when the host is told to stop (Ctrl+C or SIGTERM).</summary>
@@ -79,21 +80,38 @@ namespace Solrivel.Stubs.Speech
             if (path.StartsWith("/speech/recognition/", StringComparison.Ordinal) && path.EndsWith("/cognitiveservices/v1", StringComparison.Ordinal))
                 return AzureSpeech(ctx);
             if (path == "/v1/speech:recognize") return Google(ctx);
-            return Reply(ctx, 404, new { error = new { code = "404", message = "Resource not found" } });
+            return NotFound(ctx);
+        }
+
+        private static Task NotFound(HttpContext ctx) => Reply(ctx, 404, new { error = new { code = "404", message = "Resource not found" } });
+
+        /// <summary>True when the call carries the service's key header; otherwise refuses it.</summary>
+        private static async Task<bool> Keyed(HttpContext ctx, string header)
+        {
+            if (!string.IsNullOrWhiteSpace(ctx.Request.Headers[header])) return true;
+            await Reply(ctx, 401, new { error = new { code = "401", message = AccessDenied } });
+            return false;
+        }
+
+        /// <summary>The stretches of sound in a WAV upload, or null when it is not 16-bit PCM WAV.</summary>
+        private static async Task<List<Stretch>> HeardIn(Stream upload)
+        {
+            using (var ms = new MemoryStream())
+            {
+                await upload.CopyToAsync(ms);
+                try { return Sound.FromWav(ms.ToArray()); }
+                catch (Exception) { return null; }
+            }
         }
 
         // ---------------------------------------------------------------- Azure OpenAI
 
         private static async Task AzureOpenAi(HttpContext ctx, string deployment)
         {
-            if (string.IsNullOrWhiteSpace(ctx.Request.Headers["api-key"]))
-            {
-                await Reply(ctx, 401, new { error = new { code = "401", message = "Access denied due to invalid subscription key or wrong API endpoint." } });
-                return;
-            }
+            if (!await Keyed(ctx, "api-key")) return;
             if (string.IsNullOrEmpty(ctx.Request.Query["api-version"]))
             {
-                await Reply(ctx, 404, new { error = new { code = "404", message = "Resource not found" } });
+                await NotFound(ctx);
                 return;
             }
             // Deployments are named after their model; only speech models transcribe.
@@ -105,17 +123,11 @@ namespace Solrivel.Stubs.Speech
             }
             var form = await ctx.Request.ReadFormAsync();
             var file = form.Files["file"];
-            if (file == null)
+            List<Stretch> heard = file == null ? null : await HeardIn(file.OpenReadStream());
+            if (heard == null)
             {
-                await Reply(ctx, 400, new { error = new { code = "invalid_request_error", message = "Missing file." } });
+                await Reply(ctx, 400, new { error = new { code = "invalid_value", message = "The audio file could not be decoded." } });
                 return;
-            }
-            List<Stretch> heard;
-            using (var ms = new MemoryStream())
-            {
-                await file.CopyToAsync(ms);
-                try { heard = Sound.FromWav(ms.ToArray()); }
-                catch (Exception) { await Reply(ctx, 400, new { error = new { code = "invalid_value", message = "The audio file could not be decoded." } }); return; }
             }
             string text = string.Join(" ", heard.Select(s => s.Text));
             if (form["response_format"] != "verbose_json")
@@ -125,11 +137,8 @@ namespace Solrivel.Stubs.Speech
             }
             await Reply(ctx, 200, new
             {
-                task = "transcribe",
-                language = (string)form["language"],
-                duration = heard.Count == 0 ? 0 : heard[heard.Count - 1].End,
                 text,
-                segments = heard.Select((s, i) => new { id = i, start = s.Start, end = s.End, text = s.Text }),
+                segments = heard.Select(s => new { start = s.Start, end = s.End, text = s.Text }),
                 words = heard.SelectMany(Words).Select(w => new { word = w.Word, start = w.Start, end = w.End }),
             });
         }
@@ -146,22 +155,17 @@ namespace Solrivel.Stubs.Speech
 
         private static async Task AzureSpeech(HttpContext ctx)
         {
-            if (string.IsNullOrWhiteSpace(ctx.Request.Headers["Ocp-Apim-Subscription-Key"]))
-            {
-                await Reply(ctx, 401, new { error = new { code = "401", message = "Access denied due to invalid subscription key or wrong API endpoint." } });
-                return;
-            }
+            if (!await Keyed(ctx, "Ocp-Apim-Subscription-Key")) return;
             if (string.IsNullOrEmpty(ctx.Request.Query["language"]))
             {
                 await Reply(ctx, 400, new { error = new { code = "BadArgument", message = "The language parameter is missing." } });
                 return;
             }
-            List<Stretch> heard;
-            using (var ms = new MemoryStream())
+            List<Stretch> heard = await HeardIn(ctx.Request.Body);
+            if (heard == null)
             {
-                await ctx.Request.Body.CopyToAsync(ms);
-                try { heard = Sound.FromWav(ms.ToArray()); }
-                catch (Exception) { await Reply(ctx, 400, new { error = new { code = "BadArgument", message = "Invalid audio." } }); return; }
+                await Reply(ctx, 400, new { error = new { code = "BadArgument", message = "Invalid audio." } });
+                return;
             }
             // The short-audio service hears one utterance: every stretch of the request in one.
             if (heard.Count == 0)
@@ -171,14 +175,7 @@ namespace Solrivel.Stubs.Speech
             }
             string text = string.Join(" ", heard.Select(s => s.Text));
             long offset = Ticks(heard[0].Start), duration = Ticks(heard[heard.Count - 1].End) - offset;
-            await Reply(ctx, 200, new
-            {
-                RecognitionStatus = "Success",
-                Offset = offset,
-                Duration = duration,
-                DisplayText = text,
-                NBest = new[] { new { Confidence = 0.9, Lexical = text, ITN = text, MaskedITN = text, Display = text } },
-            });
+            await Reply(ctx, 200, new { RecognitionStatus = "Success", Offset = offset, Duration = duration, DisplayText = text });
         }
 
         private static long Ticks(double sec) => (long)Math.Round(sec * 10_000_000);
@@ -195,7 +192,7 @@ namespace Solrivel.Stubs.Speech
             JsonElement body;
             try { body = await JsonSerializer.DeserializeAsync<JsonElement>(ctx.Request.Body); }
             catch (JsonException) { await Reply(ctx, 400, new { error = new { code = 400, message = "Invalid JSON payload.", status = "INVALID_ARGUMENT" } }); return; }
-            if (!body.TryGetProperty("config", out var config) || !config.TryGetProperty("languageCode", out var language)
+            if (!body.TryGetProperty("config", out var config) || !config.TryGetProperty("languageCode", out _)
                 || !body.TryGetProperty("audio", out var audio) || !audio.TryGetProperty("content", out var content))
             {
                 await Reply(ctx, 400, new { error = new { code = 400, message = "Invalid recognition 'config'.", status = "INVALID_ARGUMENT" } });
@@ -218,12 +215,9 @@ namespace Solrivel.Stubs.Speech
                         new
                         {
                             transcript = s.Text,
-                            confidence = 0.9,
                             words = Words(s).Select(w => new { startTime = Duration(w.Start), endTime = Duration(w.End), word = w.Word }),
                         },
                     },
-                    resultEndTime = Duration(s.End),
-                    languageCode = language.GetString()?.ToLowerInvariant(),
                 }),
             });
         }
