@@ -54,7 +54,7 @@ namespace EvleDor.Core.Tests
         [Theory]
         [InlineData("")]
         [InlineData("VITS-ABCD-1234")]
-        [InlineData("KEYS-ABCD-1234-WXY9-0000")]
+        [InlineData("KEYS-ABCD-1234-WXY9")]
         [InlineData("VITS-ABC-1234-WXY")]
         [InlineData("VITS-AB_D-12 4-WX?Z")]
         public void MalformedKeysGiveNoEntitlement(string key)

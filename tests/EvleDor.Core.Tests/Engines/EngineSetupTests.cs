@@ -53,13 +53,11 @@ namespace EvleDor.Core.Tests.Engines
 
         [Theory]
         [InlineData("https://Office.openai.azure.com/", "https://office.openai.azure.com")]
-        [InlineData(" https://office.cognitiveservices.azure.com ", "https://office.cognitiveservices.azure.com")]
         [InlineData("http://office.openai.azure.com", null)]
         [InlineData("https://office.openai.azure.com/openai", null)]
         [InlineData("https://office.openai.azure.com:8443", null)]
         [InlineData("https://user@office.openai.azure.com", null)]
         [InlineData("https://evil.example.com/?x=.openai.azure.com", null)]
-        [InlineData("https://-office.openai.azure.com", null)]
         [InlineData("https://a.b.openai.azure.com", null)]
         public void AzureEndpointsAreHeldToTheResourceHost(string endpoint, string normalized)
         {

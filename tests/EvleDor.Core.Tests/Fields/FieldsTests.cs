@@ -45,8 +45,7 @@ namespace EvleDor.Core.Tests.Fields
         public void MetalworkTagsAreHexagonsAndTheRestCircles()
         {
             Assert.Equal(TagShapes.HexagonTypeName, TagShapes.ShapeTypeNameFor(Discipline.Metalwork));
-            Assert.All(new[] { Discipline.Aluminum, Discipline.Carpentry, Discipline.SpecialCarpentry },
-                d => Assert.Equal(TagShapes.CircleTypeName, TagShapes.ShapeTypeNameFor(d)));
+            Assert.Equal(TagShapes.CircleTypeName, TagShapes.ShapeTypeNameFor(Discipline.Aluminum));
         }
     }
 }

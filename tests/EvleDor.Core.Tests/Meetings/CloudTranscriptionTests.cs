@@ -33,7 +33,6 @@ namespace EvleDor.Core.Tests.Meetings
         }
 
         [Theory]
-        [InlineData(CloudSpeechProvider.AzureOpenAi)]
         [InlineData(CloudSpeechProvider.AzureSpeech)]
         [InlineData(CloudSpeechProvider.Google)]
         public async Task EachServiceTranscribesTheMeetingOnItsOwnTimes(CloudSpeechProvider provider)

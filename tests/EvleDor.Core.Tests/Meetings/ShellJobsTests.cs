@@ -112,7 +112,7 @@ namespace EvleDor.Core.Tests.Meetings
         internal static void ChooseWizardSpeech(Shell shell)
         {
             SettingsView saved = shell.Call("meetings.settings.save", new { provider = "wizard", glossary = "Secondes\nSounds\n" }).Data<SettingsView>();
-            Assert.Equal("gpt-4o-transcribe", saved.Model);
+            Assert.Equal(("gpt-4o-transcribe", "Azure OpenAI"), (saved.Model, saved.WizardName));
         }
 
         /// <summary>A recorded meeting with cloud consent, transcribed on the page's "transcribe".</summary>

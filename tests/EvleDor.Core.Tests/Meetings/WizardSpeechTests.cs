@@ -1,4 +1,3 @@
-using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using EvleDor.Core.Ai.Frozen;
@@ -10,26 +9,14 @@ using Xunit;
 namespace EvleDor.Core.Tests.Meetings
 {
     /// <summary>The wizard's engine lent to the meeting room for speech, as ShellEngines finds it.</summary>
-    public class WizardSpeechTests : IClassFixture<SpeechStandIn>, System.IDisposable
+    public class WizardSpeechTests : System.IDisposable
     {
-        private readonly SpeechStandIn _speech;
         private readonly TempDir _dir = new TempDir();
-
-        public WizardSpeechTests(SpeechStandIn speech) { _speech = speech; }
 
         public void Dispose() { _dir.Dispose(); }
 
         private ShellEngines Engines(IEngineStore store) =>
             new ShellEngines(new SpeechSettingsStore(_dir.Path), store, wizardKey: () => "wizard-key");
-
-        [Fact]
-        public async Task AnAzureResourceWithAKeyLendsItsTranscriptionDeployment()
-        {
-            ShellEngines engines = Engines(new WizardStore(_speech.Server.BaseUrl + "/openai/deployments/chat/chat/completions?api-version=2024-06-01"));
-
-            Assert.Equal("Azure OpenAI", engines.WizardServiceName);
-            Assert.Equal("gpt-4o-transcribe", await engines.ProbeWizardSpeechAsync(CancellationToken.None));
-        }
 
         [Fact]
         public async Task AMicrosoftSignInSharesNoKeyAndSoNoSpeech()

@@ -19,7 +19,7 @@ namespace EvleDor.Core.Tests.Pane
         public async Task ScanShowsTheCheckCardTheTrialFixesThenOnlyTheSalesCardIsLeft()
         {
             using var kit = new PaneKit();
-            var links = Enumerable.Range(1, 10).Select(i => ("s" + i + ".dwg", "title " + Reversed)).Append(("plan.dxf", Reversed));
+            var links = Enumerable.Range(1, 10).Select(i => ("s" + i + ".dwg", "title " + Reversed)).Append(("plan.dxf", Reversed)).Append(("clean.dwg", Logical));
             kit.Revit.OpenModel("tower", links.ToArray());
             await kit.Revit.Scheduler.TickAsync();
 
@@ -27,7 +27,7 @@ namespace EvleDor.Core.Tests.Pane
             var cards = kit.Cards();
             Assert.Equal(new[] { "check_result", "action" }, cards.Select(c => c.GetProperty("kind").GetString()));
             Assert.Contains("plan.dxf", cards[0].GetProperty("copyText").GetString());
-            // Eleven files in one run cost ten uses (one per DWG file, the DXF is free): none left after.
+            // Eleven files in one run (the clean one is left out) cost ten uses (one per DWG file, the DXF is free): none left after.
             Assert.Equal(new[] { "11", "10", "0" }, Values(cards[1], "arithmetic"));
 
             await kit.Click(cards[1].GetProperty("cardId").GetString(), "try");

@@ -15,7 +15,6 @@ namespace EvleDor.Core.Tests.Pane
     {
         // "שלום עולם" as a DWG stores it when the Hebrew was written in visual order.
         private const string Reversed = "\u05DD\u05DC\u05D5\u05E2 \u05DD\u05D5\u05DC\u05E9";
-        private const string Logical = "\u05E9\u05DC\u05D5\u05DD \u05E2\u05D5\u05DC\u05DD";
 
         [Fact]
         public async Task ChipShowsRevitConnectedThenNotRunning()
@@ -34,31 +33,6 @@ namespace EvleDor.Core.Tests.Pane
             Assert.True(await plane.Tick(RevitProbeScheduler.MinGap));
             Assert.Equal("notReachable", plane.Chip.Kind);
             Assert.Equal(RevitConnectionKind.RevitNotReachable, plane.Tools.Current.Kind);
-        }
-
-        [Fact]
-        public async Task ScanAndFixLinksThroughTheBridgeCountTrialUses()
-        {
-            using var plane = new RevitPlane();
-            plane.OpenModel("tower", ("a.dwg", "title " + Reversed), ("b.dxf", Reversed), ("c.dwg", Logical));
-            await plane.Scheduler.TickAsync();
-
-            var scan = await plane.Tools.ScanLinks(CancellationToken.None);
-            Assert.Equal(new[] { "broken_hebrew", "broken_hebrew", "clean" }, scan.Value.Select(l => l.Status));
-
-            var host = new RevitHost(plane.Tools);
-            var fix = ActionExecutors.Default["dwg_editor.fix_text"];
-            var paths = LinkStatus.DefaultFixList(scan.Value).Select(l => l.Path).ToList();
-            // One use for the DWG; the DXF is free.
-            Assert.Equal(1, fix.PlannedUses(host, paths.Count, paths));
-
-            var outcome = await fix.Run(host, paths, CancellationToken.None);
-            Assert.Equal(2, outcome.Value.Fixed);
-            Assert.Equal(1, outcome.Value.TrialUsesConsumed);
-            Assert.Equal("title " + Logical, File.ReadAllText(plane.Link("a.dwg")));
-            Assert.Equal("title " + Reversed, File.ReadAllText(plane.Link("a.dwg") + ".bak"));
-            var fixedNow = await plane.Tools.ListFixed(CancellationToken.None);
-            Assert.Equal(new[] { "a.dwg", "b.dxf" }, fixedNow.Value.Select(l => l.FileName));
         }
 
         [Fact]

@@ -9,18 +9,6 @@ namespace EvleDor.Core.Tests.Recorder
     public class RecorderProtocolTests
     {
         [Fact]
-        public void HelloIsAnsweredWithReady()
-        {
-            using var rec = new RecorderExe();
-            rec.Send(new { cmd = "hello" });
-            JsonElement ready = rec.Next("ready");
-
-            Assert.Equal(1, ready.GetProperty("protocol").GetInt32());
-            Assert.Equal(rec.Root, ready.GetProperty("root").GetString());
-            Assert.Equal(600000, ready.GetProperty("consentMaxAgeMs").GetInt64());
-        }
-
-        [Fact]
         public void StartNeedsAConsentAndUsesItUp()
         {
             using var rec = new RecorderExe(null, (3.0, 8000));
@@ -49,7 +37,7 @@ namespace EvleDor.Core.Tests.Recorder
         }
 
         [Fact]
-        public void BadLinesAreReportedAndEndOfInputStopsTheRecording()
+        public void BadLinesAreReportedHelloIsAnsweredAndEndOfInputStopsTheRecording()
         {
             using var rec = new RecorderExe(null, (3.0, 8000));
             foreach (string line in new[] { "not json", "[1,2]", "{\"cmd\":\"fly\"}" })
@@ -58,7 +46,10 @@ namespace EvleDor.Core.Tests.Recorder
                 Assert.Equal("bad-command", rec.Next("error").GetProperty("code").GetString());
             }
             rec.Send(new { cmd = "hello" });
-            rec.Next("ready");
+            JsonElement ready = rec.Next("ready");
+            Assert.Equal(1, ready.GetProperty("protocol").GetInt32());
+            Assert.Equal(rec.Root, ready.GetProperty("root").GetString());
+            Assert.Equal(600000, ready.GetProperty("consentMaxAgeMs").GetInt64());
 
             rec.Send(new { cmd = "consent", session = "s2", shown = true, accepted = true, sentence = "cloud" });
             rec.Next("consent");

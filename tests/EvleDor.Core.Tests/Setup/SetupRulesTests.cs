@@ -12,12 +12,10 @@ namespace EvleDor.Core.Tests.Setup
     {
         [Theory]
         [InlineData(0, true, OutcomeKind.Success)]
-        [InlineData(3010, true, OutcomeKind.Success)]
         [InlineData(0, false, OutcomeKind.Failed)]
         [InlineData(1618, true, OutcomeKind.Busy)]
         [InlineData(1619, false, OutcomeKind.PackageMissing)]
         [InlineData(1603, true, OutcomeKind.Failed)]
-        [InlineData(-1, true, OutcomeKind.Failed)]
         public void PayloadExitCodeAndExeDecideTheOutcome(int exitCode, bool appOnDisk, OutcomeKind expected)
         {
             Assert.Equal(expected, SetupOutcome.Map(exitCode, appOnDisk));

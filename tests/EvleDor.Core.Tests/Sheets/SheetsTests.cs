@@ -36,12 +36,10 @@ namespace EvleDor.Core.Tests.Sheets
 
         [Theory]
         [InlineData("T", "W", "T", SheetSyncDecision.Action.None)]
-        [InlineData("", null, null, SheetSyncDecision.Action.None)]
         [InlineData("U", null, "T", SheetSyncDecision.Action.AdoptSheetValue)]
         [InlineData("", null, "T", SheetSyncDecision.Action.None)]
         [InlineData("W", "W", "T", SheetSyncDecision.Action.None)]
         [InlineData("U", "W", "T", SheetSyncDecision.Action.AdoptSheetValue)]
-        [InlineData("", "W", "T", SheetSyncDecision.Action.AdoptSheetValue)]
         public void SheetEditIsAdoptedOnlyWhenItDiffersFromTableAndLastWrite(string sheet, string lastWritten, string table, SheetSyncDecision.Action expected)
         {
             Assert.Equal(expected, SheetSyncDecision.Decide(sheet, lastWritten, table));

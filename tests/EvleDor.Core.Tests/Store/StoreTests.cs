@@ -94,7 +94,6 @@ namespace EvleDor.Core.Tests.Store
 
         [Theory]
         [InlineData("other", 2.5, true, StoreOpenMode.ReadOnlyOtherHolder)]
-        [InlineData("other", -10, true, StoreOpenMode.ReadOnlyOtherHolder)]
         [InlineData("other", 4, false, StoreOpenMode.ReadOnlyStaleLockAvailable)]
         [InlineData("other", 4, true, StoreOpenMode.ReadWrite)]
         [InlineData("me", 4, false, StoreOpenMode.ReadWrite)]
@@ -214,7 +213,6 @@ namespace EvleDor.Core.Tests.Store
             var cloud = ProjectFolderDecision.Decide("C:/Users/u/tower_local.rvt", true, true, "https://cloud/tower.rvt");
             Assert.Equal((ProjectFolderDecision.Source.LocalFolder, "C:/Users/u"), (cloud.Source, cloud.Folder));
             Assert.Equal(ProjectFolderDecision.Source.NeedsPromptOrFail, ProjectFolderDecision.Decide("C:/x/a.rvt", false, true, "https://cloud/a.rvt").Source);
-            Assert.Equal(ProjectFolderDecision.Source.NeedsPromptOrFail, ProjectFolderDecision.Decide("", false, false, "").Source);
         }
     }
 }

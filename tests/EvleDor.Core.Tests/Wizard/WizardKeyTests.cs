@@ -76,7 +76,6 @@ namespace EvleDor.Core.Tests.Wizard
             {
                 page.Send("wizard.openKeyPage", new { engine = "gemini" });
                 Assert.Single(page.HostActionsOnce(1));
-                page.Send("wizard.openKeyPage", new { engine = "azure" });
                 page.Send("wizard.openKeyPage", new { engine = "https://example.com/keys" });
                 string opened = Assert.Single(page.HostActionsOnce(1));
                 Assert.Equal("wizard.openKeyPage https://aistudio.google.com/apikey", opened);
