@@ -11,8 +11,14 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Extraction
 {
-    public class ChatTests : TempProject
+    public class ChatTests : IDisposable
     {
+        private readonly TempDir _dir = new TempDir();
+
+        private string Project => _dir.Path;
+
+        public void Dispose() => _dir.Dispose();
+
         [Fact]
         public void AQuestionIsGroundedInTheStoredRequirementsAndOldTurnsFoldIntoASummary()
         {

@@ -10,8 +10,14 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Extraction
 {
-    public class CoverageAndCapTests : TempProject
+    public class CoverageAndCapTests : IDisposable
     {
+        private readonly TempDir _dir = new TempDir();
+
+        private string Project => _dir.Path;
+
+        public void Dispose() => _dir.Dispose();
+
         [Fact]
         public void TheBannerCountsWhatTheStoredRegistrySaysWasRead()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -13,6 +12,7 @@ using EvleDor.Core.Ai.Meetings.Calendar;
 using EvleDor.Core.Ai.Meetings.Import;
 using EvleDor.Core.Ai.Meetings.Workspace;
 using EvleDor.Core.Tests.Engines;
+using EvleDor.Core.Tests.Memory;
 using Xunit;
 
 namespace EvleDor.Core.Tests.Meetings
@@ -93,7 +93,7 @@ namespace EvleDor.Core.Tests.Meetings
                 File.WriteAllText(path, "WEBVTT\n\n00:00:05.000 --> 00:00:09.000\n<v Dana>the beam is too low\n\n00:01:10.000 --> 00:01:14.000\n<v Avi>we raise it ten centimetres\n\n"
                     + "00:02:00.000 --> 00:02:02.000\n<v Dana>agreed\n\n00:02:30.000 --> 00:02:32.000\n<v Avi>done\n");
             else if (ext == ".docx")
-                File.WriteAllBytes(path, Docx(lines));
+                TestDocs.Docx(path, lines);
             else
                 File.WriteAllText(path, string.Join("\n", lines));
 
@@ -103,20 +103,6 @@ namespace EvleDor.Core.Tests.Meetings
             Assert.Equal(new[] { "the beam is too low", "we raise it ten centimetres", "agreed", "done" }, r.Transcript.Segments.Select(s => s.Text));
             Assert.Equal(new double[] { 5, 70, 120, 150 }, r.Transcript.Segments.Select(s => s.StartSec));
             Assert.Equal(new int?[] { 1, 2, 1, 2 }, r.Transcript.Segments.Select(s => s.Speaker));
-        }
-
-        private static byte[] Docx(IEnumerable<string> paragraphs)
-        {
-            var ms = new MemoryStream();
-            using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            {
-                var entry = zip.CreateEntry("word/document.xml");
-                using var w = new StreamWriter(entry.Open(), new UTF8Encoding(false));
-                w.Write("<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>");
-                foreach (string p in paragraphs) w.Write("<w:p><w:r><w:t>" + WebUtility.HtmlEncode(p) + "</w:t></w:r></w:p>");
-                w.Write("</w:body></w:document>");
-            }
-            return ms.ToArray();
         }
 
         [Fact]

@@ -13,26 +13,6 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Meetings
 {
-    /// <summary>A temporary folder per test.</summary>
-    public sealed class TempDir : IDisposable
-    {
-        public TempDir() { Directory.CreateDirectory(Path); }
-
-        public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "evledor-meet-" + Guid.NewGuid().ToString("N"));
-
-        public string Sub(string name)
-        {
-            string p = System.IO.Path.Combine(Path, name);
-            Directory.CreateDirectory(p);
-            return p;
-        }
-
-        public void Dispose()
-        {
-            try { Directory.Delete(Path, true); } catch (IOException) { }
-        }
-    }
-
     /// <summary>The speech stand-in, started once for a test class.</summary>
     public sealed class SpeechStandIn : IAsyncLifetime
     {

@@ -12,19 +12,11 @@ namespace EvleDor.Core.Tests.Memory
 {
     public class ReaderTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-readers-" + Guid.NewGuid().ToString("N"));
+        private readonly TempDir _dir = new TempDir();
 
-        public ReaderTests()
-        {
-            Directory.CreateDirectory(_dir);
-        }
+        public void Dispose() => _dir.Dispose();
 
-        public void Dispose()
-        {
-            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
-        }
-
-        private string At(string name) => Path.Combine(_dir, name);
+        private string At(string name) => Path.Combine(_dir.Path, name);
 
         private static void InOrder(SourceText read, params string[] parts)
         {

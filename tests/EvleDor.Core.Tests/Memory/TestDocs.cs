@@ -11,7 +11,7 @@ using UglyToad.PdfPig.Writer;
 
 namespace EvleDor.Core.Tests.Memory
 {
-    /// <summary>Writes the small documents the memory and reader tests read.</summary>
+    /// <summary>Writes the small documents the tests read.</summary>
     internal static class TestDocs
     {
         private const string W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -33,52 +31,29 @@ namespace EvleDor.Core.Tests.Pages
             public Result<IToolChatProvider> CreateProvider() { return Result<IToolChatProvider>.Failure("test.noEngine"); }
         }
 
-        /// <summary>Hands an envelope to the channel and returns the view its reply carries, as JSON.</summary>
-        static string Send(WizardChannel channel, BlockingCollection<string> posted, string envelope)
-        {
-            MiniJson.ParseEnvelope(envelope, out string id, out _, out _);
-            channel.Handle(envelope);
-            while (posted.TryTake(out string json, TimeSpan.FromSeconds(10)))
-            {
-                var reply = MiniJson.Deserialize<Dictionary<string, object>>(json);
-                if (reply.TryGetValue("id", out object rid) && (string)rid == id) return MiniJson.Serialize(reply["data"]);
-            }
-            throw new TimeoutException("No reply to " + envelope);
-        }
-
         [Fact]
         public void WizardPageDrawsTheMachinesViewAndItsButtonsDriveTheMachine()
         {
-            StoragePaths.LocalRootOverride = Path.Combine(Path.GetTempPath(), "wizard-page-" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                var posted = new BlockingCollection<string>();
-                using var machine = new WizardMachine(null, new NoEngineStore(), new WizardStateFile(), new SystemClock(), new NullWizardLog());
-                using var channel = new WizardChannel(machine, posted.Add);
-                string intro = Send(channel, posted, "{\"id\":\"t1\",\"verb\":\"wizard.getView\",\"payload\":{}}");
+            using var data = new TempDataRoot();
+            using var page = new WizardPage(new WizardMachine(null, new NoEngineStore(), new WizardStateFile(), new SystemClock(), new NullWizardLog()));
+            string intro = page.Send("wizard.getView").GetRawText();
 
-                var first = new PageRun { Replies = { ["wizard.getView"] = intro }, Click = { "button[data-verb=\"wizard.start\"]" } }
-                    .Open("wizard.html");
-                Assert.Contains(L.T("solrivel.wizard.about.title"), first.Dom);
-                Assert.Contains(L.T("solrivel.wizard.btn.letsStart"), first.Dom);
+            var first = new PageRun { Replies = { ["wizard.getView"] = intro }, Click = { "button[data-verb=\"wizard.start\"]" } }
+                .Open("wizard.html");
+            Assert.Contains(L.T("solrivel.wizard.about.title"), first.Dom);
+            Assert.Contains(L.T("solrivel.wizard.btn.letsStart"), first.Dom);
 
-                // The page's own envelope moves the machine on to the key screen.
-                string keyView = Send(channel, posted, first.Post("wizard.start"));
-                var second = new PageRun
-                {
-                    Replies = { ["wizard.getView"] = keyView },
-                    Fill = { ["#field"] = "sk-ant-page" },
-                    Click = { "button[data-verb=\"wizard.pasteKey\"]" },
-                }.Open("wizard.html");
-                Assert.Contains(L.T("solrivel.wizard.paste.title"), second.Dom);
-                Assert.Contains("type=\"password\"", second.Dom);
-                Assert.Equal("sk-ant-page", second.Payload("wizard.pasteKey")["key"]);
-            }
-            finally
+            // The page's own envelope moves the machine on to the key screen.
+            string keyView = page.SendEnvelope(first.Post("wizard.start")).GetRawText();
+            var second = new PageRun
             {
-                try { Directory.Delete(StoragePaths.LocalRootOverride, true); } catch (IOException) { }
-                StoragePaths.LocalRootOverride = null;
-            }
+                Replies = { ["wizard.getView"] = keyView },
+                Fill = { ["#field"] = "sk-ant-page" },
+                Click = { "button[data-verb=\"wizard.pasteKey\"]" },
+            }.Open("wizard.html");
+            Assert.Contains(L.T("solrivel.wizard.paste.title"), second.Dom);
+            Assert.Contains("type=\"password\"", second.Dom);
+            Assert.Equal("sk-ant-page", second.Payload("wizard.pasteKey")["key"]);
         }
 
         [Fact]

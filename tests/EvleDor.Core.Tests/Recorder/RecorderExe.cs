@@ -129,19 +129,12 @@ namespace EvleDor.Core.Tests.Recorder
         /// </summary>
         private static string WriteWav(string dir, params (double Seconds, short Amplitude)[] parts)
         {
-            var samples = new List<short>();
+            var samples = new List<float>();
             foreach (var (sec, amp) in parts)
                 for (int i = 0; i < (int)(sec * 16000); i++)
-                    samples.Add((short)(amp * Math.Sin(2 * Math.PI * 440 * i / 16000)));
+                    samples.Add((float)(amp / 32767.0 * Math.Sin(2 * Math.PI * 440 * i / 16000)));
             string path = Path.Combine(dir, "talk.wav");
-            using (var w = new BinaryWriter(File.Create(path)))
-            {
-                w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + samples.Count * 2);
-                w.Write(Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16); w.Write((short)1); w.Write((short)1);
-                w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16);
-                w.Write(Encoding.ASCII.GetBytes("data")); w.Write(samples.Count * 2);
-                foreach (short s in samples) w.Write(s);
-            }
+            File.WriteAllBytes(path, EvleDor.Core.Ai.Meetings.WavCodec.WriteMono16(samples.ToArray(), 16000));
             return path;
         }
 

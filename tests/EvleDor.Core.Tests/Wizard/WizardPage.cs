@@ -43,9 +43,16 @@ namespace EvleDor.Core.Tests.Wizard
         public JsonElement Send(string verb, object payload = null)
         {
             string id = "r" + Interlocked.Increment(ref _next);
+            return SendEnvelope(MiniJson.Serialize(new Dictionary<string, object> { ["id"] = id, ["verb"] = verb, ["payload"] = payload ?? new object() }));
+        }
+
+        /// <summary>Hands one envelope, as the page posts it, to the channel and returns the view in its reply.</summary>
+        public JsonElement SendEnvelope(string envelope)
+        {
+            MiniJson.ParseEnvelope(envelope, out string id, out string verb, out _);
             var reply = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
             _waiting[id] = reply;
-            Channel.Handle(MiniJson.Serialize(new Dictionary<string, object> { ["id"] = id, ["verb"] = verb, ["payload"] = payload ?? new object() }));
+            Channel.Handle(envelope);
             Assert.True(reply.Task.Wait(TimeSpan.FromSeconds(60)), verb + " got no reply");
             return reply.Task.Result;
         }
