@@ -56,7 +56,8 @@ namespace Stubs.Engines
 
         public void Dispose()
         {
-            try { _listener.Stop(); _listener.Close(); }
+            // Close alone: after a Stop, Close would take the port up again to release it.
+            try { _listener.Close(); }
             catch (ObjectDisposedException) { }
         }
 

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Recorder
 {
+    [Collection(RealTimeCollection.Name)]
     public class RecorderRecordingTests
     {
         /// <summary>Consent and start for a session recording the test process and the mic.</summary>
@@ -123,6 +124,7 @@ namespace EvleDor.Core.Tests.Recorder
         }
     }
 
+    [Collection(RealTimeCollection.Name)]
     public class RecorderBleedTests
     {
         [Fact]
