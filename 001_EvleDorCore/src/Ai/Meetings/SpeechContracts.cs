@@ -34,9 +34,6 @@ namespace EvleDor.Core.Ai.Meetings
     /// <summary>A cloud speech service that turns a WAV request into timed segments.</summary>
     public interface ICloudSpeechClient
     {
-        /// <summary>Which family this client speaks for.</summary>
-        CloudSpeechProvider Provider { get; }
-
         Task<EngineChunkResult> RecognizeAsync(CloudSpeechRequest request, CancellationToken ct);
     }
 
