@@ -22,7 +22,7 @@ namespace EvleDor.Core.Json
         public static string Serialize(object value)
         {
             var sb = new StringBuilder();
-            Write(sb, value, 0);
+            Write(sb, value);
             return sb.ToString();
         }
 
@@ -48,11 +48,8 @@ namespace EvleDor.Core.Json
 
         // ------------------------------------------------------------------ writing
 
-        private const int MaxDepth = 64;
-
-        private static void Write(StringBuilder sb, object value, int depth)
+        private static void Write(StringBuilder sb, object value)
         {
-            if (depth > MaxDepth) throw new FormatException("The value nests too deeply.");
             switch (value)
             {
                 case null: sb.Append("null"); return;
@@ -79,7 +76,7 @@ namespace EvleDor.Core.Json
                         firstKey = false;
                         WriteString(sb, System.Convert.ToString(entry.Key, CultureInfo.InvariantCulture));
                         sb.Append(':');
-                        Write(sb, entry.Value, depth + 1);
+                        Write(sb, entry.Value);
                     }
                     sb.Append('}');
                     return;
@@ -90,7 +87,7 @@ namespace EvleDor.Core.Json
                     {
                         if (!firstItem) sb.Append(',');
                         firstItem = false;
-                        Write(sb, item, depth + 1);
+                        Write(sb, item);
                     }
                     sb.Append(']');
                     return;
@@ -105,7 +102,7 @@ namespace EvleDor.Core.Json
                 first = false;
                 WriteString(sb, anonymous ? member.Name : LowerFirst(member.Name));
                 sb.Append(':');
-                Write(sb, member is PropertyInfo p ? p.GetValue(value, null) : ((FieldInfo)member).GetValue(value), depth + 1);
+                Write(sb, member is PropertyInfo p ? p.GetValue(value, null) : ((FieldInfo)member).GetValue(value));
             }
             sb.Append('}');
         }
@@ -382,22 +379,21 @@ namespace EvleDor.Core.Json
 
             public object ParseDocument()
             {
-                object value = ParseValue(0);
+                object value = ParseValue();
                 SkipSpace();
                 if (_i != _s.Length) throw Error("text after the value");
                 return value;
             }
 
-            private object ParseValue(int depth)
+            private object ParseValue()
             {
-                if (depth > MaxDepth) throw Error("nesting too deep");
                 SkipSpace();
                 if (_i >= _s.Length) throw Error("unexpected end");
                 char c = _s[_i];
                 switch (c)
                 {
-                    case '{': return ParseObject(depth);
-                    case '[': return ParseArray(depth);
+                    case '{': return ParseObject();
+                    case '[': return ParseArray();
                     case '"': return ParseString();
                     case 't': Expect("true"); return true;
                     case 'f': Expect("false"); return false;
@@ -407,7 +403,7 @@ namespace EvleDor.Core.Json
                 throw Error("unexpected character '" + c + "'");
             }
 
-            private Dictionary<string, object> ParseObject(int depth)
+            private Dictionary<string, object> ParseObject()
             {
                 var map = new Dictionary<string, object>();
                 _i++;
@@ -422,7 +418,7 @@ namespace EvleDor.Core.Json
                     if (Peek() != ':') throw Error("':' expected");
                     _i++;
                     // A repeated name keeps its last value.
-                    map[key] = ParseValue(depth + 1);
+                    map[key] = ParseValue();
                     SkipSpace();
                     char c = Peek();
                     _i++;
@@ -431,7 +427,7 @@ namespace EvleDor.Core.Json
                 }
             }
 
-            private List<object> ParseArray(int depth)
+            private List<object> ParseArray()
             {
                 var list = new List<object>();
                 _i++;
@@ -439,7 +435,7 @@ namespace EvleDor.Core.Json
                 if (Peek() == ']') { _i++; return list; }
                 while (true)
                 {
-                    list.Add(ParseValue(depth + 1));
+                    list.Add(ParseValue());
                     SkipSpace();
                     char c = Peek();
                     _i++;
