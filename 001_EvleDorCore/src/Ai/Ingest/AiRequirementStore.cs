@@ -27,7 +27,6 @@ namespace EvleDor.Core.Ai.Ingest
 
         public static Result<AiRequirementStore> Open(AiStore store)
         {
-            if (store == null) return Result<AiRequirementStore>.Failure("ai.storeUnavailable", "מאגר ה-AI של הפרויקט לא נפתח.");
             return Result<AiRequirementStore>.Success(new AiRequirementStore(store.Folder));
         }
 

@@ -19,10 +19,9 @@ namespace EvleDor.Core.Ai.Meetings
         /// settings carry it on every request.</param>
         public CloudTranscriptionEngine(ICloudSpeechClient client, Func<bool> cloudAllowed, string name, string language)
         {
-            _client = client ?? throw new ArgumentNullException(nameof(client));
-            // No answer counts as not allowed.
-            _cloudAllowed = cloudAllowed ?? (() => false);
-            Info = new EngineInfo { Name = name ?? "", Kind = EngineKind.Cloud };
+            _client = client;
+            _cloudAllowed = cloudAllowed;
+            Info = new EngineInfo { Name = name, Kind = EngineKind.Cloud };
         }
 
         public EngineInfo Info { get; }
@@ -36,7 +35,7 @@ namespace EvleDor.Core.Ai.Meetings
             var request = new CloudSpeechRequest { WavBytes = WavCodec.WriteMono16(audio.Samples, audio.Rate) };
             EngineChunkResult result = await _client.RecognizeAsync(request, ct).ConfigureAwait(false);
             // The client answers a cancel with a result; an engine throws it.
-            if (result != null && !result.Ok) ct.ThrowIfCancellationRequested();
+            if (!result.Ok) ct.ThrowIfCancellationRequested();
             return result;
         }
     }

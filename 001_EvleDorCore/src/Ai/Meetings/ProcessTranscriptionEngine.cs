@@ -22,7 +22,7 @@ namespace EvleDor.Core.Ai.Meetings
 
         public ProcessTranscriptionEngine(ProcessEngineConfig config)
         {
-            _cfg = config ?? throw new ArgumentNullException(nameof(config));
+            _cfg = config;
             Info = new EngineInfo
             {
                 Name = config.Name, Kind = EngineKind.Local,

@@ -22,8 +22,7 @@ namespace EvleDor.Core.Ai.Memory
 
         public static void Approve(DecisionDraft draft, IClock clock)
         {
-            if (draft == null) return;
-            DateTime now = (clock ?? new SystemClock()).UtcNow;
+            DateTime now = clock.UtcNow;
             lock (Gate)
             {
                 foreach (string stale in Approved.Where(kv => now - kv.Value > Lifetime).Select(kv => kv.Key).ToList())
@@ -34,8 +33,7 @@ namespace EvleDor.Core.Ai.Memory
 
         public static bool TryConsume(DecisionDraft draft, IClock clock)
         {
-            if (draft == null) return false;
-            DateTime now = (clock ?? new SystemClock()).UtcNow;
+            DateTime now = clock.UtcNow;
             string key = KeyOf(draft);
             lock (Gate)
             {
