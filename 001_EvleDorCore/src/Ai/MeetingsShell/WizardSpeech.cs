@@ -59,9 +59,7 @@ namespace EvleDor.Core.Ai.MeetingsShell
         /// </summary>
         public static Link Find(IEngineStore store, Func<string> wizardKey)
         {
-            EngineConfig config;
-            try { config = store?.Load(); }
-            catch (Exception) { return null; }
+            EngineConfig config = store.Load();
             if (config == null || config.Engine != Frozen.EngineKind.Azure || config.Auth == EngineAuth.MicrosoftSignIn)
                 return null;
 
@@ -70,9 +68,7 @@ namespace EvleDor.Core.Ai.MeetingsShell
                 || u.Scheme != Uri.UriSchemeHttps)
                 return null;
 
-            string key;
-            try { key = wizardKey?.Invoke(); }
-            catch (Exception) { key = null; }
+            string key = wizardKey();
             if (string.IsNullOrWhiteSpace(key)) return null;
 
             string version = string.IsNullOrWhiteSpace(config.ApiVersion) ? AzureWire.ApiVersion : config.ApiVersion.Trim();
@@ -103,7 +99,7 @@ namespace EvleDor.Core.Ai.MeetingsShell
             {
                 EngineChunkResult r = await client(ConfigFor(link, name))
                     .RecognizeAsync(new CloudSpeechRequest { WavBytes = silence }, ct).ConfigureAwait(false);
-                if (r != null && r.Ok) return name;
+                if (r.Ok) return name;
             }
             return null;
         }

@@ -136,19 +136,15 @@ namespace EvleDor.Core.Ai.Agent.Revit
         private RevitConnectionState Compose(RevitConnectionState live)
         {
             if (_offline == null) return live;
-            try
-            {
-                // Asked on every state, Revit there or not: a source keyed on the connection
-                // (SnapshotOfflineSource.ForConnection) learns the open model's key this way and
-                // keeps it once Revit is gone.
-                bool available = _offline.Available;
-                bool away = live.Kind == RevitConnectionKind.PluginMissing || live.Kind == RevitConnectionKind.RevitNotReachable;
-                DateTime? asOf = _offline.AsOfUtc;
-                return away && available && asOf.HasValue
-                    ? RevitConnectionState.Offline(asOf.Value, _offline.ModelTitle)
-                    : live;
-            }
-            catch (Exception) { return live; }
+            // Asked on every state, Revit there or not: a source keyed on the connection
+            // (SnapshotOfflineSource.ForConnection) learns the open model's key this way and
+            // keeps it once Revit is gone.
+            bool available = _offline.Available;
+            bool away = live.Kind == RevitConnectionKind.PluginMissing || live.Kind == RevitConnectionKind.RevitNotReachable;
+            DateTime? asOf = _offline.AsOfUtc;
+            return away && available && asOf.HasValue
+                ? RevitConnectionState.Offline(asOf.Value, _offline.ModelTitle)
+                : live;
         }
 
         private RevitConnectionState Publish(RevitConnectionState s)

@@ -71,7 +71,7 @@ namespace EvleDor.Core.Ai.Providers.Engines
                 new ToolChatMessage { Role = "user", Content = c.Prompt },
             };
             var first = await Ask(provider, messages, usage, ct).ConfigureAwait(false);
-            if (!first.Ok || first.Value == null) { return Judged(first); }
+            if (!first.Ok) { return Judged(first); }
             var reply = first.Value;
             switch (c.Kind)
             {
@@ -93,7 +93,7 @@ namespace EvleDor.Core.Ai.Providers.Engines
                 });
             }
             var second = await Ask(provider, messages, usage, ct).ConfigureAwait(false);
-            if (!second.Ok || second.Value == null) { return Judged(second); }
+            if (!second.Ok) { return Judged(second); }
             return Result<bool>.Success(c.Kind == FitKind.RoundTrip
                 ? FitGrader.MarkerOk(second.Value)
                 : FitGrader.NoToolOk(second.Value));
@@ -103,13 +103,13 @@ namespace EvleDor.Core.Ai.Providers.Engines
             ToolChatReply usage, CancellationToken ct)
         {
             var r = await provider.ChatWithTools(messages, FitCases.Tools, ct).ConfigureAwait(false);
-            if (r != null && r.Ok && r.Value != null)
+            if (r.Ok)
             {
                 usage.TokensIn += r.Value.TokensIn;
                 usage.TokensOut += r.Value.TokensOut;
                 usage.CachedTokensIn += r.Value.CachedTokensIn;
             }
-            return r ?? Result<ToolChatReply>.Failure(ProviderErrorCodes.BadResponse);
+            return r;
         }
 
         // A failure that belongs to the case fails the case; any other ends the run.

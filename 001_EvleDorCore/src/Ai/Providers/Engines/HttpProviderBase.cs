@@ -37,7 +37,7 @@ namespace EvleDor.Core.Ai.Providers.Engines
             {
                 ct.ThrowIfCancellationRequested();
                 HttpReply reply;
-                try { reply = await _transport.Post(url, body, headers(), ct).ConfigureAwait(false) ?? new HttpReply(0, "", true); }
+                try { reply = await _transport.Post(url, body, headers(), ct).ConfigureAwait(false); }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception) { reply = new HttpReply(0, "", true); }
                 if (reply.IsSuccess || attempt >= _backoffMs.Length || !isRetryable(reply, attempt)) { return reply; }

@@ -43,7 +43,6 @@ namespace EvleDor.Core.Ai.Providers.Engines
         /// </summary>
         public static string SafeDetail(string engineTag, HttpReply reply, string apiKey)
         {
-            if (reply == null) { return "engine=" + engineTag; }
             if (reply.TransportError) { return "engine=" + engineTag + " transport"; }
             string detail = "engine=" + engineTag + " status=" + reply.StatusCode;
             string error = ErrorCode(reply.Body);
