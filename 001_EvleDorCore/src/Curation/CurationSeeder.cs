@@ -19,12 +19,10 @@ namespace EvleDor.Core.Curation
         /// </summary>
         public static int MigrateLegacyCurtainWallExplosion(StoreDocument doc)
         {
-            if (doc?.Items == null) return 0;
-
             // Only regular items named as a companion of a curtain-wall group are exploded parts;
             // a curtain wall tied to another curtain wall stays.
             var companions = new HashSet<string>(doc.Items
-                .Where(i => i.IsCurtainWall && i.CompanionStableIds != null)
+                .Where(i => i.IsCurtainWall)
                 .SelectMany(i => i.CompanionStableIds), StringComparer.Ordinal);
             var exploded = new HashSet<string>(doc.Items
                 .Where(i => !i.IsCurtainWall && companions.Contains(i.StableId))
@@ -35,14 +33,11 @@ namespace EvleDor.Core.Curation
 
             foreach (var item in doc.Items)
             {
-                if (item.CompanionStableIds != null && item.CompanionStableIds.RemoveAll(exploded.Contains) > 0)
+                if (item.CompanionStableIds.RemoveAll(exploded.Contains) > 0)
                     item.UpdatedAt = DateTimeOffset.UtcNow;
             }
-            if (doc.BindingMap != null)
-            {
-                foreach (var key in doc.BindingMap.Keys.Where(exploded.Contains).ToList())
-                    doc.BindingMap.Remove(key);
-            }
+            foreach (var key in doc.BindingMap.Keys.Where(exploded.Contains).ToList())
+                doc.BindingMap.Remove(key);
             return removed;
         }
     }

@@ -20,7 +20,6 @@ namespace EvleDor.Core.Ai.Memory
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(project) || all == null) return;
                 var sb = new StringBuilder();
                 sb.Append("# ").Append(L.T("solrivel.memory.view_title")).Append("\n\n");
                 sb.Append(L.T("solrivel.memory.view_note")).Append("\n");
@@ -28,7 +27,7 @@ namespace EvleDor.Core.Ai.Memory
                                                 .ThenByDescending(x => x.Id, StringComparer.Ordinal))
                 {
                     sb.Append("\n## ").Append(d.Subject);
-                    if (superseded != null && superseded.Contains(d.Id)) sb.Append(" (").Append(L.T("solrivel.memory.view_superseded")).Append(')');
+                    if (superseded.Contains(d.Id)) sb.Append(" (").Append(L.T("solrivel.memory.view_superseded")).Append(')');
                     if (!d.Verified) sb.Append(" (").Append(L.T("solrivel.memory.unverified")).Append(')');
                     sb.Append("\n\n").Append(d.Date).Append(" | ").Append(d.Author).Append(" | ").Append(d.Source);
                     if (d.Anchor.Length > 0) sb.Append(" | ").Append(d.Anchor);

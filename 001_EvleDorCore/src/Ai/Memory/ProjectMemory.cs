@@ -20,7 +20,7 @@ namespace EvleDor.Core.Ai.Memory
         /// </summary>
         public static IProjectMemory Open(string projectFolder, IClock clock, string userName)
         {
-            return new ProjectMemoryImpl(projectFolder, clock ?? new SystemClock(), userName);
+            return new ProjectMemoryImpl(projectFolder, clock, userName);
         }
     }
 
@@ -63,18 +63,13 @@ namespace EvleDor.Core.Ai.Memory
         /// <summary>One JSON line per entry, in a file per conversation under the local conversations folder.</summary>
         public void AppendConversation(string conversationId, ConversationEntry entry)
         {
-            if (entry == null) return;
-            try
-            {
-                var name = new StringBuilder();
-                foreach (char c in conversationId ?? "")
-                    name.Append(char.IsLetterOrDigit(c) && c < 128 || c == '-' || c == '_' ? c : '_');
-                if (name.Length == 0) name.Append("conversation");
-                Directory.CreateDirectory(StoragePaths.ConversationsDir);
-                File.AppendAllText(Path.Combine(StoragePaths.ConversationsDir, name + ".jsonl"),
-                    MiniJson.Serialize(entry) + "\n", new UTF8Encoding(false));
-            }
-            catch (Exception) { }
+            var name = new StringBuilder();
+            foreach (char c in conversationId ?? "")
+                name.Append(char.IsLetterOrDigit(c) && c < 128 || c == '-' || c == '_' ? c : '_');
+            if (name.Length == 0) name.Append("conversation");
+            Directory.CreateDirectory(StoragePaths.ConversationsDir);
+            File.AppendAllText(Path.Combine(StoragePaths.ConversationsDir, name + ".jsonl"),
+                MiniJson.Serialize(entry) + "\n", new UTF8Encoding(false));
         }
 
         public AgentsMdBlock LoadAgentsMd()
