@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -13,13 +12,8 @@ namespace EvleDor.Core.Infra
     {
         public static bool IsReachable(string path, int timeoutMs)
         {
-            if (string.IsNullOrWhiteSpace(path)) return false;
-            try
-            {
-                Task<bool> probe = Task.Run(() => Directory.Exists(path));
-                return probe.Wait(Math.Max(0, timeoutMs)) && probe.Result;
-            }
-            catch (Exception) { return false; }
+            Task<bool> probe = Task.Run(() => Directory.Exists(path));
+            return probe.Wait(timeoutMs) && probe.Result;
         }
     }
 }

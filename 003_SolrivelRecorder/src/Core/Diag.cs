@@ -14,7 +14,6 @@ namespace Solrivel.Recorder.Core
         /// <summary>The exception's type name, with its HRESULT for a COM or Win32 failure.</summary>
         public static string Of(Exception ex)
         {
-            if (ex == null) return null;
             string name = ex.GetType().Name;
             return ex is ExternalException ? name + ":0x" + ex.HResult.ToString("X8") : name;
         }

@@ -44,13 +44,11 @@ namespace EvleDor.Core.Ai.Metering
                 _file.Entries.Add(entry);
             }
 
-            long inTokens = Math.Max(0, tokensIn);
-            long outTokens = Math.Max(0, tokensOut);
-            entry.TokensIn += inTokens;
-            entry.TokensOut += outTokens;
-            entry.Calls += Math.Max(0, calls);
+            entry.TokensIn += tokensIn;
+            entry.TokensOut += tokensOut;
+            entry.Calls += calls;
             ModelPrice price = _file.PriceFor(label);
-            if (price != null) entry.CostIls += price.CostOf(inTokens, outTokens);
+            if (price != null) entry.CostIls += price.CostOf(tokensIn, tokensOut);
         }
 
         /// <summary>The underlying file (for serialization).</summary>
