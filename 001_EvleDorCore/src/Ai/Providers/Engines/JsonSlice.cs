@@ -126,13 +126,10 @@ namespace EvleDor.Core.Ai.Providers.Engines
             return i;
         }
 
-        /// <summary>
-        /// The index just past the value starting at i, or -1 when the value is malformed.
-        /// Nesting is bounded so a hostile reply cannot exhaust the stack.
-        /// </summary>
-        private static int End(string s, int i, int depth = 0)
+        /// <summary>The index just past the value starting at i, or -1 when the value is malformed.</summary>
+        private static int End(string s, int i)
         {
-            if (i >= s.Length || depth > 128) { return -1; }
+            if (i >= s.Length) { return -1; }
             char c = s[i];
             if (c == '"')
             {
@@ -154,13 +151,13 @@ namespace EvleDor.Core.Ai.Providers.Engines
                     if (c == '{')
                     {
                         if (s[j] != '"') { return -1; }
-                        int keyEnd = End(s, j, depth + 1);
+                        int keyEnd = End(s, j);
                         if (keyEnd < 0) { return -1; }
                         j = Skip(s, keyEnd);
                         if (j >= s.Length || s[j] != ':') { return -1; }
                         j = Skip(s, j + 1);
                     }
-                    int end = End(s, j, depth + 1);
+                    int end = End(s, j);
                     if (end < 0) { return -1; }
                     j = Skip(s, end);
                     if (j >= s.Length) { return -1; }
