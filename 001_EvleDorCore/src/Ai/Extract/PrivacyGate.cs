@@ -13,7 +13,6 @@ namespace EvleDor.Core.Ai.Extract
 
         public static Result<Unit> CheckExtractionAllowed(IInferenceProvider provider, bool operatorConsented)
         {
-            if (provider == null) return Result.Failure("ai.noProvider", "לא הוגדר ספק AI.");
             if (provider.Privacy?.TrainsOnData == true && !operatorConsented)
             {
                 return Result.Failure(TrainsOnDataCode,
