@@ -85,8 +85,6 @@ namespace EvleDor.Ui
             void BindToHandler(IntPtr bindContext, ref Guid handler, ref Guid riid, out IntPtr result);
             void GetParent(out IShellItem parent);
             void GetDisplayName(uint form, out IntPtr name);
-            void GetAttributes(uint mask, out uint attributes);
-            void Compare(IShellItem other, uint hint, out int order);
         }
     }
 }
