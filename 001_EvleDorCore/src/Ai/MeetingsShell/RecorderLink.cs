@@ -23,8 +23,8 @@ namespace EvleDor.Core.Ai.MeetingsShell
 
         public RecorderLink(string helperExe, string root)
         {
-            _exe = helperExe ?? "";
-            _root = root ?? "";
+            _exe = helperExe;
+            _root = root;
         }
 
         public event Action<string> Line;
