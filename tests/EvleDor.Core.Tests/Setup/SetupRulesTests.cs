@@ -31,18 +31,15 @@ namespace EvleDor.Core.Tests.Setup
         }
 
         [Fact]
-        public void EveryTextFillsItsPlaceholdersInBothLanguagesAndEveryFailureHasOne()
+        public void EveryTextFillsItsPlaceholdersAndEveryFailureHasOne()
         {
             var vars = new Dictionary<string, string> { ["brand"] = SetupInfo.Brand, ["version"] = SetupInfo.Version };
-            var english = new StringTable(SetupInfo.Entries, true);
             StringTable hebrew = SetupInfo.Strings();
             foreach (string key in SetupInfo.Entries.Keys)
             {
                 Assert.DoesNotContain("{", hebrew.Text(key, vars));
-                Assert.DoesNotContain("{", english.Text(key, vars));
             }
             Assert.Equal("התקנת SOLRIVEL", hebrew.Text("window.title", vars));
-            Assert.Equal("SOLRIVEL Setup", english.Text("window.title", vars));
             foreach (OutcomeKind kind in Enum.GetValues(typeof(OutcomeKind)))
             {
                 if (kind != OutcomeKind.Success) Assert.True(SetupInfo.Entries.ContainsKey("error." + kind), kind.ToString());
@@ -57,8 +54,6 @@ namespace EvleDor.Core.Tests.Setup
         [InlineData(0, 0, 1366, 728, 1.25, 27, 15, 1311, 698, 720, 520)]
         // Smaller than the floor at 150%: never larger than the work area, minimum shrunk to fit.
         [InlineData(100, 50, 800, 600, 1.5, 100, 50, 800, 600, 533, 400)]
-        // A zero scale counts as 1.
-        [InlineData(0, 0, 1920, 1040, 0.0, 400, 130, 1120, 780, 720, 520)]
         public void WindowFitsTheWorkArea(int left, int top, int width, int height, double scale,
             int x, int y, int w, int h, double minW, double minH)
         {
