@@ -54,6 +54,8 @@ namespace EvleDor.Core.Tests.Setup
         [InlineData(0, 0, 1366, 728, 1.25, 27, 15, 1311, 698, 720, 520)]
         // Smaller than the floor at 150%: never larger than the work area, minimum shrunk to fit.
         [InlineData(100, 50, 800, 600, 1.5, 100, 50, 800, 600, 533, 400)]
+        // A zero scale counts as 1.
+        [InlineData(0, 0, 1920, 1040, 0.0, 400, 130, 1120, 780, 720, 520)]
         public void WindowFitsTheWorkArea(int left, int top, int width, int height, double scale,
             int x, int y, int w, int h, double minW, double minH)
         {

@@ -50,6 +50,13 @@ public static class ShellWindowFit
     /// </summary>
     public static ShellWindowPlace Place(int workLeft, int workTop, int workWidth, int workHeight, double scale)
     {
+        // A zero or negative scale would divide by zero or flip the signs in the minimum sizes
+        // below, so it is treated as 1.
+        if (scale <= 0)
+        {
+            scale = 1;
+        }
+
         int w = Side(workWidth, Width, SmallestWidth, scale);
         int h = Side(workHeight, Height, SmallestHeight, scale);
         // Centring uses device pixels: a 1600-wide work area holding a 1075-pixel window puts x at
