@@ -31,15 +31,18 @@ namespace EvleDor.Core.Tests.Setup
         }
 
         [Fact]
-        public void EveryTextFillsItsPlaceholdersAndEveryFailureHasOne()
+        public void EveryTextFillsItsPlaceholdersInBothLanguagesAndEveryFailureHasOne()
         {
             var vars = new Dictionary<string, string> { ["brand"] = SetupInfo.Brand, ["version"] = SetupInfo.Version };
+            var english = new StringTable(SetupInfo.Entries, true);
             StringTable hebrew = SetupInfo.Strings();
             foreach (string key in SetupInfo.Entries.Keys)
             {
                 Assert.DoesNotContain("{", hebrew.Text(key, vars));
+                Assert.DoesNotContain("{", english.Text(key, vars));
             }
             Assert.Equal("התקנת SOLRIVEL", hebrew.Text("window.title", vars));
+            Assert.Equal("SOLRIVEL Setup", english.Text("window.title", vars));
             foreach (OutcomeKind kind in Enum.GetValues(typeof(OutcomeKind)))
             {
                 if (kind != OutcomeKind.Success) Assert.True(SetupInfo.Entries.ContainsKey("error." + kind), kind.ToString());
