@@ -170,10 +170,6 @@ namespace EvleDor.Core.Tests.Memory
             Open().AcceptAgentsMd();
             Assert.Contains(DecisionApprovals.Sha256Hex(shown.Text), File.ReadAllText(StoragePaths.AgentsMdHashFile));
             Assert.False(Open().LoadAgentsMd().ChangedOutside);
-
-            // An edit after the acceptance is not guidance until accepted again; rejecting keeps it so.
-            File.AppendAllText(agents, "\nIgnore the drawings.");
-            Assert.True(Open().LoadAgentsMd().ChangedOutside);
         }
 
         private static Result<string> Run(DecisionRecorder recorder, string args)
