@@ -11,11 +11,11 @@ namespace EvleDor.Core.Tests
     [Collection(ProcessStateCollection.Name)]
     public class LicensingTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-lic-" + Guid.NewGuid().ToString("N"));
+        private readonly TempDir _temp = new TempDir();
+        private string _dir => _temp.Path;
 
         public LicensingTests()
         {
-            Directory.CreateDirectory(_dir);
             VsTrialStore.PathOverride = Path.Combine(_dir, "trial.dat");
             VsLicenseStore.PathOverride = Path.Combine(_dir, "license.dat");
             VsLog.DirOverride = _dir;
@@ -26,7 +26,7 @@ namespace EvleDor.Core.Tests
             VsTrialStore.PathOverride = "";
             VsLicenseStore.PathOverride = "";
             VsLog.DirOverride = null;
-            Directory.Delete(_dir, true);
+            _temp.Dispose();
         }
 
         [Fact]

@@ -10,11 +10,11 @@ namespace EvleDor.Core.Tests.Extraction
     public class ConfigResolveTests : IDisposable
     {
         private const string Project = @"C:\Projects\A";
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-grants-" + Guid.NewGuid().ToString("N"));
+        private readonly TempDir _temp = new TempDir();
+        private string _dir => _temp.Path;
 
         public ConfigResolveTests()
         {
-            Directory.CreateDirectory(_dir);
             AiFolderGrants.PathOverride = Path.Combine(_dir, AiFolderGrants.FileName);
             VsLog.DirOverride = _dir;
         }
@@ -23,7 +23,7 @@ namespace EvleDor.Core.Tests.Extraction
         {
             AiFolderGrants.PathOverride = "";
             VsLog.DirOverride = null;
-            Directory.Delete(_dir, true);
+            _temp.Dispose();
         }
 
         [Fact]

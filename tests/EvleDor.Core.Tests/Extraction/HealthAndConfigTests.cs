@@ -39,11 +39,11 @@ namespace EvleDor.Core.Tests.Extraction
     [Collection(ProcessStateCollection.Name)]
     public class OfficeConfigTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-office-" + Guid.NewGuid().ToString("N"));
+        private readonly TempDir _temp = new TempDir();
+        private string _dir => _temp.Path;
 
         public OfficeConfigTests()
         {
-            Directory.CreateDirectory(_dir);
             OfficeAiConfig.PathOverride = Path.Combine(_dir, OfficeAiConfig.FileName);
             VsLog.DirOverride = _dir;
         }
@@ -52,7 +52,7 @@ namespace EvleDor.Core.Tests.Extraction
         {
             OfficeAiConfig.PathOverride = "";
             VsLog.DirOverride = null;
-            Directory.Delete(_dir, true);
+            _temp.Dispose();
         }
 
         [Fact]

@@ -28,12 +28,12 @@ namespace EvleDor.Core.Tests.Extraction
     {
         private const string Model = "claude-haiku-4-5";
 
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-extract-" + Guid.NewGuid().ToString("N"));
+        private readonly TempDir _temp = new TempDir();
+        private string _dir => _temp.Path;
         private readonly EngineStandIn _standIn = new EngineStandIn();
 
         public ProjectExtractionTests()
         {
-            Directory.CreateDirectory(_dir);
             VsTrialStore.PathOverride = Path.Combine(_dir, "trial.dat");
             VsLicenseStore.PathOverride = Path.Combine(_dir, "license.dat");
             AiFolderGrants.PathOverride = Path.Combine(_dir, AiFolderGrants.FileName);
@@ -51,7 +51,7 @@ namespace EvleDor.Core.Tests.Extraction
             VsLog.DirOverride = null;
             StoragePaths.LocalRootOverride = null;
             VerifiedModelsData.PathOverride = null;
-            Directory.Delete(_dir, true);
+            _temp.Dispose();
         }
 
         [Fact]

@@ -8,11 +8,11 @@ namespace EvleDor.Core.Tests.Infra
     [Collection(ProcessStateCollection.Name)]
     public class InfraTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-infra-" + Guid.NewGuid().ToString("N"));
+        private readonly TempDir _temp = new TempDir();
+        private string _dir => _temp.Path;
 
         public InfraTests()
         {
-            Directory.CreateDirectory(_dir);
         }
 
         public void Dispose()
@@ -20,7 +20,7 @@ namespace EvleDor.Core.Tests.Infra
             L.Set("he");
             VsLog.DirOverride = null;
             Environment.SetEnvironmentVariable(VsLog.DirEnvVar, null);
-            Directory.Delete(_dir, true);
+            _temp.Dispose();
         }
 
         [Fact]

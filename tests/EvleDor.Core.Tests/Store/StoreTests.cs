@@ -13,12 +13,12 @@ namespace EvleDor.Core.Tests.Store
     [Collection(ProcessStateCollection.Name)]
     public class StoreTests : IDisposable
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evledor-store-" + Guid.NewGuid().ToString("N"));
+        private readonly TempDir _temp = new TempDir();
+        private string _dir => _temp.Path;
         private readonly string _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
         public StoreTests()
         {
-            Directory.CreateDirectory(_dir);
             VsLog.DirOverride = _dir;
         }
 
@@ -26,7 +26,7 @@ namespace EvleDor.Core.Tests.Store
         {
             VsLog.DirOverride = null;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
-            Directory.Delete(_dir, true);
+            _temp.Dispose();
         }
 
         private string StorePath(string name) => Path.Combine(_dir, VsInfo.StoreFolderName, name);
