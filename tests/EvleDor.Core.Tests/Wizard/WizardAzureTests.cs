@@ -32,12 +32,9 @@ namespace EvleDor.Core.Tests.Wizard
         public WizardAzureTests()
         {
             OfficeAiConfig.PathOverride = Path.Combine(_root.Root, "office-ai-config.json");
-            // The models the setup may deploy: the refreshed recommendations in the local root.
-            Directory.CreateDirectory(StoragePaths.LocalRoot);
-            File.WriteAllText(Path.Combine(StoragePaths.LocalRoot, "recommended-models.json"), "{\"engines\":{\"azure\":[\"gpt-4.1-mini\"]}}");
             _azure = new AzureManagementStandIn(new HttpClientTransport(), _standIn.BaseFor(EngineKind.Azure));
             _azure.AddSubscription("11111111-2222-3333-4444-555555555555", "Office pay-as-you-go", "tenant-1", owner: true);
-            _azure.AddModel("swedencentral", "gpt-4.1-mini", "2025-04-14", "DataZoneStandard", 30);
+            _azure.AddModel("swedencentral", "gpt-4o-mini", "2025-04-14", "DataZoneStandard", 30);
         }
 
         public void Dispose()
@@ -75,6 +72,7 @@ namespace EvleDor.Core.Tests.Wizard
             Assert.Equal(EngineAuth.MicrosoftSignIn, saved.Auth);
             Assert.Equal(EngineKind.Azure, saved.Engine);
             Assert.Equal("solrivel-main", saved.Deployment);
+            Assert.Equal("gpt-4o-mini", saved.ModelId);
             Assert.Equal("https://" + AzureProvisioner.AccountNameFor("11111111-2222-3333-4444-555555555555") + ".openai.azure.com", saved.Endpoint);
             Assert.False(File.Exists(StoragePaths.EngineKeyFile));
 
