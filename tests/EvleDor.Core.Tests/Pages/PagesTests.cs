@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -119,6 +120,49 @@ namespace EvleDor.Core.Tests.Pages
             kit.Pane.Handle(run.Post("cardAction"));
             await kit.Pane.WhenIdle();
             Assert.Equal("collapsed", kit.Cards().Single().GetProperty("state").GetString());
+        }
+
+        [Fact]
+        public async Task PanelPageSendsEachGuidanceActionAndDrawsThePanesReplies()
+        {
+            using var kit = new PaneKit(engine: false);
+            JsonElement state = kit.Post("getState").GetProperty("data");
+            var run = new PageRun
+            {
+                Strings = true,
+                Replies = { ["getState"] = state.GetRawText() },
+                Click = { "#agentsMd", "#agentsMdAccept", "#agentsMdReject" },
+            }.Open("panel/index.html");
+            Assert.Contains(">" + L.T("solrivel.panel.agentsMd") + "</button>", run.Dom);
+            Assert.Contains(">" + L.T("solrivel.shell.terms.accept") + "</button>", run.Dom);
+            var posts = new List<string>();
+            var actions = new List<object>();
+            foreach (string p in run.Posts)
+            {
+                MiniJson.ParseEnvelope(p, out _, out string verb, out string payload);
+                if (verb != "agentsMd") continue;
+                posts.Add(p);
+                actions.Add(MiniJson.Deserialize<Dictionary<string, object>>(payload)["action"]);
+            }
+            Assert.Equal(new object[] { "show", "accept", "reject" }, actions);
+
+            // Shown before the project has guidance, then accepted and rejected once it has.
+            kit.Pane.Handle(posts[0]);
+            await kit.Pane.WhenIdle();
+            string agents = StoragePaths.AgentsMd(kit.Project);
+            Directory.CreateDirectory(Path.GetDirectoryName(agents));
+            File.WriteAllText(agents, "# Guidance\nQuote the drawing number.");
+            kit.Pane.Handle(posts[1]);
+            await kit.Pane.WhenIdle();
+            kit.Pane.Handle(posts[2]);
+            await kit.Pane.WhenIdle();
+
+            var drawn = new PageRun { Strings = true, Replies = { ["getState"] = state.GetRawText() } };
+            drawn.Events.AddRange(kit.Posted().Where(p => p.TryGetProperty("event", out var e) && e.GetString() == "message").Select(p => p.GetRawText()));
+            drawn.Open("panel/index.html");
+            Assert.Contains(L.T("solrivel.cards.pane.agentsMdNone"), drawn.Dom);
+            Assert.Contains(L.T("solrivel.cards.pane.agentsMdAccepted"), drawn.Dom);
+            Assert.Contains(L.T("solrivel.cards.pane.agentsMdRejected"), drawn.Dom);
         }
     }
 }

@@ -1737,6 +1737,8 @@ namespace EvleDor.Core.Ai.Pane
                 if (key.StartsWith(PanelLabelPrefix, StringComparison.Ordinal))
                     labels[key] = SolrivelStrings.Find(key) ?? "";
             labels["solrivel.panel.settings"] = L.T("solrivel.cards.pane.act.settings");
+            labels["solrivel.panel.agentsMdAccept"] = L.T("solrivel.shell.terms.accept");
+            labels["solrivel.panel.agentsMdReject"] = L.T("solrivel.shell.terms.dismiss");
             return labels;
         }
 

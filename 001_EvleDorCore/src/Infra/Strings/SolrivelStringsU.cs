@@ -36,6 +36,7 @@ internal static class SolrivelStringsU
         { "solrivel.panel.busy", new[] { "עובד על זה", "Working on it" } },
         { "solrivel.panel.log", new[] { "השיחה", "Conversation" } },
         { "solrivel.panel.source", new[] { "הבקשה נוצרה אחרי קריאת:", "This request came after reading:" } },
+        { "solrivel.panel.agentsMd", new[] { "הנחיות המשרד", "Office guidance" } },
         { "solrivel.panel.err.bad_payload", new[] { "הבקשה לא התקבלה. אפשר לנסות שוב", "The request was not accepted. You can try again" } },
         { "solrivel.panel.err.card_inactive", new[] { "הכרטיס הזה כבר לא פעיל", "This card is no longer active" } },
         { "solrivel.panel.err.busy", new[] { "עדיין עובד על הבקשה הקודמת", "Still working on the previous request" } },
