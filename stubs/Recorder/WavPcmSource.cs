@@ -1,7 +1,8 @@
 // Stand-in for the microphone and the per-process loopback device (WASAPI capture), which do not
 // exist on this machine. It plays a 16 kHz mono 16-bit PCM WAV file in real time: 20 ms of
 // samples whenever 20 ms have passed on the recorder's clock, stamped with the moment they end.
-// Stop holds the place and Start goes on from it; at the end of the file the source falls quiet.
+// The recorder's device wrapper makes a new source on each start, so after a pause the file plays
+// again from its start; at the end of the file the source falls quiet.
 // The recorder's start uses it when SOLRIVEL_RECORDER_WAV names a file.
 using System;
 using System.IO;

@@ -765,7 +765,7 @@ namespace Solrivel.Recorder.Core
                     if (MeetingStore.ApplyRetention(Dir, retention, _env.Clock, out string _, out List<string> failed))
                     {
                         fields["retention"] = retention;
-                        fields["mediaDeleted"] = failed.Count == 0;
+                        if (retention == Retention.Delete) fields["mediaDeleted"] = failed.Count == 0;
                         if (failed.Count > 0) fields["failed"] = failed;
                     }
                     // Retention may remove the whole directory, so whether it still exists is

@@ -27,8 +27,8 @@ namespace EvleDor.Core.Ai.Wizard
         private static string DownloadFromCatalog()
         {
             return L.Lang == "en"
-                ? "https://downloads.example/en/install"
-                : "https://downloads.example/install";
+                ? "https://catalog.example/en/install"
+                : "https://catalog.example/install";
         }
 
         // Aviso con el enlace de descarga y los textos para copiarlo.
