@@ -30,6 +30,7 @@ namespace EvleDor.Core.Ai.Agent
         private readonly TextReader _fromServer;
         private readonly TimeSpan _timeout;
         private readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _initGate = new SemaphoreSlim(1, 1);
         private int _nextId;
         private bool _initialized;
         private Task<string> _pendingRead;
@@ -47,23 +48,33 @@ namespace EvleDor.Core.Ai.Agent
         {
             // The handshake runs only once; a failed one leaves the flag unset, so the next call
             // tries again.
-            if (_initialized) return Result.Success();
-            var response = await Request("initialize", new Dictionary<string, object>
+            await _initGate.WaitAsync(ct).ConfigureAwait(false);
+            try
             {
-                ["protocolVersion"] = ProtocolVersion,
-                ["capabilities"] = new Dictionary<string, object>(),
-                ["clientInfo"] = new Dictionary<string, object> { ["name"] = "solrivel-desktop", ["version"] = "1" },
-            }, ct, timeout).ConfigureAwait(false);
-            if (!response.Ok) return Result<Unit>.Failure(response.ErrorCode, response.UserMessageHe, response.Detail);
-            // The initialized notification has no id and gets no reply, so it is written directly
-            // instead of going through Request.
-            await WriteLine(
-                MiniJson.Serialize(new Dictionary<string, object>
+                if (_initialized) return Result.Success();
+                var response = await Request("initialize", new Dictionary<string, object>
                 {
-                    ["jsonrpc"] = "2.0", ["method"] = "notifications/initialized",
-                }), ct).ConfigureAwait(false);
-            _initialized = true;
-            return Result.Success();
+                    ["protocolVersion"] = ProtocolVersion,
+                    ["capabilities"] = new Dictionary<string, object>(),
+                    ["clientInfo"] = new Dictionary<string, object> { ["name"] = "solrivel-desktop", ["version"] = "1" },
+                }, ct, timeout).ConfigureAwait(false);
+                if (!response.Ok) return Result<Unit>.Failure(response.ErrorCode, response.UserMessageHe, response.Detail);
+                // The initialized notification has no id and gets no reply, so it is written directly
+                // instead of going through Request.
+                await _gate.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    await WriteLine(
+                        MiniJson.Serialize(new Dictionary<string, object>
+                        {
+                            ["jsonrpc"] = "2.0", ["method"] = "notifications/initialized",
+                        }), ct).ConfigureAwait(false);
+                }
+                finally { _gate.Release(); }
+                _initialized = true;
+                return Result.Success();
+            }
+            finally { _initGate.Release(); }
         }
 
         /// <summary>
