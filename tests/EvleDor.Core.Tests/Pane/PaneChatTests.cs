@@ -44,5 +44,12 @@ namespace EvleDor.Core.Tests.Pane
             state = await kit.Send("getState");
             Assert.Equal("empty_with_project", state.GetProperty("data").GetProperty("state").GetString());
         }
+
+        [Fact]
+        public void TheNumberGuardKeepsADateTheUserWroteInAnotherForm()
+        {
+            var known = EvleDor.Core.Ai.Agent.Numbers.In("The site visit moved to 15.3.2026, when is it?");
+            Assert.Equal("The site visit is on 2026-03-15.", EvleDor.Core.Ai.Agent.Numbers.DropUnknown("The site visit is on 2026-03-15.", known));
+        }
     }
 }

@@ -85,8 +85,13 @@ namespace EvleDor.Core.Ai.Agent
 
         private static bool AllKnown(string sentence, HashSet<string> known)
         {
+            // Numbers inside an ISO date whose date key is known are covered by that date.
+            List<Match> dates = IsoDate.Matches(sentence).Cast<Match>()
+                .Where(iso => known.Contains(DateKey(iso.Groups[1].Value, iso.Groups[2].Value, iso.Groups[3].Value) ?? ""))
+                .ToList();
             foreach (Match token in Number.Matches(sentence))
-                if (!Canonical(token.Value).Any(known.Contains)) return false;
+                if (!dates.Any(iso => token.Index >= iso.Index && token.Index < iso.Index + iso.Length)
+                    && !Canonical(token.Value).Any(known.Contains)) return false;
             return true;
         }
 
