@@ -402,6 +402,7 @@ namespace EvleDor.Core.Ai.Agent
             _scanBlock = null;
             _linkTurn = false;
             _revitTurn = false;
+            _openDocRead = false;     // the open document may be read once in this new turn
             _turnStart = _history.Count;
             _turnSources.Clear();
             _turnDecisions.Clear();
