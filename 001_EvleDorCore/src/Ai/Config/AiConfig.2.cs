@@ -100,6 +100,9 @@ namespace EvleDor.Core.Ai.Config {
             var deployment = update.AzureDeployment?.Trim();
             if (!string.IsNullOrEmpty(deployment) && !Ai.Providers.AzureEndpointPolicy.IsValidDeployment(deployment))
                 return EvleDor.Core.Contracts.Result.Failure("ai.endpointNotAllowed", "שם הפריסה (deployment) של Azure אינו תקין — אותיות לטיניות, ספרות ו- . _ - בלבד.");
+            var strongDeployment = update.AzureStrongDeployment?.Trim();
+            if (!string.IsNullOrEmpty(strongDeployment) && !Ai.Providers.AzureEndpointPolicy.IsValidDeployment(strongDeployment))
+                return EvleDor.Core.Contracts.Result.Failure("ai.endpointNotAllowed", "שם הפריסה (deployment) של Azure אינו תקין — אותיות לטיניות, ספרות ו- . _ - בלבד.");
             var apiVersion = update.AzureApiVersion?.Trim();
             if (!string.IsNullOrEmpty(apiVersion) && !Ai.Providers.AzureEndpointPolicy.IsValidApiVersion(apiVersion))
                 return EvleDor.Core.Contracts.Result.Failure("ai.endpointNotAllowed", "גרסת ה-API של Azure אינה תקינה (למשל 2024-10-21).");
@@ -111,7 +114,7 @@ namespace EvleDor.Core.Ai.Config {
             // A blank deployment clears it, but a blank API version, model or key keeps the
             // current value; an empty key therefore cannot remove a saved key.
             if (deployment != null) office.AzureDeployment = deployment;
-            if (update.AzureStrongDeployment != null) office.AzureStrongDeployment = update.AzureStrongDeployment.Trim();
+            if (strongDeployment != null) office.AzureStrongDeployment = strongDeployment;
             if (!string.IsNullOrEmpty(apiVersion)) office.AzureApiVersion = apiVersion;
             if (!string.IsNullOrEmpty(update.GeminiModel)) office.GeminiModel = update.GeminiModel.Trim();
             if (!string.IsNullOrEmpty(update.OpenAiModel)) office.OpenAiModel = update.OpenAiModel.Trim();
