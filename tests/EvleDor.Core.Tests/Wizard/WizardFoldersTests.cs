@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using EvleDor.Core.Ai.Config;
@@ -68,6 +69,10 @@ namespace EvleDor.Core.Tests.Wizard
             Assert.Equal("Tower B", saved.Name);
             Assert.True(ProjectRegistry.Same(tower, saved.Folder));
             Assert.Equal(new[] { "dana@office.example" }, saved.Team);
+            // A registry that another run holds open is not read as empty and written over.
+            using (new FileStream(ProjectRegistry.FilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+                ProjectRegistry.Touch(annex);
+            Assert.Equal("Tower B", Assert.Single(ProjectRegistry.List()).Name);
             WizardState state = new WizardStateFile().Load();
             Assert.True(state.FoldersDone);
             Assert.Equal(office, state.OfficeFolder);

@@ -458,6 +458,15 @@ namespace EvleDor.Core.Ai.Config
 
         private static ProjectRegistryFile Read()
         {
+            return Read(false);
+        }
+
+        /// <summary>
+        /// With <paramref name="strict"/>, IO and access errors escape to the caller instead of
+        /// reading as an empty list.
+        /// </summary>
+        private static ProjectRegistryFile Read(bool strict)
+        {
             try
             {
                 string path = FilePath;
@@ -490,7 +499,7 @@ namespace EvleDor.Core.Ai.Config
 
                 return file;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!strict || !(ex is IOException || ex is UnauthorizedAccessException))
             {
                 VsLog.Write("ProjectRegistry.Read: " + ex.GetType().Name);
                 return new ProjectRegistryFile();
@@ -513,7 +522,7 @@ namespace EvleDor.Core.Ai.Config
                     // Each attempt re-reads the file and reapplies the change, so a write made by
                     // another run between attempts is kept rather than overwritten with a stale
                     // copy.
-                    ProjectRegistryFile file = Read();
+                    ProjectRegistryFile file = Read(true);
                     change(file);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     // A random suffix keeps two runs writing at once from sharing one temp file.
