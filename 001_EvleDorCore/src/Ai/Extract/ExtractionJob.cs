@@ -352,9 +352,8 @@ namespace EvleDor.Core.Ai.Extract
             if (lites == null || lites.Count == 0) return null;
             foreach (var lite in lites)
                 if (lite.Axis == failed.Axis) return lite;
-            // When no instance shares the failed axis, the first one is used; it must still pass
-            // anchoring.
-            return lites[0];
+            // When no instance shares the failed axis, the retry yields nothing.
+            return null;
         }
 
         private static List<RequirementLite> ParseResponse(string json)
