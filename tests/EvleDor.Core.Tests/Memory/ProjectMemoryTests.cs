@@ -139,6 +139,8 @@ namespace EvleDor.Core.Tests.Memory
             Assert.Equal("dana", found.Author);
             Assert.True(found.Verified);
             Assert.Contains("חיפוי חזית", File.ReadAllText(StoragePaths.DecisionsView(_project)));
+            // The day it was recorded, written in Arabic-Indic digits, finds it too.
+            Assert.Equal(found.Quote, memory.Decisions.Find("٠١/٠٣/٢٠٢٦", 5).Single().Quote);
 
             // A quote that is not in the source, and a remark about the product, are refused.
             DecisionProposal invented = recorder.Propose(args.Replace("ירושלמית", "גרניט"));

@@ -146,7 +146,7 @@ namespace EvleDor.Core.Ai.Index
         static int Year(string s)
         {
             if (string.IsNullOrEmpty(s)) return 0;   // no year written
-            int y = int.Parse(s, CultureInfo.InvariantCulture);
+            int y = Int(s);
             // Two-digit years are taken as 20xx: 08 gives 2008, 95 gives 2095.
             return s.Length == 2 ? 2000 + y : y;
         }
@@ -171,6 +171,6 @@ namespace EvleDor.Core.Ai.Index
             return Valid(y, mo, d) ? new DateRef(y, mo, d) : (DateRef?)null;
         }
 
-        private static int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+        internal static int Int(string s) => s.Aggregate(0, (n, c) => n * 10 + (int)char.GetNumericValue(c));
     }
 }

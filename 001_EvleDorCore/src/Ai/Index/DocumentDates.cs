@@ -105,7 +105,7 @@ namespace EvleDor.Core.Ai.Index
 
         private static int Int(Match m, int g)
         {
-            return Int32.Parse(m.Groups[g].Value, System.Globalization.CultureInfo.InvariantCulture);
+            return DateRefs.Int(m.Groups[g].Value);
         }
 
         /// <summary>

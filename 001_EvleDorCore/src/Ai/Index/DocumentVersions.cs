@@ -54,9 +54,9 @@ namespace EvleDor.Core.Ai.Index
             DateTime? best = null;
             foreach (Match m in DateRx.Matches(text ?? ""))
             {
-                int d = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-                int mo = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
-                int y = int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
+                int d = DateRefs.Int(m.Groups[1].Value);
+                int mo = DateRefs.Int(m.Groups[2].Value);
+                int y = DateRefs.Int(m.Groups[3].Value);
                 if (y < 100) y += 2000;
                 // The same range as DocumentDates: two-digit years are 20xx, years outside 1990 to
                 // 2100 are skipped.
