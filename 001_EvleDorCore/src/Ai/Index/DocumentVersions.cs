@@ -24,7 +24,7 @@ namespace EvleDor.Core.Ai.Index
         /// A revision marker: a revision word followed by its number.
         /// </summary>
         private static readonly Regex RevWord = new Regex(
-            @"(?:מהדורה|מהד['׳’]?|גרסה|revision|rev\.?|version|ver\.?|v)\s*[:\-]?\s*(\d{1,3})\b",
+            @"(?:מהדורה|מהד['׳’]?|גרסה|revision|rev\.?|version|(?<!\p{L})(?:ver\.?|v))\s*[:\-]?\s*(\d{1,3})\b",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         private static readonly Regex DateRx = new Regex(
