@@ -81,8 +81,10 @@ namespace EvleDor.Core.Ai.Index
             return z.ToString();
         }
 
-        /// Hebrew combining marks: nikud, cantillation and the other points in U+0591..U+05C7.
-        internal static bool IsNikud(char c) => c >= '\u0591' && c <= '\u05C7';
+        /// Hebrew combining marks: nikud, cantillation and the other points in U+0591..U+05C7,
+        /// except the maqaf, paseq and sof pasuq, which separate words.
+        internal static bool IsNikud(char c) => c >= '\u0591' && c <= '\u05C7'
+            && c != '\u05BE' && c != '\u05C0' && c != '\u05C3';
 
         /// Final forms (ך ם ן ף ץ) fold to their medial base.
         private static char FoldFinal(char c)
