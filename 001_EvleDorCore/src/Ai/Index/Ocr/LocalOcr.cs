@@ -276,7 +276,8 @@ namespace EvleDor.Core.Ai.Index.Ocr
         /// </summary>
         private static void Swap(Native n, ref IntPtr pix, IntPtr next)
         {
-            if (next == IntPtr.Zero || next == pix) return;
+            if (next == IntPtr.Zero) return;
+            if (next == pix) { n.PixDestroy(ref next); return; }
             n.PixDestroy(ref pix);
             pix = next;
         }
