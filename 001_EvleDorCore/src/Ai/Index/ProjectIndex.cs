@@ -361,7 +361,7 @@ namespace EvleDor.Core.Ai.Index
                     // This accepts "page 4", "page4", "4", "4-6" and "4–6" (en dash). A bare
                     // number only counts as a page range when it is the whole anchor. A number
                     // followed by other text does not count unless the anchor starts with "page".
-                    var m = Regex.Match(a, @"^(?:page\s*)?(\d+)\s*(?:[-–]\s*(\d+))?");
+                    var m = Regex.Match(a, @"^(?:page\s*)?(\d+)\s*(?:[-–]\s*(\d+))?", RegexOptions.IgnoreCase);
                     if (m.Success && (a.StartsWith("page", StringComparison.OrdinalIgnoreCase) || Regex.IsMatch(a, @"^\d+(\s*[-–]\s*\d+)?$")))
                     {
                         from = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
