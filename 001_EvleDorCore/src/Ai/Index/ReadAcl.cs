@@ -131,7 +131,10 @@ namespace EvleDor.Core.Ai.Index
             int sEnd = sddl.IndexOf("S:", start, StringComparison.Ordinal);
             if (sEnd < 0) sEnd = sddl.Length;
             string dacl = sddl.Substring(start, sEnd - start);
-            if (dacl.StartsWith("NO_ACCESS_CONTROL", StringComparison.Ordinal))
+            // The DACL control flags (P, AI, AR) may precede the null-DACL marker.
+            int firstAce = dacl.IndexOf('(');
+            string daclFlags = firstAce < 0 ? dacl : dacl.Substring(0, firstAce);
+            if (daclFlags.IndexOf("NO_ACCESS_CONTROL", StringComparison.Ordinal) >= 0)
             { set.Everyone = true; return set; }
             int i = 0;
             while (i < dacl.Length)
