@@ -83,6 +83,7 @@ namespace EvleDor.Core.Ai.Ingest
                 var current = new StringBuilder();
                 bool inParagraph = false;
                 bool advanced = false;
+                var outer = new Stack<StringBuilder>();
 
                 // When a "t" element has been consumed the reader already sits on the next node,
                 // so another Read() would skip it, for example an adjacent run or the paragraph's
@@ -96,8 +97,14 @@ namespace EvleDor.Core.Ai.Ingest
                         {
                             // Matching on LocalName alone means any element named "p", "t", "tab",
                             // "br" or "cr" in any namespace is treated as WordprocessingML, and a
-                            // nested "p" restarts the buffer.
+                            // nested "p" sets the outer paragraph's text aside until it closes.
                             case "p":
+                                if (reader.IsEmptyElement) break;
+                                if (inParagraph)
+                                {
+                                    outer.Push(current);
+                                    current = new StringBuilder();
+                                }
                                 inParagraph = true;
                                 current.Clear();
                                 break;
@@ -135,7 +142,8 @@ namespace EvleDor.Core.Ai.Ingest
                         // document order; an all-empty document becomes a Skipped page because
                         // CountGlyphs is zero only upstream when Lines is empty.
                         lines.Add(line);
-                        inParagraph = false;
+                        if (outer.Count > 0) current = outer.Pop();
+                        else inParagraph = false;
                     }
                 }
             }
