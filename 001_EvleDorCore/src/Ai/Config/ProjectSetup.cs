@@ -182,7 +182,7 @@ namespace EvleDor.Core.Ai.Config
             int count = 0;
             try
             {
-                foreach (string file in Directory.EnumerateFiles(folder, "*", System.IO.SearchOption.AllDirectories))
+                foreach (string file in ProjectScope.FilesUnder(folder))
                 {
                     string extension = Path.GetExtension(file);
                     if (extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase)

@@ -185,7 +185,7 @@ namespace EvleDor.Core.Ai.Ingest
             {
                 // Take stops the walk once 999 supported files are found, so a deep tree is not
                 // scanned fully.
-                return System.IO.Directory.EnumerateFiles(folder, "*", System.IO.SearchOption.AllDirectories)
+                return ProjectScope.FilesUnder(folder)
                     .Where(p => Supported.Contains(System.IO.Path.GetExtension(p))).Take(CountCap).Count();
             }
             catch (System.Exception ex) when (ex is IOException || ex is System.UnauthorizedAccessException || ex is SecurityException) { return 0; }

@@ -77,12 +77,32 @@ namespace EvleDor.Core.Ai.Ingest
             {
                 try
                 {
-                    foreach (string p in System.IO.Directory.EnumerateFiles(folder, "*", System.IO.SearchOption.AllDirectories))
+                    foreach (string p in FilesUnder(folder))
                         if (Supported.Contains(System.IO.Path.GetExtension(p)) && seen.Add(System.IO.Path.GetFullPath(p))) files.Add(p);
                 }
                 catch (System.Exception ex) when (ex is IOException || ex is System.UnauthorizedAccessException || ex is System.Security.SecurityException) { }
             }
             return files;
+        }
+
+        // Every file under the folder, read as it is walked; a subfolder that cannot be read is
+        // passed over on its own.
+        internal static IEnumerable<string> FilesUnder(string folder)
+        {
+            var pending = new Stack<string>();
+            pending.Push(folder);
+            while (pending.Count > 0)
+            {
+                string dir = pending.Pop();
+                string[] files;
+                try
+                {
+                    files = System.IO.Directory.GetFiles(dir);
+                    foreach (string sub in System.IO.Directory.GetDirectories(dir)) pending.Push(sub);
+                }
+                catch (System.Exception ex) when (ex is IOException || ex is System.UnauthorizedAccessException || ex is System.Security.SecurityException) { continue; }
+                foreach (string file in files) yield return file;
+            }
         }
 
         public static List<FolderCandidate> CandidatesFor(string projectFolder)
