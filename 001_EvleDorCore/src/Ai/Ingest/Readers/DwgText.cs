@@ -89,8 +89,9 @@ namespace EvleDor.Core.Ai.Ingest.Readers
             // copy.
             string script = Path.Combine(Path.GetDirectoryName(dwgCopy), Path.GetFileNameWithoutExtension(dwgCopy) + ".scr");
             // FILEDIA 0 first: without it DXFOUT may raise a save dialog and the process
-            // never exits. The script is written as ASCII.
-            File.WriteAllText(script, "FILEDIA\r\n0\r\nDXFOUT\r\n" + dxfOut + "\r\n16\r\nFILEDIA\r\n1\r\nQUIT\r\nY\r\n", new System.Text.ASCIIEncoding());
+            // never exits. The script is written as UTF-8 with a byte order mark, and the DXF
+            // path is quoted so a space in it is not read as Enter.
+            File.WriteAllText(script, "FILEDIA\r\n0\r\nDXFOUT\r\n\"" + dxfOut + "\"\r\n16\r\nFILEDIA\r\n1\r\nQUIT\r\nY\r\n", new System.Text.UTF8Encoding(true));
             try
             {
                 // The working directory is accoreconsole's own folder; the host PATH is
