@@ -106,6 +106,18 @@ namespace EvleDor.Core.Tests.Meetings
         }
 
         [Fact]
+        public void UntimedLinesBeforeTheFirstTimeAreAllKept()
+        {
+            string path = Path.Combine(_dir.Path, "meeting.txt");
+            File.WriteAllText(path, "Site meeting\nTower project\n00:05 Dana: the beam is too low\n01:10 Avi: we raise it\n02:00 Dana: agreed\n");
+
+            string first = MeetingImporter.ImportFile(path).Transcript.Segments[0].Text;
+
+            Assert.Contains("Site meeting", first);
+            Assert.Contains("Tower project", first);
+        }
+
+        [Fact]
         public async Task ACalendarFeedIsReadAndItsMeetingOfferedAtItsStart()
         {
             DateTime start = DateTime.UtcNow.AddMinutes(30);

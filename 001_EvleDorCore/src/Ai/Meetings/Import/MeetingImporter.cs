@@ -420,7 +420,7 @@ namespace EvleDor.Core.Ai.Meetings.Import
                         // A continuation of the previous line.
                         raws[raws.Count - 1].Text += " " + line;
                     else
-                        orphanStamp = line;
+                        orphanStamp = orphanStamp.Length > 0 ? orphanStamp + " " + line : line;
                 }
                 else
                     raws.Add(new RawLine { Text = line });
