@@ -417,9 +417,9 @@ public static class TermCorrector
                     continue;
                 var m = LineRx.Match(line);
                 if (!m.Success) { batchGood = false; break; }
-                // The regex allows only digits, but a digit run too long for int would make
-                // int.Parse throw here.
-                var id = int.Parse(m.Groups[1].Value);
+                // The regex allows only digits, but a digit run too long for int does not parse
+                // and is handled like any other malformed line.
+                if (!int.TryParse(m.Groups[1].Value, out var id)) { batchGood = false; break; }
                 // A repeated id, or an id from outside this batch, makes the whole batch untrusted
                 // rather than dropping just that line.
                 if (parsed.ContainsKey(id) || !batch.Contains(id)) { batchGood = false; break; }
