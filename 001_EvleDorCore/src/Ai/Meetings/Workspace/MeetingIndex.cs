@@ -196,6 +196,7 @@ namespace EvleDor.Core.Ai.Meetings.Workspace
         {
             LastLoadRebuilt = true;
             var list = new List<IndexEntry>();
+            bool complete = false;
             try
             {
                 string[] dirs = Directory.GetDirectories(_store.Root);
@@ -217,10 +218,11 @@ namespace EvleDor.Core.Ai.Meetings.Workspace
                             Id = name, StartUtc = Directory.GetCreationTimeUtc(d), Readable = false
                         });
                 }
+                complete = true;
             }
             catch { /* a store we cannot list rebuilds as empty */ }
-            // A failed listing still writes an empty index, which the next rebuild replaces.
-            Write(list);
+            // A failed listing writes nothing, so the next load rebuilds again.
+            if (complete) Write(list);
             return list;
         }
 
