@@ -112,8 +112,8 @@ namespace EvleDor.Core.Ai.Pane
                         try { _post(lines, running); }
                         catch (Exception) { /* swallow: never surface throws */ }
                     }
-                    var hasRecord = lines.Length > 0 && !running;
-                    // Lines without a running rebuild, or the host keeping the poll alive, keep
+                    var hasRecord = running || lines.Length > 0;
+                    // A running rebuild, remaining lines, or the host keeping the poll alive keep
                     // polling; otherwise stop unless another Kick arrived meanwhile.
                     bool keepAlive;
                     try { keepAlive = _keepAlive(); } catch (Exception) { keepAlive = false; }
