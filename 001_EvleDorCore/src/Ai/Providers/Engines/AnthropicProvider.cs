@@ -111,6 +111,11 @@ namespace EvleDor.Core.Ai.Providers.Engines
                     // the message after the run.
                     if (i < messages.Count && messages[i].Role == "user")
                     {
+                        if (messages[i].ImageBase64.Length > 0)
+                        {
+                            sb.Append(",{\"type\":\"image\",\"source\":{\"type\":\"base64\",\"media_type\":"); JsonOut.Str(sb, messages[i].ImageMime);
+                            sb.Append(",\"data\":"); JsonOut.Str(sb, messages[i].ImageBase64); sb.Append("}}");
+                        }
                         sb.Append(",{\"type\":\"text\",\"text\":"); JsonOut.Str(sb, UntrustedWrap.ContentFor(messages[i]));
                         sb.Append('}');
                     }
