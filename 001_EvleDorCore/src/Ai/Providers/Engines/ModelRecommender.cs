@@ -71,6 +71,7 @@ internal static class ModelRecommender
         // not carry a model family word.
         var candidates = engine == EngineKind.Azure ? Deployments(offered) : ChatAndTools(offered, table);
         if (candidates.Count == 0) return null;
+        if (engine == EngineKind.Azure) return candidates[0];
 
         // Markers are tried in preference order, and all candidates are tested against one marker
         // before the next marker is tried, so ranking order outweighs catalogue order.
