@@ -97,12 +97,17 @@ namespace EvleDor.Core.Ai.Wizard
         }
         private static ModelLinksFile Read()
         {
-            try { string p = FilePath; if (!File.Exists(p)) return new ModelLinksFile();
-                ModelLinksFile file = MiniJson.Deserialize<ModelLinksFile>(File.ReadAllText(p)) ?? new ModelLinksFile();
-                // Entries without a key or folder are dropped on load.
-                file.Links = (file.Links ?? new List<ModelLink>()).Where(l => l != null && l.Key.Length > 0 && l.Folder.Length > 0).ToList();
-                return file; }
+            try { return Load(); }
             catch (Exception e) { VsLog.Write("ModelLinks.Read: " + e.GetType().Name); return new ModelLinksFile(); } }
+
+        private static ModelLinksFile Load()
+        {
+            string p = FilePath; if (!File.Exists(p)) return new ModelLinksFile();
+            ModelLinksFile file = MiniJson.Deserialize<ModelLinksFile>(File.ReadAllText(p)) ?? new ModelLinksFile();
+            // Entries without a key or folder are dropped on load.
+            file.Links = (file.Links ?? new List<ModelLink>()).Where(l => l != null && l.Key.Length > 0 && l.Folder.Length > 0).ToList();
+            return file;
+        }
 
         /// <summary>
         /// Reads, changes and writes the whole file, retrying up to five times on IO or access
@@ -115,7 +120,10 @@ namespace EvleDor.Core.Ai.Wizard
             {
                 try
                 {
-                    ModelLinksFile file = Read();
+                    ModelLinksFile file;
+                    try { file = Load(); }
+                    catch (Exception le) when (!(le is IOException || le is UnauthorizedAccessException))
+                    { VsLog.Write("ModelLinks.Update: " + le.GetType().Name); file = new ModelLinksFile(); }
                     change(file);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     // A unique temporary file and a replace keep the stored file whole if a write
