@@ -60,7 +60,8 @@ namespace EvleDor.Core.Ai.Wizard
                 string folder;
                 // A null key is looked up as the empty string, which Record never stores, so it
                 // finds nothing.
-                Read().TryGetValue(key ?? "", out folder);
+                try { Read().TryGetValue(key ?? "", out folder); }
+                catch (Exception) { return null; }
                 // A blank stored folder reads back as null, the same as a missing entry.
                 return string.IsNullOrWhiteSpace(folder) ? null : folder;
             }
@@ -100,8 +101,8 @@ namespace EvleDor.Core.Ai.Wizard
         }
 
         /// <summary>
-        /// Any read or parse failure yields an empty map, so a corrupt file behaves as if no
-        /// mappings exist and the next Record overwrites it.
+        /// A parse failure yields an empty map, so a corrupt file behaves as if no mappings exist
+        /// and the next Record overwrites it; an I/O or access failure is thrown to the caller.
         /// </summary>
         private Dictionary<string, string> Read()
         {
@@ -121,6 +122,8 @@ namespace EvleDor.Core.Ai.Wizard
                     }
                 }
             }
+            catch (IOException) { throw; }
+            catch (UnauthorizedAccessException) { throw; }
             catch (Exception) { }
             return map;
         }
