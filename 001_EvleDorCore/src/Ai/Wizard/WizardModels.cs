@@ -344,8 +344,8 @@ namespace EvleDor.Core.Ai.Wizard
         /// caller must not open the browser host (safe default, issue 47).</summary>
         public static bool TryParse(string wire, out WizardStage stage)
         {
-            // Only the stages listed here parse back. Any other code, including ones ToWire can
-            // emit, returns false with PasteKey.
+            // Only the stages listed here parse back. Any other code returns false with
+            // PasteKey.
             switch (wire)
             {
                 case PasteKey: stage = WizardStage.PasteKey; return true;
@@ -362,6 +362,12 @@ namespace EvleDor.Core.Ai.Wizard
                 case SaveFailed: stage = WizardStage.SaveFailed; return true;
                 case Connected: stage = WizardStage.Connected; return true;
                 case Folders: stage = WizardStage.Folders; return true;
+                case AzureWorking: stage = WizardStage.AzureWorking; return true;
+                case AzureAdmin: stage = WizardStage.AzureAdmin; return true;
+                case AzureFailed: stage = WizardStage.AzureFailed; return true;
+                case Settings: stage = WizardStage.Settings; return true;
+                case Intro: stage = WizardStage.Intro; return true;
+                case LinkModel: stage = WizardStage.LinkModel; return true;
                 default: stage = WizardStage.PasteKey; return false;
             }
         }
