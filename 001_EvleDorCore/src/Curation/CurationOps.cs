@@ -354,7 +354,7 @@ namespace EvleDor.Core.Curation
             // bindings (whole-type) record the instance as a source exclusion instead
             // — otherwise the type-wide default would re-capture the moved instance
             // (conflict ownership is explicit-first).
-            foreach (var binding in source.RevitBindings)
+            foreach (var binding in source.RevitBindings.ToList())
             {
                 // A non-empty explicit list marks a binding that is pinned to instances. Null or
                 // empty means the binding covers the whole type, which is handled in the else
@@ -363,6 +363,10 @@ namespace EvleDor.Core.Curation
                 {
                     binding.ExplicitInstanceIds = binding.ExplicitInstanceIds
                         .Where(id => !requestedSet.Contains(id)).ToList();
+                    if (binding.ExplicitInstanceIds.Count == 0)
+                    {
+                        source.RevitBindings.Remove(binding);
+                    }
                 }
                 else
                 {
