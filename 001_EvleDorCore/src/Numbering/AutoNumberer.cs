@@ -32,7 +32,7 @@ namespace EvleDor.Core.Numbering
                 .OrderBy(i => i.CreatedAt)
                 .ToList();
 
-            int next = 1;
+            int next = Math.Max(1, st.NextNumber);
             foreach (var item in pending)
             {
                 while (used.Contains(next)) next++;
@@ -58,9 +58,16 @@ namespace EvleDor.Core.Numbering
             var ordered = store.Items
                 .Where(i => i.Discipline == discipline && i.Included && NumericTail(i.Number) > 0)
                 .OrderBy(i => NumericTail(i.Number)).ToList();
+            var taken = new HashSet<int>(store.Items
+                .Where(i => i.Discipline == discipline && !i.Included)
+                .Select(i => NumericTail(i.Number))
+                .Where(n => n > 0));
             int next = 1;
             foreach (var item in ordered)
+            {
+                while (taken.Contains(next)) next++;
                 item.Number = prefix + "-" + (next++);
+            }
 
             NumberingState st;
             if (!store.Numbering.TryGetValue(key, out st))

@@ -122,6 +122,13 @@ namespace EvleDor.Core.Tests.Curation
 
             Assert.Equal(new[] { "א-1", "א-3", "א-4", "א-2", null, null }, doc.Items.Select(i => i.Number));
             Assert.Equal(5, doc.Numbering[nameof(Discipline.Aluminum)].NextNumber);
+
+            // A number once given is not given again after its item is deleted.
+            doc.Items.Remove(later);
+            var added = Item("added", null, 7);
+            doc.Items.Add(added);
+            AutoNumberer.AssignPending(doc, Discipline.Aluminum);
+            Assert.Equal("א-5", added.Number);
         }
 
         [Fact]
@@ -136,6 +143,12 @@ namespace EvleDor.Core.Tests.Curation
             Assert.Equal(8, doc.Numbering[nameof(Discipline.Aluminum)].NextNumber);
             Assert.True(AutoNumberer.RenumberFromOne(doc, Discipline.Aluminum));
             Assert.Equal(("א-2", "א-1"), (x.Number, y.Number));
+            // A number an excluded item keeps is passed over.
+            var excluded = Item("excluded", "א-1", 3);
+            excluded.Included = false;
+            var other = Item("other", "א-4", 4);
+            Assert.True(AutoNumberer.RenumberFromOne(Doc(excluded, other), Discipline.Aluminum));
+            Assert.Equal("א-2", other.Number);
 
             AutoNumberer.Freeze(doc, Discipline.Aluminum);
             Assert.False(AutoNumberer.TryRenumber(doc, x, "א-9"));
