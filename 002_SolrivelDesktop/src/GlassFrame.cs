@@ -364,8 +364,9 @@ namespace Solrivel.Desktop
             WindowChrome.SetIsHitTestVisibleInChrome(b, true);
 
             // The custom template drops the stock button chrome; the Border binds to the button's
-            // own Background so the hover setter shows through.
+            // own Background, and the hover setter targets the Border by name so it shows through.
             var border = new FrameworkElementFactory(typeof(Border));
+            border.Name = "bd";
             border.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background")
             {
                 RelativeSource = System.Windows.Data.RelativeSource.TemplatedParent,
@@ -377,11 +378,15 @@ namespace Solrivel.Desktop
             var template = new ControlTemplate(typeof(Button)) { VisualTree = border };
 
             var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-            hover.Setters.Add(new Setter(Control.BackgroundProperty,
-                isClose ? new SolidColorBrush(Color.FromRgb(196, 43, 28)) : new SolidColorBrush(Color.FromArgb(48, 128, 128, 128))));
+            hover.Setters.Add(new Setter(Border.BackgroundProperty,
+                isClose ? new SolidColorBrush(Color.FromRgb(196, 43, 28)) : new SolidColorBrush(Color.FromArgb(48, 128, 128, 128)), "bd"));
             if (isClose)
             {
-                hover.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
+                var glyphHover = new DataTrigger { Binding = new System.Windows.Data.Binding("IsMouseOver") { Source = b }, Value = true };
+                glyphHover.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.White));
+                var glyphStyle = new Style(typeof(TextBlock));
+                glyphStyle.Triggers.Add(glyphHover);
+                ((TextBlock)b.Content).Style = glyphStyle;
             }
 
             template.Triggers.Add(hover);
