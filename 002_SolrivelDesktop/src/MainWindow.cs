@@ -263,7 +263,7 @@ namespace Solrivel.Desktop
                     // The flag clears before Open, so a throwing Open is not retried on the next
                     // page.
                     _launchOwed = false;
-                    moved |= _projects.Open(_opt.Project, _opt.Model, false);
+                    moved |= _projects.Open(_opt.Project, _opt.Model, true);
                 }
                 if (moved)
                 {
