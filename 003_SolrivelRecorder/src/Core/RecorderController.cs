@@ -196,7 +196,7 @@ namespace Solrivel.Recorder.Core
             if (Interlocked.Exchange(ref _ticking, 1) == 1) return;
             // A tick that finds the session stopped disposes its own timer, so a session that
             // stops itself leaves no timer running.
-            try { var s = Session; if (s != null) { s.Tick(); if (s.State == SessionState.Stopped) StopTimer(); } }
+            try { var s = Session; if (s != null) { s.Tick(); if (s.State == SessionState.Stopped) lock (_lock) { if (_session == s) StopTimerLocked(); } } }
             catch (Exception e) { Error("internal", Solrivel.Recorder.Core.Diag.Of(e)); }
             finally { Interlocked.Exchange(ref _ticking, 0); }
         }
