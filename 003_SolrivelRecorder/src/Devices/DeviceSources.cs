@@ -211,6 +211,7 @@ namespace Solrivel.Recorder.Devices {
                 string err;
                 // Open failure does not throw. It marks the source lost and schedules retries.
                 if (!TryOpen(out err)) MarkLost(err);
+                else if (_lost) { _lost = false; var h = ConnectionChanged; if (h != null) h(true, null); }
             }
         }
 
