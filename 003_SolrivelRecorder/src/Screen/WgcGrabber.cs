@@ -81,7 +81,7 @@ namespace Solrivel.Recorder.Screen {
                 _session = _pool.CreateCaptureSession(_item);
                 // The property can throw on systems that lack it. The capture still runs, with
                 // whatever cursor default applies.
-                try { _session.put_IsCursorCaptureEnabled(false); } catch { }
+                try { _session.IsCursorCaptureEnabled = false; } catch { }
                 _session.StartCapture();
                 // Wait up to two seconds for the first frame.
                 for (int i = 0; i < 40 && _last == null; i++) { Pump(); if (_last == null) Thread.Sleep(50); }
