@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Engines
 {
-    /// <summary>Job 7: chat with each engine against the stand-in, and its error paths.</summary>
+    /// <summary>Chat with each engine against the stand-in, and its error paths.</summary>
     public class EngineChatTests : IDisposable
     {
         private static readonly ToolDefinition[] Tools =

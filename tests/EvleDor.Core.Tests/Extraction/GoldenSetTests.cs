@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Extraction
 {
-    /// <summary>Job 7: the golden-set harness scores the live extraction path over the engine stand-in.</summary>
+    /// <summary>The golden-set harness scores the live extraction path over the engine stand-in.</summary>
     public class GoldenSetTests
     {
         [Fact]

@@ -22,7 +22,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Extraction
 {
-    /// <summary>Job 1: a project folder read, priced and extracted through the engine stand-in, inside the trial.</summary>
+    /// <summary>A project folder read, priced and extracted through the engine stand-in, inside the trial.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class ProjectExtractionTests : IDisposable
     {

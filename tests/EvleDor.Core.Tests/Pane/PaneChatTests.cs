@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Pane
 {
-    /// <summary>Job 1: chat with the project assistant through PaneController.Handle.</summary>
+    /// <summary>Chat with the project assistant through PaneController.Handle.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class PaneChatTests
     {

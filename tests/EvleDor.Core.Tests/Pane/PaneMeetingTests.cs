@@ -11,7 +11,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Pane
 {
-    /// <summary>Job 6: meetings from chat, through the meetings shell as the desktop joins its recorder to the pane.</summary>
+    /// <summary>Meetings from chat, through the meetings shell as the desktop joins its recorder to the pane.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class PaneMeetingTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Pane
 {
-    /// <summary>Job 2: what the pane answers by code alone, with no engine asked.</summary>
+    /// <summary>What the pane answers by code alone, with no engine asked.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class PaneNoEngineTests
     {

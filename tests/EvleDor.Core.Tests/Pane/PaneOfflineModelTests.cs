@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Pane
 {
-    /// <summary>Job 4: questions about the model while Revit is closed, answered by the agent's offline tools.</summary>
+    /// <summary>Questions about the model while Revit is closed, answered by the agent's offline tools.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class PaneOfflineModelTests
     {

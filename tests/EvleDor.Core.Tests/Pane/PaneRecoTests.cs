@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Pane
 {
-    /// <summary>Job 5: tool recommendations and their budget, offers to open a tool, the issue report, settings while busy.</summary>
+    /// <summary>Tool recommendations and their budget, offers to open a tool, the issue report, settings while busy.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class PaneRecoTests
     {

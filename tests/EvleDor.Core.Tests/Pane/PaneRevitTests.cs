@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Pane
 {
-    /// <summary>Job 3: the DWG link check and the paid text fix through the pane and the stand-in bridge.</summary>
+    /// <summary>The DWG link check and the paid text fix through the pane and the stand-in bridge.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class PaneRevitTests
     {

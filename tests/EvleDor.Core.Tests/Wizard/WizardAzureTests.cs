@@ -16,7 +16,7 @@ using Xunit;
 namespace EvleDor.Core.Tests.Wizard
 {
     /// <summary>
-    /// Job 2: the Microsoft door over the real AzureProvisioner, with the sign-in and Azure
+    /// The Microsoft door over the real AzureProvisioner, with the sign-in and Azure
     /// management stand-ins, the data plane going on to the engine stand-in.
     /// </summary>
     [Collection(ProcessStateCollection.Name)]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Wizard
 {
-    /// <summary>Job 4: the folders step over the registry, in a temp data root.</summary>
+    /// <summary>The folders step over the registry, in a temp data root.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class WizardFoldersTests : IDisposable
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Wizard
 {
-    /// <summary>Job 5: a model's pending link request, linked to a new project, then to a known one.</summary>
+    /// <summary>A model's pending link request, linked to a new project, then to a known one.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class WizardLinkTests : IDisposable
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EvleDor.Core.Tests.Wizard
 {
-    /// <summary>Job 6: which page the desktop opens on, from the saved wizard state and engine.</summary>
+    /// <summary>Which page the desktop opens on, from the saved wizard state and engine.</summary>
     [Collection(ProcessStateCollection.Name)]
     public class WizardStartTests : IDisposable
     {

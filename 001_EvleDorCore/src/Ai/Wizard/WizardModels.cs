@@ -271,7 +271,7 @@ namespace EvleDor.Core.Ai.Wizard
         }
     }
 
-    /// <summary>Integration ledger (issue 47 step 1 of 8): the state CODES the
+    /// <summary>Integration ledger: the state CODES the
     /// browser host must speak, pinned once here. One direction changes one side,
     /// never both. Existing wire text is kept verbatim -- "paste_key", "azure_*",
     /// "transparency", "fit_*", "check_config" -- only the gaps are named.</summary>
@@ -294,7 +294,7 @@ namespace EvleDor.Core.Ai.Wizard
         public const string AzureAdmin = "azure_admin";
         public const string AzureFailed = "azure_failed";
         public const string Settings = "settings";
-        /// <summary>Intro stage (host integration step 2 of 4): first run, the
+        /// <summary>Intro stage: first run, the
         /// warm browser setup screen, the compact one-door page and the
         /// Microsoft door. One code for all -- the sideways page only refines
         /// what choose_engine already names.</summary>
@@ -302,7 +302,7 @@ namespace EvleDor.Core.Ai.Wizard
         /// <summary>Folders stage: the first-run project folder pick plus the
         /// renamed Model folder sub-view reached from Chat.</summary>
         public const string Folders = "folders";
-        /// <summary>Selection-led Chat (issue 51 pins): ask which model before
+        /// <summary>Selection-led Chat: ask which model before
         /// any schedule reads. The LAST state by ordinal so adding it shifts
         /// nothing on the wire -- ToWire takes names, never cast numbers.</summary>
         public const string LinkModel = "link_model";
@@ -341,7 +341,7 @@ namespace EvleDor.Core.Ai.Wizard
         }
 
         /// <summary>Map a host code back. Unknown -> PasteKey, false, and the
-        /// caller must not open the browser host (safe default, issue 47).</summary>
+        /// caller must not open the browser host (safe default).</summary>
         public static bool TryParse(string wire, out WizardStage stage)
         {
             // Only the stages listed here parse back. Any other code returns false with

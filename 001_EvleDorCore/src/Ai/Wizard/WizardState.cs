@@ -29,10 +29,10 @@ namespace EvleDor.Core.Ai.Wizard
         public string OfficeFolder { get; set; } = "";
         public string StartedUtc { get; set; } = "";
         public string UpdatedUtc { get; set; } = "";
-        /// <summary>TOP-LEVEL (issue 49 rule 11): the user picked their OWN model
+        /// <summary>TOP-LEVEL: the user picked their OWN model
         /// from the OFFERED list and we only VERIFIED it. The only signal that
         /// may ask a compound engine question (Gemini paid tick); wire never
-        /// decides that (Int52 rule 10). Persisted, preserved by every save.</summary>
+        /// decides that. Persisted, preserved by every save.</summary>
         public bool ManualModel { get; set; }
         /// <summary>Int49: the Folders step is part of first run. True once the
         /// user has picked or created a folder (or was never in the wizard);

@@ -202,8 +202,8 @@ internal static class RecommendedModelsData
         }
     }
 
-    /// <summary>The app-local refreshed copy (<see cref="StoragePaths.LocalRoot"/>) - the phase-3
-    /// refresh seam writes here.</summary>
+    /// <summary>The app-local refreshed copy (<see cref="StoragePaths.LocalRoot"/>) - the refresh
+    /// seam writes here.</summary>
     public static string RefreshedPath => Path.Combine(StoragePaths.LocalRoot, FileName);
 
     /// <summary>The table in force, by the frozen lookup order: the test override, else a refreshed
@@ -235,8 +235,8 @@ internal static class RecommendedModelsData
         catch (Exception) { return null; }                       // unreadable -> fall through
     }
 
-    /// <summary>Phase-3 refresh seam: caches a freshly-produced table under the app-local root.
-    /// Nothing fetches the network in phase 2 - the method exists so the seam is real. The write is
+    /// <summary>Refresh seam: caches a freshly-produced table under the app-local root.
+    /// Nothing fetches the network yet - the method exists so the seam is real. The write is
     /// atomic, and a document that does not parse as a table is refused rather than cached.</summary>
     public static bool TrySaveRefreshed(string json)
     {
