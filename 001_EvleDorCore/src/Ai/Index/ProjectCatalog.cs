@@ -378,7 +378,7 @@ namespace EvleDor.Core.Ai.Index
         static readonly Dictionary<string, string> TypeAlias = NavigationVocabulary.TypeAliases();
 
         // A parsed query.
-        sealed class Q
+        sealed class ParsedQuery
         {
             public HashSet<string> Types = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             public string Disc = "";
@@ -398,9 +398,9 @@ namespace EvleDor.Core.Ai.Index
 
         // How the user's words read, under one label, so each finding
         // can show what it was asked.
-        private Q Parse(string query)
+        private ParsedQuery Parse(string query)
         {
-            var q = new Q();
+            var q = new ParsedQuery();
             // Extensions are valid as type tokens only if some file or zip member in the project
             // has them. A word like "pdf" in a project with no PDFs therefore falls through to the
             // other checks.
@@ -526,7 +526,7 @@ namespace EvleDor.Core.Ai.Index
                 && (q.Types.Count > 0 || q.Disc.Length > 0 || q.Floors.Count > 0)
                 && q.Words.Count > 0)
             {
-                var wide = Run(new Q { Words = q.Words });
+                var wide = Run(new ParsedQuery { Words = q.Words });
                 if (wide.Files.Count > 0 || wide.Members.Count > 0)
                 {
                     wide.Interpreted = q.Interpreted;
@@ -556,7 +556,7 @@ namespace EvleDor.Core.Ai.Index
             return result;
         }
 
-        private FindResult Run(Q q)
+        private FindResult Run(ParsedQuery q)
         {
             var result = new FindResult();
             foreach (var e in Entries)
@@ -583,7 +583,7 @@ namespace EvleDor.Core.Ai.Index
             (Path.GetExtension(name ?? "") ?? "").TrimStart('.').ToLowerInvariant();
 
         // Every part of the query must hold; an empty query matches nothing.
-        private static bool Matches(string rel, string disciplineId, string type, Q q)
+        private static bool Matches(string rel, string disciplineId, string type, ParsedQuery q)
         {
             if (q.Types.Count > 0 && !q.Types.Contains(type)) return false;
             if (q.Disc.Length > 0 && !string.Equals(disciplineId, q.Disc, StringComparison.Ordinal)) return false;

@@ -9,8 +9,8 @@ namespace EvleDor.Core.Infra.Strings
     /// any other UI language.
     /// Each entry holds the Hebrew, then the English. The frontend's own copy lives in
     /// frontend/lib/strings.js under the same key - moving a string changes one key
-    /// name, nowhere else. #51 reviewed the Hebrew against the English and merged the
-    /// English values the reviewer confirmed were the same meaning; a pinned drift test
+    /// name, nowhere else. The Hebrew was reviewed against the English and the English
+    /// values the reviewer confirmed were the same meaning were merged; a pinned drift test
     /// holds the two sides to the same keys.
     /// </summary>
     public static class SolrivelStrings
@@ -24,8 +24,8 @@ namespace EvleDor.Core.Infra.Strings
             Dictionary<string, string[]>[] groups =
             {
                 SolrivelStringsE.Entries, SolrivelStringsC.Entries, SolrivelStringsK.Entries,
-                SolrivelStringsU.Entries, SolrivelStringsW.Entries, SolrivelStringsA14.Entries,
-                SolrivelStringsR.Entries, SolrivelStringsS.Entries, SolrivelStringsA18.Entries
+                SolrivelStringsU.Entries, SolrivelStringsW.Entries, SolrivelStringsIssueAndToolOpen.Entries,
+                SolrivelStringsR.Entries, SolrivelStringsS.Entries, SolrivelStringsNav.Entries
             };
             foreach (Dictionary<string, string[]> group in groups)
             {
@@ -46,7 +46,7 @@ namespace EvleDor.Core.Infra.Strings
         private static readonly Dictionary<string, string[]> All = Build();
 
         /// <summary>One key, one language. Null for a key this build does not have —
-        /// the caller decides what an unknown key means (#51).</summary>
+        /// the caller decides what an unknown key means.</summary>
         public static string Find(string key, bool english)
         {
             string[] text;

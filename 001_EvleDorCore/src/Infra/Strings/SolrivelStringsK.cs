@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace EvleDor.Core.Infra.Strings
 {
-    // #54 project memory - the tool's answers to the model, and the window's own
+    // Project memory - the tool's answers to the model, and the window's own
     // announcements. No JSON key is named; the model reads the words translated below.
     internal static class SolrivelStringsK
     {

@@ -5,7 +5,7 @@ namespace EvleDor.Core.Infra.Strings;
 /// <summary>
 /// Curated bilingual entries: key → { Hebrew, English }.
 /// </summary>
-internal static class SolrivelStringsA18
+internal static class SolrivelStringsNav
 {
     /// <summary>
     /// Each array is { Hebrew, English }: index 0 is Hebrew and index 1 is English, so order

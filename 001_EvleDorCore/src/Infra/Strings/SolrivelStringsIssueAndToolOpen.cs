@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// The words of two of SOLRIVEL's ordinary answers: reporting a problem, and the card that asks
 /// whether a tool should be opened. Each entry holds the Hebrew text first and the English text second.
 /// </summary>
-internal static class SolrivelStringsA14
+internal static class SolrivelStringsIssueAndToolOpen
 {
     /// <summary>
     /// Like the shell table, this one uses indexer assignments, so a repeated key replaces the
