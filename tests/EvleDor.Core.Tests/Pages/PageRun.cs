@@ -10,7 +10,7 @@ using EvleDor.Core.Json;
 namespace EvleDor.Core.Tests.Pages
 {
     /// <summary>
-    /// Opens one of the desktop's pages (002_SolrivelDesktop/Web) in headless Chromium, where a few
+    /// Opens one of the desktop's pages (Solrivel.Desktop/Web) in headless Chromium, where a few
     /// lines stand in for chrome.webview: the page's posts are recorded, the verbs given replies
     /// are answered with them, the given events are delivered, boxes are filled and buttons clicked.
     /// </summary>
@@ -68,7 +68,7 @@ namespace EvleDor.Core.Tests.Pages
             try
             {
                 string web = Path.Combine(dir, "Web");
-                Copy(Path.Combine(RepoRoot(), "002_SolrivelDesktop", "Web"), web);
+                Copy(Path.Combine(RepoRoot(), "Solrivel.Desktop", "Web"), web);
                 string file = Path.Combine(web, page);
                 string run = "{\"strings\":" + (Strings ? "true" : "false")
                     + ",\"replies\":{" + string.Join(",", Replies.Select(r => MiniJson.Serialize(r.Key) + ":" + r.Value)) + "}"
@@ -142,9 +142,9 @@ namespace EvleDor.Core.Tests.Pages
         static string RepoRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "002_SolrivelDesktop", "Web")))
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "Solrivel.Desktop", "Web")))
                 dir = dir.Parent;
-            return dir?.FullName ?? throw new DirectoryNotFoundException("002_SolrivelDesktop/Web");
+            return dir?.FullName ?? throw new DirectoryNotFoundException("Solrivel.Desktop/Web");
         }
 
         static void Copy(string from, string to)

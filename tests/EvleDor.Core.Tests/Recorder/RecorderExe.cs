@@ -32,7 +32,7 @@ namespace EvleDor.Core.Tests.Recorder
                 string bin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
                 string config = Path.GetFileName(Path.GetDirectoryName(bin));
                 return Path.GetFullPath(Path.Combine(bin, "..", "..", "..", "..", "..",
-                    "003_SolrivelRecorder", "bin", config, "net48", "Solrivel.Recorder.exe"));
+                    "Solrivel.Recorder", "bin", config, "net48", "Solrivel.Recorder.exe"));
             }
         }
 
