@@ -42,6 +42,10 @@ namespace EvleDor.Core.Tests.Wizard
             state.FoldersDone = true;
             new WizardStateFile().Save(state);
             Assert.Equal(WizardStartDecision.MainView, Decide());
+            // A state the wizard last left on its settings page still holds the folders it saved.
+            state.Stage = WizardWire.ToWire(WizardStage.Settings);
+            new WizardStateFile().Save(state);
+            Assert.Equal(WizardStartDecision.MainView, Decide());
         }
     }
 }
