@@ -86,6 +86,17 @@ namespace EvleDor.Core.Tests.Curation
             Assert.Equal(("Ta — פיצול", TitleSource.Custom, "א-2"), (clone.Title, clone.TitleSource, clone.Number));
             Assert.Equal(new long[] { 2 }, Assert.Single(clone.RevitBindings).ExplicitInstanceIds);
             Assert.Equal(new long[] { 2 }, source.ExcludedInstanceIds);
+
+            // A binding pinned to exactly the moved instances leaves the source, rather than
+            // turning type-wide and taking back every instance of its type.
+            var pinned = Item("b", "א-3", 200, 4, 6);
+            pinned.RevitBindings[0].ExplicitInstanceIds = new List<long> { 4 };
+            pinned.RevitBindings.Add(new RevitBinding { FamilyName = "Window", TypeName = "Type300", RevitTypeId = 300 });
+            doc.Items.Add(pinned);
+            snapshot.Entries.Add(new CatalogEntry { RevitTypeId = 200, Instances = { new CatalogInstance { ElementId = 4 } } });
+            snapshot.Entries.Add(new CatalogEntry { RevitTypeId = 300, Instances = { new CatalogInstance { ElementId = 6 } } });
+            Assert.True(CurationOps.SplitItem(doc, snapshot, "b", new long[] { 4 }, "").Ok);
+            Assert.Equal(300, Assert.Single(pinned.RevitBindings).RevitTypeId);
         }
 
         [Fact]
