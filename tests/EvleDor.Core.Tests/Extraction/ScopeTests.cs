@@ -40,6 +40,12 @@ namespace EvleDor.Core.Tests.Extraction
             };
             Assert.Equal(new[] { "w2", "w1" }, ProposalScopeMatcher.RefusedTargets(changes, axis => proposal));
             Assert.Equal("הצעת SOLRIVEL — thermal_u + עריכה ידנית", ProposalScopeMatcher.CommitLabel(changes, "ידני"));
+
+            // A railing height change sets the dimensions field, shown in centimetres.
+            var railing = new ScopeTargetItem { StableId = "r1", Category = "Railings", Discipline = Discipline.Metalwork, Included = true };
+            var height = new ResolvedProposal { ChosenValue = 110, CanonicalUnit = "cm", Match = ProposalScopeMatcher.Match("railing_height", "מעקות", new[] { railing }) };
+            Assert.Empty(ProposalScopeMatcher.RefusedTargets(
+                new[] { new ProposalChange { Axis = "railing_height", StableId = "r1", Parameter = "dims", Value = "110 ס\"מ" } }, axis => height));
         }
 
         [Fact]

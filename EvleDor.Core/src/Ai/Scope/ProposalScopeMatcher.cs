@@ -72,6 +72,7 @@ namespace EvleDor.Core.Ai.Scope
             ["frame_thickness_mm"] = "frame",
             ["fire_rating"] = "fireRating",
             ["galvanization_micron"] = "finish",
+            ["railing_height"] = "dims",
         };
 
         // יחידה קנונית -> תווית תצוגה.
